@@ -1,0 +1,7 @@
+namespace SevenAuthComponente
+{
+    public class ConstantesPSIGMenu: ConstantesComponente
+    {
+        public const string Entidad = "Entidad";
+    }
+}

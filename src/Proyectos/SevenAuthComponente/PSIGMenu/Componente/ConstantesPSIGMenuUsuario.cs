@@ -1,0 +1,7 @@
+namespace SevenAuthComponente
+{
+    public class ConstantesPSIGMenuUsuario: ConstantesComponente
+    {
+        public const string Entidad = "Entidad";
+    }
+}

@@ -1,0 +1,7 @@
+namespace SevenAuthComponente
+{
+    public class ConstantesComponenteAccionSistema : ConstantesComponente
+    {
+        public const string Entidad = "Entidad";
+    }
+}

@@ -1,0 +1,7 @@
+namespace SevenAuthComponente
+{
+    public class ConstantesDefsCom : ConstantesComponente
+    {
+        public const string Entidad = "Entidad";
+    }
+}

@@ -1,0 +1,9 @@
+using SevenAuthComponente.Mensajes;
+
+namespace SevenAuthComponente.Mensajes
+{
+    public class ConstantesComponenteConfiguracionMensaje : ConstantesComponente
+    {
+        public const string Entidad = "Entidad";
+    }
+}

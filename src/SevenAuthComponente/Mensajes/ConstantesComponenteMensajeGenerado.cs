@@ -1,0 +1,10 @@
+using SevenAuthComponente.Mensajes;
+
+namespace SevenAuthComponente.Mensajes
+{
+    public class ConstantesComponenteMensajeGenerado : ConstantesComponente
+    {
+        public const string Entidad = "Entidad";
+
+    }
+}

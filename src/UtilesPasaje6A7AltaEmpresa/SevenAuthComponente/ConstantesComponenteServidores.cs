@@ -1,0 +1,17 @@
+using Entidades;
+
+using PSIGDatos.StoredProceduresEFMapeo;
+
+using UtilesGenerales;
+
+namespace SevenAuthComponente
+{
+    /// <summary>
+    /// ConstantesComponenteServidores
+    /// </summary>
+    public class ConstantesComponenteServidores : ConstantesComponente 
+    {
+		public const string Entidad = "Entidad";
+
+    }
+}
