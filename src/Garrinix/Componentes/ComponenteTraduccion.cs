@@ -81,6 +81,7 @@ namespace SevenAuthComponente
                 {
                     mContexto.Traduccion.Remove(obj);
                 }
+                mContexto.SaveChanges();
 
                 return pListObjects;
 
@@ -159,7 +160,7 @@ namespace SevenAuthComponente
             /* Creo la transaccion */
             DbTransaction Transaccion = null;
             UtilesConexion.OpenConnection(mContexto);
-            UtilesConexion.BeginTransaction(mContexto, out Transaccion);
+            UtilesConexion.BeginTransaction(mContexto, ref Transaccion);
 
             try
             {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Web;
-using PeltezoInterfaces;
+using PsigInterfaces;
 using UtilesGenerales;
 using UtilesGenerales.Excepciones;
 using Interfaces;
@@ -30,7 +30,7 @@ namespace SevenAuthComponente
         protected SevenAuthEntities mContexto;
         protected string mFullClassNameMotorBD;
         protected string mConnectionString;
-        protected object mAssemblyLock; //Este atributo es el dynamic proxy del IGestorMotor
+        protected IGestorMotor mAssemblyLock; //Este atributo es el dynamic proxy del IGestorMotor
 
         #endregion //Atributos
 
@@ -96,7 +96,7 @@ namespace SevenAuthComponente
                 String[] vParts = this.mFullClassNameMotorBD.Split(new char[] { ',' }, 2);
                 Assembly vAssembly = Assembly.Load(vParts[1]);
                 Type vClassType = vAssembly.GetType(vParts[0]);
-                this.mAssemblyLock = Activator.CreateInstance(vClassType);
+                this.mAssemblyLock = (IGestorMotor)Activator.CreateInstance(vClassType);
             }
             catch (Exception vEx)
             {
@@ -113,7 +113,7 @@ namespace SevenAuthComponente
             }
             if (String.IsNullOrWhiteSpace(vLockMotorBD))
                 throw new PeltezoException(String.Format(Constantes.GetDescripcion(363), "'ManejadorMotor'"), 152);
-            this.mAssemblyLock = UtilesGral.CreateInstance(vLockMotorBD);
+            this.mAssemblyLock = (IGestorMotor)UtilesGral.CreateInstance(vLockMotorBD);
         }
         
         protected void LoadFullClassNameMotorBD()
@@ -177,7 +177,7 @@ namespace SevenAuthComponente
 
         public enum Metodos { Insert, Update, Delete };
 
-        protected abstract T DoInsert(T pObjeto, List<Tuple<string, Exception>> pValidaciones, bool InsertActivacionSinLink = false);
+        protected virtual T DoInsert(T pObjeto, List<Tuple<string, Exception>> pValidaciones, bool InsertActivacionSinLink = false) { throw new NotSupportedException(); }
         public T InsertActivacionSinLink(T pObjeto, List<Tuple<string, Exception>> pValidaciones, string pPrograma, long? pIdUsuario = null)
         {
             BeforeInsert(pObjeto, pValidaciones);
@@ -218,7 +218,7 @@ namespace SevenAuthComponente
                 return default(T);
         }
 
-        protected abstract T DoUpdate(T pObjeto, string pContante, List<Tuple<string, Exception>> pValidaciones, List<ModificacionesEntidades> pDiccionario);
+        protected virtual T DoUpdate(T pObjeto, string pContante, List<Tuple<string, Exception>> pValidaciones, List<ModificacionesEntidades> pDiccionario) { throw new NotSupportedException(); }
         public T Update(T pObjeto, List<Tuple<string, Exception>> pValidaciones, string pConstante)
         {
             BeforeUpdate(pObjeto, pValidaciones, pConstante);
@@ -237,7 +237,7 @@ namespace SevenAuthComponente
         }
 
 
-        protected abstract T DoDelete(T pObjeto, List<Tuple<string, Exception>> pValidaciones);
+        protected virtual T DoDelete(T pObjeto, List<Tuple<string, Exception>> pValidaciones) { throw new NotSupportedException(); }
         public T Delete(T pObjeto, List<Tuple<string, Exception>> pValidaciones, string pPrograma, long? pIdUsuario = null)
         {
             List<ModificacionesEntidades> ListLog = new List<ModificacionesEntidades>();
@@ -253,7 +253,7 @@ namespace SevenAuthComponente
                 return default(T);
         }
 
-        protected abstract List<T> DoDeleteList(List<T> pListObjects, List<Tuple<string, Exception>> pValidaciones);
+        protected virtual List<T> DoDeleteList(List<T> pListObjects, List<Tuple<string, Exception>> pValidaciones) { throw new NotSupportedException(); }
         public List<T> DeleteList(List<T> pList, List<Tuple<string, Exception>> pValidaciones, string pPrograma, long? pIdUsuario = null)
         {
             List<ModificacionesEntidades> ListLog = new List<ModificacionesEntidades>();

@@ -17,7 +17,6 @@ using SevenUtilidades;
 using UtilesGenerales.Excepciones;
 using UtilesLogEntidad;
 using System.Security.Cryptography;
-using SevenUtilidades.Descripciones;
 using UtilesGenerales;
 
 
@@ -175,7 +174,7 @@ namespace SevenAuthComponente
                 dbTran.Rollback();
                 Int32 codError = (int)CodigosError.SIN_CLASIFICAR;
 
-                if (excepcion is System.Data.OptimisticConcurrencyException)
+                if (excepcion is System.Data.Entity.Core.OptimisticConcurrencyException)
                     codError = (int)CodigosError.OPTIMISTIC_CONCURRENCY_EXCEPTION;
 
                 if (excepcion is ArgumentNullException)
