@@ -1,16 +1,13 @@
 namespace SevenAuthComponente
 {
     using System;
-    using System.Data.Objects;
     using System.Linq;
     using System.Collections.Generic;
     using System.Data;
-    using PsigComponenteGenerico;
 
     using System.ComponentModel.DataAnnotations;
     using GenericClases;
     using PsigInterfaces;
-    using System.Data.EntityClient;
     using UtilesGenerales;
     using UtilesGenerales.Excepciones;
     using UtilesLogEntidad;
@@ -20,10 +17,7 @@ namespace SevenAuthComponente
     using System.Data.Entity.Infrastructure;
     using SevenUtilidades;
     using SevenDatos;
-    using ClasesInterfacesComponenteLog;
     using UtilesEF;
-    using SevenDalUtils;
-    using Utilidades;
 
     public class ComponenteAccionEntidad : EntidadesBase<global::SevenDatos.AccionEntidad>, IDisposable
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PSIGDatos;
 using System.Web;
 using System.Data.Entity;
 using UtilesGenerales;

@@ -8,10 +8,7 @@ using UtilesGenerales.Excepciones;
 using System.Data.Entity;
 using UtilesGenerales;
 using System.Data.Entity.Validation;
-using System.Web.UI;
 
-using UtilesPasaje6A7AltaEmpresa;
-using Utilidades;
 using PSIGDatos;
 using SevenDatos;
 using SevenUtilidades;
@@ -20,8 +17,6 @@ using SevenAuthComponente.Peltezo;
 using SevenAuthComponente.TipoRetornoNegocio;
 using GenericClases;
 using SevenAuthComponente;
-using SevenInterfaces;
-using SevenInterfaces.InstalacionTOA;
 using PsigInterfaces;
 using UtilesLogEntidad;
 

@@ -5,7 +5,6 @@ using SevenDatos;
 using GenericClases;
 using UtilesGenerales.Excepciones;
 using UtilesGenerales;
-using UtilesGenerales.Log4Net;
 namespace SevenAuthComponente
 {
     public partial class ComponenteUsuario : EntidadesBase<Usuario>, IDisposable

@@ -7,16 +7,12 @@ namespace SevenAuthComponente.Mensajes
     using System.Data.Entity.Core;
     using System.Data.Entity.Infrastructure;
     using System.Linq;
-    using PSIGDatos;
     using PsigInterfaces;
-    using SevenAuthComponente.Auditoria;
     using SevenDatos;
-    using SevenInterfaces;
     using GenericClases;
     using UtilesGenerales;
     using UtilesGenerales.Excepciones;
     using UtilesLogEntidad;
-    using Utilidades;
     using UtilesEF;
 
     #endregion Directivas

@@ -5,23 +5,16 @@ using UtilesEF;
 using System.Data.Common;
 using UtilesGenerales;
 using UtilesGenerales.Excepciones;
-using UtilesGenerales.Compresor;
-using UtilesPDF;
 using System.Data.Entity;
 using System.Xml.Serialization;
 using System.Runtime.CompilerServices;
-using ZipUtil;
 using UtilesLogEntidad;
-using UtilesLogEntidad.Excepciones;
 using SevenDatos;
 using SevenUtilidades;
 using GenericClases;
 using PsigInterfaces;
 using EntidadesBases;
-using UtilesCSV;
-using UtilidadesXML;
 using System.Data.Entity.Infrastructure;
-using UtilesGenerales.CSharp;
 
 namespace SevenAuthComponente
 {

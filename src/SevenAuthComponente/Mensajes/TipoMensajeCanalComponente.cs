@@ -6,24 +6,14 @@ using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using UtilesGenerales.Excepciones;
 using SevenAuthComponente.ComponenteConstantes;
-using PSIGDatos;
 using PsigInterfaces;
 using UtilesEF;
 using SevenDatos;
 using UtilesLogEntidad;
 using System.Linq.Expressions;
 using System.Data.Common;
-using UtilesASMX;
-using UtilesGenerales.Login;
-using UtilesGenerales.ValidacionesEntidades;
-using Motor;
-using IMotor;
 using GenericClases;
 using Recursos;
-using Utilidades.Global;
-using SevenAuthComponente.AuthBusInterface;
-using SevenAuthComponente.AuthComponente;
-using System.Web.Configuration;
 
 
 

@@ -6,7 +6,6 @@ namespace SevenAuthComponente
     using System.Linq;
     using SevenDatos;
     using System.Data.Entity;
-    using Utilidades;
     using System.Data.Common;
     using System.Data.Entity.Core;
     using UtilesGenerales.Excepciones;
@@ -16,9 +15,7 @@ namespace SevenAuthComponente
     using System.Collections;
     using UtilesLogEntidad;
     using SevenAuthComponente.Peltezo;
-    using Utilidades.Extensiones;
     using SevenAuthComponente.PermisosExplotados;
-    using DALUtils;
     using PsigInterfaces;
     using System.Data.Entity.Core.Common.CommandTrees;
     using System.Diagnostics.Contracts;

@@ -5,16 +5,12 @@ using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Linq.Expressions;
 
-using Entidades;
 
-using EntidadesBases;
 
 using GenericClases;
 
-using PSIGDatos.StoredProceduresEFMapeo;
 
 using SevenDatos;
-using SevenInterfaces;
 using SevenUtilidades;
 
 using UtilesEF;

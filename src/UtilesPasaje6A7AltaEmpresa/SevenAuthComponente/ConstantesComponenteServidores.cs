@@ -1,6 +1,4 @@
-using Entidades;
 
-using PSIGDatos.StoredProceduresEFMapeo;
 
 using UtilesGenerales;
 

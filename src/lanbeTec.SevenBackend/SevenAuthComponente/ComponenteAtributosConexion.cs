@@ -11,8 +11,6 @@ using GenericClases;
 using System.Data.Entity.Core;
 using System.Data.Entity.Infrastructure;
 using PsigInterfaces;
-using SevenInterfaces;
-using UtilesLogEntidad.EntidadesBases;
 
 
 namespace SevenAuthComponente

@@ -4,17 +4,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
 using System.Linq;
-using System.Web.Security;
 using SevenAuthComponente.TipoRetornoNegocio;
 using SevenDatos;
-using SevenDatos_1_0;
-using SevenInterfaces;
 using SevenUtilidades;
 using UtilesGenerales;
 using UtilesGenerales.Encriptar;
 using UtilesGenerales.Excepciones;
-using UtilesGenerales.Serializacion;
-using UtilesGenerales.UtilesXML;
 using Constantes = UtilesGenerales.Constantes;
 
 #endregion

@@ -6,10 +6,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using SevenDatos;
 using GenericClases;
-using GenericClases.Constantes;
-using PSIGDatos.Insercion;
 using PsigInterfaces;
-using SevenInterfaces;
 using SevenUtilidades;
 using System.Data;
 using System.Data.Entity;
@@ -17,16 +14,11 @@ using System.Data.Common;
 using UtilesGenerales;
 using UtilesGenerales.Excepciones;
 using UtilesLogEntidad;
-using Utilidades;
 using System.Data.Entity.Core.Objects;
 using SevenUtilidades.Constantes;
-using UtilesPasaje6A7AltaEmpresa;
 
 using Constantes = UtilesGenerales.Constantes;
-using SevenUtilidades.Seguridad;
-using SevenDatos.Exceptions;
 using System.Data.Entity.Infrastructure;
-using PsigInterfaces.CachesP6;
 using Errores = UtilesGenerales.Constantes.Errores;
 
 #endregion

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using GenericClases;
 using System.Data.Common;
-using SevenDatos.Exceptions.Database;
-using Utilidades;
 using PsigInterfaces;
 using UtilesLogEntidad;
 using UtilesGenerales;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GenericClases;
 using System.Data.Common;
-using SevenDatos.Exceptions.Database;
-using Utilidades;
 using PsigInterfaces;
 using UtilesLogEntidad;
 using UtilesGenerales;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
-using UtilesGenerales.SeguridadUser;
 using UtilesEF;
 using PSIGDatos;
 using DALUtils;

@@ -4,7 +4,6 @@ using System.Linq;
 using SevenDatos;
 using System.Diagnostics;
 using System.Transactions;
-using System.Data.EntityClient;
 using System.Data.SqlClient;
 using System.Data;
 using System.Threading;

@@ -5,7 +5,7 @@ using System.Data.Common;
 using System.Data.Entity;
 using System.Linq;
 using GenericClases;
-using PeltezoInterfaces;
+using PsigInterfaces;
 using SevenDatos;
 using SevenUtilidades;
 using UtilesGenerales;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
-using SevenInterfaces;
 using UtilesGenerales.Excepciones;
 using UtilesGenerales;
 using UtilesLogEntidad;

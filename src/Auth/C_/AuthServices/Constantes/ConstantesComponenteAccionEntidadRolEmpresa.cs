@@ -1,6 +1,5 @@
 using SevenDatos;
 using UtilesLogEntidad;
-using SevenInterfaces;
 
 namespace SevenAuthComponente
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
 using UtilesGenerales.Excepciones;
-using SevenInterfaces;
 using UtilesGenerales;
 using UtilesLogEntidad;
 
