@@ -16,7 +16,6 @@ using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Data.Common;
 using System.Data;
-using Recursos;
 
 namespace SevenAuthComponente
 {

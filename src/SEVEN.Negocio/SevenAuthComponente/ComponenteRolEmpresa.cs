@@ -10,7 +10,6 @@ using GenericClases;
 using PsigInterfaces;
 using SevenDatos;
 using SevenUtilidades;
-using Recursos;
 using UtilesGenerales;
 using UtilesGenerales.Excepciones;
 using UtilesLogEntidad;
@@ -523,7 +522,7 @@ namespace SevenAuthComponente
                             }
                             catch (Exception ex)
                             {
-                                string tituloMensaje = Mensajes.Error_Importar;
+                                string tituloMensaje = Recursos.Mensajes.Error_Importar;
                                 pValidaciones.Add(new Tuple<string, Exception>(tituloMensaje, ex));
                             }
                         }
@@ -1006,7 +1005,7 @@ namespace SevenAuthComponente
                         }
                         catch (Exception ex)
                         {
-                            string tituloMensaje = Mensajes.Error_Importar;
+                            string tituloMensaje = Recursos.Mensajes.Error_Importar;
                             pValidaciones.Add(new Tuple<string, Exception>(tituloMensaje, ex));
                         }
                     }
@@ -1199,7 +1198,7 @@ namespace SevenAuthComponente
                     }
                     catch (Exception ex)
                     {
-                        string tituloMensaje = Mensajes.Error_Importar;
+                        string tituloMensaje = Recursos.Mensajes.Error_Importar;
                         pValidaciones.Add(new Tuple<string, Exception>(tituloMensaje, ex));
                     }
                 }
@@ -1365,7 +1364,7 @@ namespace SevenAuthComponente
                         }
                         catch (Exception ex)
                         {
-                            string tituloMensaje = Mensajes.Error_Importar;
+                            string tituloMensaje = Recursos.Mensajes.Error_Importar;
                             pValidaciones.Add(new Tuple<string, Exception>(tituloMensaje, ex));
                         }
                     }
@@ -1558,7 +1557,7 @@ namespace SevenAuthComponente
                                 }
                                 catch (Exception ex)
                                 {
-                                    string tituloMensaje = Mensajes.Error_Importar;
+                                    string tituloMensaje = Recursos.Mensajes.Error_Importar;
                                     pValidaciones.Add(new Tuple<string, Exception>(tituloMensaje, ex));
                                 }
                             }

@@ -13,7 +13,6 @@ using UtilesLogEntidad;
 using System.Linq.Expressions;
 using System.Data.Common;
 using GenericClases;
-using Recursos;
 
 
 

@@ -15,7 +15,6 @@ using SevenDatos;
 using UtilesLogEntidad;
 using SevenAuthComponente.Peltezo;
 using SevenAuthComponente.PermisosExplotados;
-using Recursos;
 using System.IO.Compression;
 using System.Data.Common;
 using System.Configuration.Assemblies;
@@ -465,7 +464,7 @@ namespace SevenAuthComponente
                 }
                 catch (Exception ex)
                 {
-                    String mensajeErr = Mensajes.Error_Importar;
+                    String mensajeErr = Recursos.Mensajes.Error_Importar;
                     pValidaciones.Add(new Tuple<string, Exception>(mensajeErr, ex));
                 }
             }

@@ -5,7 +5,6 @@ using System.Data.Entity;
 using System.Resources;
 using SevenDatos;
 using UtilesGenerales;
-using Recursos;
 using System.Data.Entity.Validation;
 using SevenUtilidades;
 using System.Data.Entity.Core;
@@ -763,7 +762,7 @@ namespace SevenAuthComponente.Mensajeria
 
 
                     if (mContexto.MensajeGenerado.Any(c => c.IdCanal == canalLock.IdCanal))
-                        throw new PsigException(new ResourceManager(typeof(Mensajes)).GetString("Error_EliminarCanal"), null, 204);
+                        throw new PsigException(new ResourceManager(typeof(Recursos.Mensajes)).GetString("Error_EliminarCanal"), null, 204);
 
                     mContexto.Canal.Attach(canalLock);
 

@@ -243,7 +243,7 @@ namespace SevenAuthComponente
 
                     if (lUsuario == null || lUsuario.EstadoRegistracion != 1)
                     {
-                        ResourceManager rm = new ResourceManager(typeof(Mensajes));
+                        ResourceManager rm = new ResourceManager(typeof(Recursos.Mensajes));
                         pValidaciones.Add(new Tuple<string, Exception>(rm.GetString("Error_Usuario_NoExiteONoConfirmado"), null));
                     }
                     else
@@ -301,7 +301,7 @@ namespace SevenAuthComponente
             }
             else
             {
-                ResourceManager rm = new ResourceManager(typeof(Mensajes));
+                ResourceManager rm = new ResourceManager(typeof(Recursos.Mensajes));
                 pValidaciones.Add(new Tuple<string, Exception>(rm.GetString("Error_Usuario_TokenExpirado"), null));
             }
         }

@@ -8,7 +8,6 @@ using UtilesLogEntidad;
 using UtilesGenerales;
 using SevenUtilidades;
 using SevenDatos;
-using Recursos;
 using PsigException = UtilesGenerales.Excepciones.PsigException;
 
 namespace SevenAuthComponente
