@@ -235,7 +235,7 @@ namespace SevenAuthComponente
                 transaction.Rollback();
                 throw new PsigException(Constantes.GetDescripcion((int)CodigosErrorSeven.SEVEN_COD_PARAMETRO_INCORRECTO), aex, (int)CodigosErrorSeven.SEVEN_COD_PARAMETRO_INCORRECTO);
             }
-            catch (System.Data.OptimisticConcurrencyException cfex)
+            catch (System.Data.Entity.Core.OptimisticConcurrencyException cfex)
             {
                 transaction.Rollback();
                 int codigo = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
@@ -292,7 +292,7 @@ namespace SevenAuthComponente
                     transaction.Rollback();
                     if (oEx is PsigException) throw oEx;
                     int nCodeError = (int)CodigosErrorSeven.SEVEN_COD_APPMODEL;
-                    if (oEx is System.Data.OptimisticConcurrencyException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
+                    if (oEx is System.Data.Entity.Core.OptimisticConcurrencyException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
                     if (oEx is ArgumentNullException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_PARAMETRO_INCORRECTO;
                     if (oEx is NotSupportedException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_SET_INCORRECTO;
                     if (oEx is ObjectDisposedException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OBJETO_NULL;
@@ -323,7 +323,7 @@ namespace SevenAuthComponente
             catch (Exception oEx)
             {
                 var nCodeError = (int)CodigosErrorSeven.SEVEN_COD_APPMODEL;
-                if (oEx is System.Data.OptimisticConcurrencyException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
+                if (oEx is System.Data.Entity.Core.OptimisticConcurrencyException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
                 if (oEx is ArgumentNullException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_PARAMETRO_INCORRECTO;
                 if (oEx is NotSupportedException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_SET_INCORRECTO;
                 if (oEx is ObjectDisposedException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OBJETO_NULL;
@@ -409,7 +409,7 @@ namespace SevenAuthComponente
             {
                 transaction.Rollback();
                 int nCodeError = (int)CodigosErrorSeven.SEVEN_COD_APPMODEL;
-                if (oEx is System.Data.OptimisticConcurrencyException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
+                if (oEx is System.Data.Entity.Core.OptimisticConcurrencyException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OPTIMISTICCONCURRENCY;
                 if (oEx is ArgumentNullException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_PARAMETRO_INCORRECTO;
                 if (oEx is NotSupportedException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_SET_INCORRECTO;
                 if (oEx is ObjectDisposedException) nCodeError = (int)CodigosErrorSeven.SEVEN_COD_OBJETO_NULL;

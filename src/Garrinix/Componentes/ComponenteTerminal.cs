@@ -125,7 +125,7 @@ namespace SevenAuthComponente
             DbTransaction Transaccion = null;
             Terminal ter = null;
             UtilesConexion.OpenConnection(mContexto);
-            UtilesConexion.BeginTransaction(mContexto, out Transaccion);
+            UtilesConexion.BeginTransaction(mContexto, ref Transaccion);
 
             try
             {
@@ -185,7 +185,7 @@ namespace SevenAuthComponente
                 /* Si algo fallo deshago los cambios */
                 Transaccion.Rollback();
                 int codConstante = Constantes.CODIGO_GENERICO_EXCEPTION;
-                if (ex is System.Data.OptimisticConcurrencyException)
+                if (ex is OptimisticConcurrencyException)
                 {
                     codConstante = Constantes.CODIGO_OBJETO_DESACTUALIZADO;
                 }
@@ -285,7 +285,7 @@ namespace SevenAuthComponente
             /* Creo la transaccion */
             DbTransaction Transaccion = null;
             UtilesConexion.OpenConnection(mContexto);
-            UtilesConexion.BeginTransaction(mContexto, out Transaccion);
+            UtilesConexion.BeginTransaction(mContexto, ref Transaccion);
 
             try
             {
