@@ -12,7 +12,7 @@ namespace SevenAuthComponente
     /// <summary>
     /// Componente para EmpresaAtributosConexion
     /// </summary>
-    public class ComponenteEmpresaAtributosConexion : EntidadesBase<EmpresaUsuario>, IDisposable
+    public class ComponenteEmpresaAtributosConexion : EntidadesBase<EmpresaAtributosConexion>, IDisposable
     {
         #region Public
 

@@ -15,7 +15,7 @@ using PsigInterfaces;
 
 namespace SevenAuthComponente
 {
-    public class ComponenteAtributosConexion : UtilesLogEntidad.EntidadesBases.EntidadesBase<AtributosConexion>, IDisposable
+    public class ComponenteAtributosConexion : EntidadesBase<AtributosConexion>, IDisposable
     {
         public ComponenteAtributosConexion(string pConnectionString)
            : base(pConnectionString)

@@ -85,7 +85,7 @@ namespace SevenAuthComponente.PermisosExplotados
                         // PSIG - Exportar permisos
                         try
                         {
-                            var rt = new Psig.Rutina(unaEmpresa, ctx);
+                            var rt = new SevenAuthComponente.Peltezo.Rutina(unaEmpresa, ctx);
 
                             var result = rt.ExportarPermisosAEmpresa(ctx, unaEmpresa.IdEmpresa, false, true);
 
@@ -202,7 +202,7 @@ namespace SevenAuthComponente.PermisosExplotados
                         // PSIG - Exportar permisos
                         try
                         {
-                            var rt = new Psig.Rutina(unaEmpresa, ctx);
+                            var rt = new SevenAuthComponente.Peltezo.Rutina(unaEmpresa, ctx);
                             var result = rt.ExportarPermisosAEmpresa(ctx, unaEmpresa.IdEmpresa, true, false);
 
                             // BORRAR PERMISOS EXPLOTADOS AHORA YA SINCRONIZADOS CON VERSION PLAYA.

@@ -971,7 +971,7 @@ namespace SevenAuthComponente
                                                 exportoPermisos = false;
                                                 try
                                                 {
-                                                    Psig.Rutina gestorPsig = new Psig.Rutina(woEmpresaLock, mConnectionString);
+                                                    SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(woEmpresaLock, mConnectionString);
                                                     Tuple<string, Exception> respuesta = gestorPsig.ExportarPermisosAEmpresa(mContexto, woEmpresaLock.IdEmpresa, true, true);
                                                     if (respuesta != null)
                                                     {
@@ -1305,7 +1305,7 @@ namespace SevenAuthComponente
                         exportoPermisos = false;
                         try
                         {
-                            Psig.Rutina gestorPsig = new Psig.Rutina(empresaOriginal, mConnectionString);
+                            SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(empresaOriginal, mConnectionString);
                             Tuple<string, Exception> respuesta = gestorPsig.ExportarPermisosAEmpresa(mContexto, empresaOriginal.IdEmpresa, true, true);
                             if (respuesta != null)
                             {
@@ -1573,7 +1573,7 @@ namespace SevenAuthComponente
                         {
                             try
                             {
-                                Psig.Rutina gestorPsig = new Psig.Rutina(empresaOriginal, mConnectionString);
+                                SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(empresaOriginal, mConnectionString);
                                 Tuple<string, Exception> respuesta = gestorPsig.ExportarPermisosAEmpresa(mContexto, woEmpresaUsuario.IdEmpresa, true, true);
                                 if (respuesta != null)
                                 {
@@ -1955,7 +1955,7 @@ namespace SevenAuthComponente
                                 exportoPermisos = false;
                                 try
                                 {
-                                    Psig.Rutina gestorPsig = new Psig.Rutina(woEmpUsuario.Empresa, mConnectionString);
+                                    SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(woEmpUsuario.Empresa, mConnectionString);
                                     Tuple<string, Exception> respuesta = gestorPsig.ExportarPermisosAEmpresa(mContexto, woEmpUsuario.IdEmpresa, true, true);
                                     if (respuesta != null)
                                     {
@@ -2744,7 +2744,7 @@ namespace SevenAuthComponente
 
         public void ExportarPermisosAEmpresa(Empresa pEmpresa, Boolean pImportoPermisosDatos, Boolean pImportoPermisosAccionSistema, List<Tuple<String, Exception>> pValidaciones)
         {
-            Psig.Rutina gestorPsig = new Psig.Rutina(pEmpresa, mConnectionString);
+            SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(pEmpresa, mConnectionString);
             Tuple<string, Exception> respuesta = gestorPsig.ExportarPermisosAEmpresa(mContexto, pEmpresa.IdEmpresa, pImportoPermisosDatos, pImportoPermisosAccionSistema);
             if (respuesta == null)
             {
@@ -2781,7 +2781,7 @@ namespace SevenAuthComponente
 
                     if (pEmpresa.TrabajaEnSeven)
                     {
-                        Psig.Rutina gestorPsig = new Psig.Rutina(pEmpresa, mConnectionString);
+                        SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(pEmpresa, mConnectionString);
                         var respuestaPsig = gestorPsig.ObtenerPermisosUsuario(pIdUsuario, pEmpresa.IdEmpresa, woEntidad.Codigo);
 
                         AgregarAccionesSinDefinirEnExplotacion(respuestaPsig.Item1);
@@ -2804,7 +2804,7 @@ namespace SevenAuthComponente
                 {
                     if (pEmpresa.TrabajaEnSeven)
                     {
-                        Psig.Rutina gestorPsig = new Psig.Rutina(pEmpresa, mConnectionString);
+                        SevenAuthComponente.Peltezo.Rutina gestorPsig = new SevenAuthComponente.Peltezo.Rutina(pEmpresa, mConnectionString);
                         List<PermisoAccionSistemaExplotado> accionSistema = gestorPsig.ObtenerPermisoAccionSistema(pIdUsuario, pEmpresa.IdEmpresa);
 
                         AgregarAccionesSinDefinirEnExplotacion(accionSistema);
