@@ -30,7 +30,7 @@ namespace SevenAuthComponente
                 
                 if (Correo.IsValidEmail(pUsuario.Email))
                 {
-                    if (!UsuarioExiste(pUsuario.UsuarioPeltezo))
+                    if (!UsuarioExiste(pUsuario.UsuarioPsig))
                     {
                         if (pUsuario != null)
                         {
@@ -198,15 +198,15 @@ namespace SevenAuthComponente
                     pValidaciones.Add(new Tuple<string, Exception>(ConstantesUsuario.GetDescripcion(56), null));
                 else
                 {
-                    Encriptar.CEncriptador lEncriptador = new Encriptar.CEncriptador();
+                    UtilesGenerales.Encriptar.CEncriptador lEncriptador = new UtilesGenerales.Encriptar.CEncriptador();
                     string lOldPasswordCrypt = lEncriptador.Encrypt(pOldPassword);
                     if (pNoCheckeoContraseñas || pUsuario.Password == lOldPasswordCrypt)
                     {
-                        UtilesValidezPassword.CargarCriterios(pUsuario.UsuarioPeltezo, null, mConnectionString);
+                        UtilesValidezPassword.CargarCriterios(pUsuario.UsuarioPsig, null, mConnectionString);
                         if (UtilesValidezPassword.GetCantidadCorroborada(pNewPassword))
                         {
                             Usuario lUsuarioUpd = new Usuario(pUsuario.IdUsuario, pUsuario.Email, pNewPassword, pUsuario.Nombre, pUsuario.Apellido, pUsuario.Cultura,
-                                                              pUsuario.FechaRegistro, DateTime.Now, pUsuario.EstadoRegistracion, pUsuario.Rol, pUsuario.UsuarioPeltezo, pUsuario.Hash, pUsuario.VersionFila);
+                                                              pUsuario.FechaRegistro, DateTime.Now, pUsuario.EstadoRegistracion, pUsuario.Rol, pUsuario.UsuarioPsig, pUsuario.Hash, pUsuario.VersionFila);
                             Detach(pUsuario);
                             Update(lUsuarioUpd, pValidaciones, "ChangePassword");
                         }
@@ -231,7 +231,7 @@ namespace SevenAuthComponente
             {
                 LoadAssemblyLock();
                 UtilesConexion.OpenConnection(mContexto);
-                string[] lFields = new string[1] { "UsuarioPeltezo" };
+                string[] lFields = new string[1] { "UsuarioPsig" };
                 object[] lValues = new object[1] { pUsuarioPeltezo.Trim() };
                 Usuario lUsuario;                
 
@@ -268,7 +268,7 @@ namespace SevenAuthComponente
                     }
                 }
                 else
-                    pValidaciones.Add(new Tuple<string, Exception>(Constantes.GetDescripcion(lRetorno.Codigo), lRetorno.ExcepcionPeltezo));
+                    pValidaciones.Add(new Tuple<string, Exception>(Constantes.GetDescripcion(lRetorno.Codigo), lRetorno.ExcepcionPsig));
             }
             catch (PeltezoException ExcepcionPeltezo)
             {
@@ -292,7 +292,7 @@ namespace SevenAuthComponente
                 }
 
                 var usuarioUpd = new Usuario(usuario.IdUsuario, usuario.Email, pPassword, usuario.Nombre, usuario.Apellido, usuario.Cultura,
-                                             usuario.FechaRegistro, DateTime.Now, usuario.EstadoRegistracion, usuario.Rol, usuario.UsuarioPeltezo, null, usuario.VersionFila);
+                                             usuario.FechaRegistro, DateTime.Now, usuario.EstadoRegistracion, usuario.Rol, usuario.UsuarioPsig, null, usuario.VersionFila);
 
                 mContexto.Entry(usuario).State = System.Data.Entity.EntityState.Detached;
 
@@ -315,7 +315,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                var usuario = mContexto.Usuario.Where(u => u.UsuarioPeltezo == pUsuarioPeltezo).FirstOrDefault();
+                var usuario = mContexto.Usuario.Where(u => u.UsuarioPsig == pUsuarioPeltezo).FirstOrDefault();
                 if (usuario != null)
                 {
                     ResourceManager rm = new ResourceManager(typeof(Entidades));
@@ -335,7 +335,7 @@ namespace SevenAuthComponente
 
                     string nombre = usuario.Nombre + " " + usuario.Apellido;
 
-                    cuerpo = string.Format(cuerpo, nombre, usuario.UsuarioPeltezo, url);
+                    cuerpo = string.Format(cuerpo, nombre, usuario.UsuarioPsig, url);
 
                     var CC = new List<string>();
                     var Para = new List<string>() { usuario.Email };
@@ -380,7 +380,7 @@ namespace SevenAuthComponente
         {
             try
             {                
-                var usuario = mContexto.Usuario.Where(u => u.UsuarioPeltezo == pUsuarioPeltezo).FirstOrDefault();
+                var usuario = mContexto.Usuario.Where(u => u.UsuarioPsig == pUsuarioPeltezo).FirstOrDefault();
                 if (usuario != null)
                 {
                     ResourceManager rm = new ResourceManager(typeof(Entidades));
@@ -392,12 +392,12 @@ namespace SevenAuthComponente
                     if (!string.IsNullOrEmpty(url))
                     {
                         cuerpo = rm.GetString("EmailNotificacionBody");
-                        cuerpo = string.Format(cuerpo, nombre, usuario.UsuarioPeltezo, url);
+                        cuerpo = string.Format(cuerpo, nombre, usuario.UsuarioPsig, url);
                     }
                     else
                     {
                         cuerpo = rm.GetString("EmailNotificacionBodySinUrl");
-                        cuerpo = string.Format(cuerpo, nombre, usuario.UsuarioPeltezo);
+                        cuerpo = string.Format(cuerpo, nombre, usuario.UsuarioPsig);
                     }
 
                     var CC = new List<string>();
@@ -444,7 +444,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                var usuario = mContexto.Usuario.Where(u => u.UsuarioPeltezo.ToLower() == pUsuarioPELTEZO.ToLower()).FirstOrDefault();
+                var usuario = mContexto.Usuario.Where(u => u.UsuarioPsig.ToLower() == pUsuarioPELTEZO.ToLower()).FirstOrDefault();
                 if (usuario != null)
                 {
                     string asunto = Entidades.EmailRecuperarContraseñaSubject;
@@ -507,7 +507,7 @@ namespace SevenAuthComponente
             try
             {
                 pObjeto.EstadoRegistracion = 1;
-                pObjeto.UsuarioPeltezo = pObjeto.UsuarioPeltezo.Trim();
+                pObjeto.UsuarioPsig = pObjeto.UsuarioPsig.Trim();
                 pObjeto.Email = pObjeto.Email.ToLower().Trim();
                 pObjeto.Password = mEncriptar.Encrypt(pObjeto.Password);
                 pObjeto.Hash = Guid.NewGuid().ToString();
@@ -515,11 +515,11 @@ namespace SevenAuthComponente
                 Usuario lUsuario = UsuarioAgregar(pObjeto, pValidaciones);
                 if (pValidaciones.Count == 0 && pObjeto.EstadoRegistracion == 0)
                 {
-                    EnviarMailActivacion(pObjeto.UsuarioPeltezo, UrlDomain, pValidaciones, InsertActivacionSinLink);
+                    EnviarMailActivacion(pObjeto.UsuarioPsig, UrlDomain, pValidaciones, InsertActivacionSinLink);
                 }
                 else if (pValidaciones.Count == 0)
                 {
-                    EnviarMailNotificacion(pObjeto.UsuarioPeltezo, UrlDomain, pValidaciones);
+                    EnviarMailNotificacion(pObjeto.UsuarioPsig, UrlDomain, pValidaciones);
                 }
                 return lUsuario;
             }
@@ -564,8 +564,8 @@ namespace SevenAuthComponente
                 LoadAssemblyLock();
                 mContexto.Database.UseTransaction(transaction);
 
-                string[] lFields = new string[1] { "UsuarioPeltezo" };
-                object[] lValues = new object[1] { pObjeto.UsuarioPeltezo };
+                string[] lFields = new string[1] { "UsuarioPsig" };
+                object[] lValues = new object[1] { pObjeto.UsuarioPsig };
 
                 Usuario lUsuario;
 
@@ -602,7 +602,7 @@ namespace SevenAuthComponente
                 }
                 else
                 {
-                    pValidaciones.Add(new Tuple<string, Exception>(Constantes.GetDescripcion(lRetorno.Codigo), lRetorno.ExcepcionPeltezo));
+                    pValidaciones.Add(new Tuple<string, Exception>(Constantes.GetDescripcion(lRetorno.Codigo), lRetorno.ExcepcionPsig));
                 }
                 return pObjeto;
             }
