@@ -101,7 +101,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                if (this.SoyUsuarioSystem(this.UsuarioGet(pIdUsuario)))
+                if (SoyUsuarioSystem(this.UsuarioGet(pIdUsuario)))
                 {
                     return "AUTOEXEC";
                 }
@@ -376,7 +376,7 @@ namespace SevenAuthComponente
                         var p = this.UsuarioGetEmpresaUsuarioPrincipal(u.IdUsuario);
                         if (p != null)
                             IdEmpresaGenerica = p.Empresa.Instalacion.IdEmpresaGenerica;
-                        else if (!this.SoyUsuarioSystem(u))
+                        else if (!SoyUsuarioSystem(u))
                         {
                             var emp = this.UsuarioGetEmpresas(u.IdUsuario).ToList();
                             if (emp.Count > 0)

@@ -17,7 +17,7 @@ namespace SevenAuthComponente
             retorno.ValorDeterminado = true;
             try
             {
-                if (!this.SoyUsuarioSystem(UsuarioGet(idUsuario)))
+                if (!SoyUsuarioSystem(UsuarioGet(idUsuario)))
                 {
                     if (mIdEmpresaPermiso != pIdEmpresa)
                     {
@@ -448,7 +448,7 @@ namespace SevenAuthComponente
                 SevenDatos.Usuario unUsuario = this.UsuarioGet(pUsuario);
                 retorno.IdUsuario = unUsuario.IdUsuario;
                 TipoRetornoNegocio.EmpresaExcel unaEmpresaExcel;
-                if (this.SoyUsuarioSystem(unUsuario))
+                if (SoyUsuarioSystem(unUsuario))
                 {
                     foreach (var unaEmpresa in mContexto.Empresa.ToList())
                     {

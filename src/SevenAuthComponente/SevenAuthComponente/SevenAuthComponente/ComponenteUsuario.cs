@@ -182,7 +182,7 @@ namespace SevenAuthComponente
 
                 if (lUsuario == null)
                     return false;
-                if (this.SoyUsuarioActu(lUsuario))
+                if (SoyUsuarioActu(lUsuario))
                 {
                     return false;
                 }
@@ -532,13 +532,13 @@ namespace SevenAuthComponente
             BeforeModificarUsuarioAutenticar(pUsuario, pValidaciones, pPrograma);
 
             List<EmpresaUsuario> lEmpresasUsuarioHabiles = this.UsuarioGetEmpresaUsuario(pUsuario.IdUsuario).ToList();
-            if (lEmpresasUsuarioHabiles.Count > 0 || this.SoyUsuarioSystem(pUsuario) || pUsuario.Rol == (short)Rol.Dynamic_QuoteConsumer || pUsuario.Rol == (short)Rol.Dynamic_QuoteProcessor)
+            if (lEmpresasUsuarioHabiles.Count > 0 || SoyUsuarioSystem(pUsuario) || pUsuario.Rol == (short)Rol.Dynamic_QuoteConsumer || pUsuario.Rol == (short)Rol.Dynamic_QuoteProcessor)
             {
                 Empresa EmpresaHabil = null;
 
                 
 
-               if (!this.SoyUsuarioSystem(pUsuario))
+               if (!SoyUsuarioSystem(pUsuario))
                {
                   EmpresaHabil = lEmpresasUsuarioHabiles.Where(e => e.EmpresaPrincipal).Select(e => e.Empresa).FirstOrDefault();
                   if (EmpresaHabil == null)
