@@ -203,8 +203,7 @@ namespace SevenAuthComponente
             {
                 //revisar si el usuario fue eliminado.
                 ComponenteUsuariosEliminados miComponenteUsuariosEliminado = new ComponenteUsuariosEliminados(this.mContexto, mConnectionString);
-                Usuario = miComponenteUsuariosEliminado.UsuarioEliminadoGet(pUsuarioPsig);
-                return Usuario.IdUsuario;
+                return miComponenteUsuariosEliminado.UsuarioEliminadoGet(pUsuarioPsig).IdUsuario;
             }
         }
 
@@ -228,8 +227,7 @@ namespace SevenAuthComponente
 
                 //revisar si el usuario fue eliminado
                 ComponenteUsuariosEliminados miComponenteUsuariosEliminado = new ComponenteUsuariosEliminados(this.mContexto, mConnectionString);
-                Usuario = miComponenteUsuariosEliminado.UsuarioEliminadoGet(pIdUsuario);
-                return Usuario.UsuarioPsig;
+                return miComponenteUsuariosEliminado.UsuarioEliminadoGet(pIdUsuario).UsuarioPsig;
             }
         }
 
