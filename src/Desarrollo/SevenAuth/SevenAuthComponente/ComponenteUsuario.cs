@@ -531,7 +531,7 @@ namespace SevenAuthComponente
                 s.TipoAcceso = "Psig";
                 s.UltimaAccion = DateTime.Now;
 
-                csSesion.Update<Sesion>(s, excepciones, "ActualizarHoraUltimaAccion");
+                csSesion.Update(s, excepciones, "ActualizarHoraUltimaAccion");
 
                 if (excepciones.Count == 0)
                     return false;
