@@ -81,5 +81,19 @@ namespace SevenAuthComponente.TipoRetornoNegocio
             ListaEmpresas = new List<Tuple<long, string>>();
             CambiarMatriz = false;
         }
+
+        /// <summary>
+        /// Códigos que se devuelven en Codigo (los mismos que devuelve el login: 0 correcto, 5 no existe, ConstantesUsuario.EConstantes)
+        /// </summary>
+        public static class CodigoMesaje
+        {
+            public const int LOGUDEADO = 0;
+            public const int ERROR = 1;
+            public const int INACTIVO = 2;
+            public const int NOEXISTE = 5;
+            public const int INCORRECTO = 6;
+            public const int BLOQUEADO = 7;
+            public const int MODIFICARCONTRASEÑA = 18;
+        }
 }
 }
