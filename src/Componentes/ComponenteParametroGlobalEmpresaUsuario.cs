@@ -229,7 +229,7 @@ namespace SevenAuthComponente
                 return "mailGmail"; //Valor default si no tiene seteado parametro global
         }
 
-        public ParametroGlobalEmpresaUsuario ParametroGlobalEmpresaUsuarioGet(long pIdParametroGlobal, long pIdEmpresa, long pIdUsuario, long pIdTerminal)
+        public ParametroGlobalEmpresaUsuario ParametroGlobalEmpresaUsuarioGet(long pIdParametroGlobal, long pIdEmpresa, long? pIdUsuario, long? pIdTerminal)
         {
             try
             {
