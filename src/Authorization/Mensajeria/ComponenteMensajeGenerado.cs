@@ -10,6 +10,7 @@ using System.Data.Entity.Infrastructure;
 using UtilesLogEntidad;
 using InterfacesMensajeria;
 using System.Data.Common;
+using GenericClases;
 
 namespace SevenAuthComponente.Mensajeria
 {
