@@ -17,7 +17,6 @@ namespace SevenAuthComponente
     using System.Data.Entity.Infrastructure;
     using SevenUtilidades;
     using SevenDatos;
-    using UtilesEF;
 
     public class ComponenteAccionEntidad : EntidadesBase<global::SevenDatos.AccionEntidad>, IDisposable
     {

@@ -13,7 +13,6 @@ namespace SevenAuthComponente.Mensajes
     using UtilesGenerales;
     using UtilesGenerales.Excepciones;
     using UtilesLogEntidad;
-    using UtilesEF;
 
     #endregion Directivas
 
