@@ -285,7 +285,7 @@ namespace SevenAuthComponente
                 }
                 else
                 {
-                    throw new Exception(ConstantesUsuario.GetDescripcion((int)WellenixResources.SevenUtilidades.MENSAJES_USUARIO.LaApp_UsuarioActu));
+                    throw new Exception(ConstantesUsuario.GetDescripcion((int)SevenUtilidades.MENSAJES_USUARIO.LaApp_UsuarioActu));
                 }
             }
             catch (Exception ex)
@@ -718,7 +718,7 @@ namespace SevenAuthComponente
                             pCantidadIntentos++;
                             if (pCantidadIntentos >= 3)
                             {
-                                return new RetornoAutenticacionMVC(false, (int)WellenixResources.SevenUtilidades.MENSAJES_USUARIO.LaSesionYaExplx, validaciones[0].Item1);
+                                return new RetornoAutenticacionMVC(false, (int)SevenUtilidades.MENSAJES_USUARIO.LaSesionYaExplx, validaciones[0].Item1);
                             }
                             else
                             {
@@ -738,7 +738,7 @@ namespace SevenAuthComponente
             }
             catch (Excepciones.PsigException ex)
             {
-                if (ex.Codigo != (int)WellenixResources.SevenUtilidades.MENSAJES_USUARIO.LaSesionYaExpiró)
+                if (ex.Codigo != (int)SevenUtilidades.MENSAJES_USUARIO.LaSesionYaExpiró)
                 {
                     return ManejoExcepcionModificarUltimaHora(pUsuario, pSesion, pPrograma, ref pCantidadIntentos, ex);
                 }
