@@ -9,7 +9,6 @@ using System.Data.Entity;
 using UtilesGenerales;
 using System.Data.Entity.Validation;
 
-using PSIGDatos;
 using SevenDatos;
 using SevenUtilidades;
 using SevenAuthComponente.PermisosExplotados;
