@@ -9,7 +9,6 @@ using PsigInterfaces;
 using SevenAuthComponente.Peltezo;
 using SevenDatos;
 using SevenUtilidades;
-using Utilidades;
 using Utilidades.Constantes;
 using UtilesEF;
 using UtilesGenerales;
