@@ -24,7 +24,7 @@ namespace SevenAuthComponente
     public static class ConstantesComponentes
     {
         public const int ErrorAlInsertarElItem = 208;
-        public const int ErrorAlGuardarDatos = 209;
-        public const int ErrorAlBorrarElItem = 210;
+        public const int ErrorAlBorrarElItem = 209;
+        public const int ErrorAlGuardarDatos = 230;
     }
 }
