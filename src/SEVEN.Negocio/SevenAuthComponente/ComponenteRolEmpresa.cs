@@ -382,7 +382,7 @@ namespace SevenAuthComponente
             }
             catch (PsigException psEx)
             {
-                throw new PsigException(ConstantesRolEmpresaAccionSistema.GetDescripcion(psEx.Codigo), psEx, psEx.Codigo);
+                throw new PsigException(ConstanteAccionSistemaRolEmpresa.GetDescripcion(psEx.Codigo), psEx, psEx.Codigo);
             }
 
             return rolEmpresaAUpdatear;
