@@ -4,9 +4,7 @@ using System.Data.Common;
 using System;
 using System.Data.SqlClient;
 using UtilesGenerales;
-using WinSerConfigAuto;
 using UtilesGenerales.Excepciones;
-using UtilesGenerales.AccesoDatos;
 using SevenDatos;
 using UtilesLogEntidad;
 using System.Data.Entity.Core;
@@ -231,7 +229,7 @@ namespace SevenAuthComponente
                 return "mailGmail"; //Valor default si no tiene seteado parametro global
         }
 
-        public ParametroGlobalEmpresaUsuario ParametroGlobalEmpresaUsuarioGet(long pIdParametroGlobal, long pIdEmpresa, long pIdUsuario, long pIdTerminal)
+        public ParametroGlobalEmpresaUsuario ParametroGlobalEmpresaUsuarioGet(long pIdParametroGlobal, long pIdEmpresa, long? pIdUsuario, long? pIdTerminal)
         {
             try
             {

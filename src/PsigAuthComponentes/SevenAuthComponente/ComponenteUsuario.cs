@@ -5,7 +5,6 @@ using SevenDatos;
 using GenericClases;
 using UtilesGenerales.Excepciones;
 using UtilesGenerales;
-using UtilesGenerales.Log4Net;
 namespace SevenAuthComponente
 {
     public partial class ComponenteUsuario : EntidadesBase<Usuario>, IDisposable
@@ -204,8 +203,7 @@ namespace SevenAuthComponente
             {
                 //revisar si el usuario fue eliminado.
                 ComponenteUsuariosEliminados miComponenteUsuariosEliminado = new ComponenteUsuariosEliminados(this.mContexto, mConnectionString);
-                Usuario = miComponenteUsuariosEliminado.UsuarioEliminadoGet(pUsuarioPsig);
-                return Usuario.IdUsuario;
+                return miComponenteUsuariosEliminado.UsuarioEliminadoGet(pUsuarioPsig).IdUsuario;
             }
         }
 
@@ -229,8 +227,7 @@ namespace SevenAuthComponente
 
                 //revisar si el usuario fue eliminado
                 ComponenteUsuariosEliminados miComponenteUsuariosEliminado = new ComponenteUsuariosEliminados(this.mContexto, mConnectionString);
-                Usuario = miComponenteUsuariosEliminado.UsuarioEliminadoGet(pIdUsuario);
-                return Usuario.UsuarioPsig;
+                return miComponenteUsuariosEliminado.UsuarioEliminadoGet(pIdUsuario).UsuarioPsig;
             }
         }
 

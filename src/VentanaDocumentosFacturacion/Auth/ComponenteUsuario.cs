@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using System.Data.Objects.DataClasses;
 using System.Linq.Expressions;
 using System.Configuration;
 using UtilesGenerales.Excepciones;
 using UtilesGenerales;
-using UtilesGenerales.referencias;
 using UtilesGenerales.Encriptar;
 using System.Collections;
 using GenericClases;
@@ -17,7 +15,6 @@ using SevenDatos;
 using UtilesLogEntidad;
 using SevenAuthComponente.Peltezo;
 using SevenAuthComponente.PermisosExplotados;
-using Recursos;
 using System.IO.Compression;
 using System.Data.Common;
 using System.Configuration.Assemblies;
@@ -467,7 +464,7 @@ namespace SevenAuthComponente
                 }
                 catch (Exception ex)
                 {
-                    String mensajeErr = Mensajes.Error_Importar;
+                    String mensajeErr = Recursos.Mensajes.Error_Importar;
                     pValidaciones.Add(new Tuple<string, Exception>(mensajeErr, ex));
                 }
             }

@@ -11,13 +11,11 @@ using GenericClases;
 using System.Data.Entity.Core;
 using System.Data.Entity.Infrastructure;
 using PsigInterfaces;
-using SevenInterfaces;
-using UtilesLogEntidad.EntidadesBases;
 
 
 namespace SevenAuthComponente
 {
-    public class ComponenteAtributosConexion : UtilesLogEntidad.EntidadesBases.EntidadesBase<AtributosConexion>, IDisposable
+    public class ComponenteAtributosConexion : EntidadesBase<AtributosConexion>, IDisposable
     {
         public ComponenteAtributosConexion(string pConnectionString)
            : base(pConnectionString)

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.Entity;
 using System.Resources;
-using SevenInterfaces;
 using SevenDatos;
-using SevenUtilidades.Ws;
 using UtilesGenerales;
-using Recursos;
 using System.Data.Entity.Validation;
 using SevenUtilidades;
 using System.Data.Entity.Core;
@@ -765,7 +762,7 @@ namespace SevenAuthComponente.Mensajeria
 
 
                     if (mContexto.MensajeGenerado.Any(c => c.IdCanal == canalLock.IdCanal))
-                        throw new PsigException(new ResourceManager(typeof(Mensajes)).GetString("Error_EliminarCanal"), null, 204);
+                        throw new PsigException(new ResourceManager(typeof(Recursos.Mensajes)).GetString("Error_EliminarCanal"), null, 204);
 
                     mContexto.Canal.Attach(canalLock);
 

@@ -4,17 +4,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
 using System.Linq;
-using System.Web.Security;
 using SevenAuthComponente.TipoRetornoNegocio;
 using SevenDatos;
-using SevenDatos_1_0;
-using SevenInterfaces;
 using SevenUtilidades;
 using UtilesGenerales;
 using UtilesGenerales.Encriptar;
 using UtilesGenerales.Excepciones;
-using UtilesGenerales.Serializacion;
-using UtilesGenerales.UtilesXML;
 using Constantes = UtilesGenerales.Constantes;
 
 #endregion
@@ -106,7 +101,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                if (this.SoyUsuarioSystem(this.UsuarioGet(pIdUsuario)))
+                if (SoyUsuarioSystem(this.UsuarioGet(pIdUsuario)))
                 {
                     return "AUTOEXEC";
                 }
@@ -381,7 +376,7 @@ namespace SevenAuthComponente
                         var p = this.UsuarioGetEmpresaUsuarioPrincipal(u.IdUsuario);
                         if (p != null)
                             IdEmpresaGenerica = p.Empresa.Instalacion.IdEmpresaGenerica;
-                        else if (!this.SoyUsuarioSystem(u))
+                        else if (!SoyUsuarioSystem(u))
                         {
                             var emp = this.UsuarioGetEmpresas(u.IdUsuario).ToList();
                             if (emp.Count > 0)
@@ -536,7 +531,7 @@ namespace SevenAuthComponente
                 s.TipoAcceso = "Psig";
                 s.UltimaAccion = DateTime.Now;
 
-                csSesion.Update<Sesion>(s, excepciones, "ActualizarHoraUltimaAccion");
+                csSesion.Update(s, excepciones, "ActualizarHoraUltimaAccion");
 
                 if (excepciones.Count == 0)
                     return false;

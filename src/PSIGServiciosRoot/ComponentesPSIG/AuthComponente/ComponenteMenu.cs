@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using GenericClases;
 using System.Data.Common;
-using SevenDatos.Exceptions.Database;
-using Utilidades;
 using PsigInterfaces;
 using UtilesLogEntidad;
 using UtilesGenerales;
 using SevenUtilidades;
 using SevenDatos;
-using Recursos;
 using PsigException = UtilesGenerales.Excepciones.PsigException;
 
 namespace SevenAuthComponente

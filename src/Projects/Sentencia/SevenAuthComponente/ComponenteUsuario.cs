@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
-using UtilesGenerales.SeguridadUser;
 using UtilesEF;
 using PSIGDatos;
 using DALUtils;
@@ -18,7 +17,7 @@ namespace SevenAuthComponente
             retorno.ValorDeterminado = true;
             try
             {
-                if (!this.SoyUsuarioSystem(UsuarioGet(idUsuario)))
+                if (!SoyUsuarioSystem(UsuarioGet(idUsuario)))
                 {
                     if (mIdEmpresaPermiso != pIdEmpresa)
                     {
@@ -449,7 +448,7 @@ namespace SevenAuthComponente
                 SevenDatos.Usuario unUsuario = this.UsuarioGet(pUsuario);
                 retorno.IdUsuario = unUsuario.IdUsuario;
                 TipoRetornoNegocio.EmpresaExcel unaEmpresaExcel;
-                if (this.SoyUsuarioSystem(unUsuario))
+                if (SoyUsuarioSystem(unUsuario))
                 {
                     foreach (var unaEmpresa in mContexto.Empresa.ToList())
                     {

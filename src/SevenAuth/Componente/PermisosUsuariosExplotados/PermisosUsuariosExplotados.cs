@@ -4,7 +4,6 @@ using System.Linq;
 using SevenDatos;
 using System.Diagnostics;
 using System.Transactions;
-using System.Data.EntityClient;
 using System.Data.SqlClient;
 using System.Data;
 using System.Threading;
@@ -86,7 +85,7 @@ namespace SevenAuthComponente.PermisosExplotados
                         // PSIG - Exportar permisos
                         try
                         {
-                            var rt = new Psig.Rutina(unaEmpresa, ctx);
+                            var rt = new SevenAuthComponente.Peltezo.Rutina(unaEmpresa, ctx);
 
                             var result = rt.ExportarPermisosAEmpresa(ctx, unaEmpresa.IdEmpresa, false, true);
 
@@ -203,7 +202,7 @@ namespace SevenAuthComponente.PermisosExplotados
                         // PSIG - Exportar permisos
                         try
                         {
-                            var rt = new Psig.Rutina(unaEmpresa, ctx);
+                            var rt = new SevenAuthComponente.Peltezo.Rutina(unaEmpresa, ctx);
                             var result = rt.ExportarPermisosAEmpresa(ctx, unaEmpresa.IdEmpresa, true, false);
 
                             // BORRAR PERMISOS EXPLOTADOS AHORA YA SINCRONIZADOS CON VERSION PLAYA.
