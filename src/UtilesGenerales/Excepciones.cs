@@ -29,4 +29,25 @@ namespace UtilesGenerales.Excepciones
         public PsigException(string pMensaje, Exception pInterna, int pCodigo) : base(pMensaje, pInterna, pCodigo) { }
         public PsigException(string pMensaje, int pCodigo) : base(pMensaje, pCodigo) { }
     }
+
+    /// <summary>
+    /// No se pudo abrir la conexión con la base de datos.
+    /// </summary>
+    public class ConnectionPsigException : PsigException
+    {
+        public ConnectionPsigException(string pMensaje, Exception pInterna, int pCodigo) : base(pMensaje, pInterna, pCodigo) { }
+    }
+
+    /// <summary>
+    /// No se pudo comenzar la transacción sobre la conexión.
+    /// </summary>
+    public class TransactionPsigException : PsigException
+    {
+        public TransactionPsigException(string pMensaje, Exception pInterna, int pCodigo) : base(pMensaje, pInterna, pCodigo) { }
+    }
+
+    public class ConnectionPeltezoException : PeltezoException
+    {
+        public ConnectionPeltezoException(string pMensaje, Exception pInterna, int pCodigo) : base(pMensaje, pInterna, pCodigo) { }
+    }
 }

@@ -1,7 +1,9 @@
+using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity;
 using System.Linq;
+using UtilesGenerales.Excepciones;
 
 namespace UtilesGenerales
 {
@@ -10,10 +12,21 @@ namespace UtilesGenerales
     /// </summary>
     public static class UtilesConexion
     {
+        /// <summary>
+        /// Abre la conexión del contexto si no está abierta; un fallo se informa como ConnectionPsigException (código 100).
+        /// </summary>
         public static void OpenConnection(DbContext pContexto)
         {
-            if (pContexto.Database.Connection.State != ConnectionState.Open)
+            if (pContexto.Database.Connection.State == ConnectionState.Open)
+                return;
+            try
+            {
                 pContexto.Database.Connection.Open();
+            }
+            catch (Exception ex)
+            {
+                throw new ConnectionPsigException(Constantes.GetDescripcion(100), ex, 100);
+            }
         }
 
         public static void CloseConnection(DbContext pContexto)
@@ -28,7 +41,14 @@ namespace UtilesGenerales
         public static void BeginTransaction(DbContext pContexto, ref DbTransaction pTransaccion)
         {
             OpenConnection(pContexto);
-            pTransaccion = pContexto.Database.Connection.BeginTransaction();
+            try
+            {
+                pTransaccion = pContexto.Database.Connection.BeginTransaction();
+            }
+            catch (Exception ex)
+            {
+                throw new TransactionPsigException(Constantes.GetDescripcion(101), ex, 101);
+            }
         }
 
         public static bool InTransaction(DbContext pContexto)
