@@ -42,7 +42,7 @@ namespace UtilesGenerales
         {
             string vClase = ConfigurationManager.AppSettings[pNombreManejador];
             if (String.IsNullOrEmpty(vClase))
-                throw new ConfigurationErrorsException(String.Format(Constantes.GetDescripcion(363), pNombreManejador));
+                throw new ConfigurationErrorsException(String.Format(Constantes.GetDescripcion(227), pNombreManejador));
             return vClase;
         }
 
