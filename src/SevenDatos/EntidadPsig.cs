@@ -1,0 +1,7 @@
+namespace SevenDatos
+{
+    public partial class EntidadPsig
+    {
+        public string Entidad { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SevenDatos
+{
+    public partial class TipoMensaje
+    {
+        public long IdTipoMensaje { get; set; }
+    }
+}
