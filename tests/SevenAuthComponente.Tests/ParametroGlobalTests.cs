@@ -37,7 +37,7 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal("LineasPorPagina", vComponente.ParametroGlobalGet(vId).Nombre);
                 Assert.Equal(vId, vComponente.ParametroGetPorNombre(0, " lineasporpagina ").IdParametroGlobal);
                 Assert.Null(vComponente.ParametroGetPorNombre(0, "NoExiste"));
-                Assert.Equal(new[] { "Canal", "Cultura", "LineasPorPagina" }, vComponente.ParametroGlobalGetAll().Select(p => p.Nombre).ToArray());
+                Assert.Equal(new[] { "Canal", "Cultura", "LineasPorPagina" }, vComponente.ParametroGlobalGetAll().Where(p => p.IdParametroGlobal >= vId).Select(p => p.Nombre).ToArray());
                 Assert.Equal(new[] { "LineasPorPagina" }, vComponente.ParametroGlobalGetAllConLike("PAGINA").Select(p => p.Nombre).ToArray());
             }
         }
@@ -58,12 +58,12 @@ namespace SevenAuthComponente.Tests
             using (var vComponente = Componente())
                 vComponente.Update(new ParametroGlobal { IdParametroGlobal = vId, Nombre = "Cultura", Descripcion = "Idioma", Clasificacion = "B", VersionFila = 0 }, vValidaciones, "Entidad");
             Assert.Empty(vValidaciones);
-            Assert.Equal(1L, Escalar("SELECT VersionFila FROM ParametroGlobal"));
+            Assert.Equal(1L, Escalar("SELECT VersionFila FROM ParametroGlobal WHERE IdParametroGlobal = " + vId));
 
             using (var vComponente = Componente())
                 vComponente.Update(new ParametroGlobal { IdParametroGlobal = vId, Nombre = "Cultura", Descripcion = "Otra", Clasificacion = "B", VersionFila = 0 }, vValidaciones, "Entidad");
             Assert.Single(vValidaciones);
-            Assert.Equal("Idioma", Escalar("SELECT Descripcion FROM ParametroGlobal"));
+            Assert.Equal("Idioma", Escalar("SELECT Descripcion FROM ParametroGlobal WHERE IdParametroGlobal = " + vId));
         }
 
         [Fact]
@@ -81,7 +81,7 @@ namespace SevenAuthComponente.Tests
             using (var vComponente = Componente())
                 vComponente.Delete(vComponente.ParametroGlobalGet(vId), vValidaciones, "Prueba");
             Assert.Empty(vValidaciones);
-            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM ParametroGlobal"));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM ParametroGlobal WHERE IdParametroGlobal = " + vId));
         }
     }
 }
