@@ -43,13 +43,14 @@ static class Program
         var vValidaciones = new List<Tuple<string, Exception>>();
 
         Console.WriteLine("Parámetro global:");
+        long vIdParametro;
         using (var c = new ComponenteParametroGlobal(vConexion) { Notificacion = vNotificacion })
-            c.Insert(new ParametroGlobal { Nombre = "CulturaInstalacion", Descripcion = "Cultura", Clasificacion = "General" }, vValidaciones, "Ejemplo");
+            vIdParametro = c.Insert(new ParametroGlobal { Nombre = "TemaEjemplo", Descripcion = "Tema", Clasificacion = "General" }, vValidaciones, "Ejemplo").IdParametroGlobal;
         using (var c = new ComponenteParametroGlobal(vConexion) { Notificacion = vNotificacion })
         {
-            var p = new ParametroGlobal { IdParametroGlobal = 1, Nombre = "CulturaInstalacion", Descripcion = "Cultura de la instalación", Clasificacion = "General" };
+            var p = new ParametroGlobal { IdParametroGlobal = vIdParametro, Nombre = "TemaEjemplo", Descripcion = "Tema visual del ejemplo", Clasificacion = "General" };
             c.Update(p, vValidaciones, "Entidad");
-            Console.WriteLine("  leído: {0} v{1}", c.ParametroGetPorNombre(0, "culturainstalacion").Descripcion, c.ParametroGetPorNombre(0, "CulturaInstalacion").VersionFila);
+            Console.WriteLine("  leído: {0} v{1}", c.ParametroGetPorNombre(0, "temaejemplo").Descripcion, c.ParametroGetPorNombre(0, "TemaEjemplo").VersionFila);
         }
 
         Console.WriteLine("Traducciones:");
