@@ -43,11 +43,12 @@ static class Program
         var vValidaciones = new List<Tuple<string, Exception>>();
 
         Console.WriteLine("Parámetro global:");
+        long vIdParametro;
         using (var c = new ComponenteParametroGlobal(vConexion) { Notificacion = vNotificacion })
-            c.Insert(new ParametroGlobal { Nombre = "CulturaInstalacion", Descripcion = "Cultura", Clasificacion = "General" }, vValidaciones, "Ejemplo");
+            vIdParametro = c.ParametroGetPorNombre(0, "CulturaInstalacion").IdParametroGlobal;
         using (var c = new ComponenteParametroGlobal(vConexion) { Notificacion = vNotificacion })
         {
-            var p = new ParametroGlobal { IdParametroGlobal = 1, Nombre = "CulturaInstalacion", Descripcion = "Cultura de la instalación", Clasificacion = "General" };
+            var p = new ParametroGlobal { IdParametroGlobal = vIdParametro, Nombre = "CulturaInstalacion", Descripcion = "Cultura de la instalación", Clasificacion = "General" };
             c.Update(p, vValidaciones, "Entidad");
             Console.WriteLine("  leído: {0} v{1}", c.ParametroGetPorNombre(0, "culturainstalacion").Descripcion, c.ParametroGetPorNombre(0, "CulturaInstalacion").VersionFila);
         }
