@@ -166,7 +166,7 @@ namespace SevenAuthComponente
                 String NombreEmpresa;
                 try
                 {
-                    NombreEmpresa = GetElementValue("Empre", this.XmlPM).Item2;
+                    NombreEmpresa = GetElementValue("Empre", this.XmlPM).Item2 ?? throw new ArgumentNullException("Empre");
                 }
                 catch (Exception ex)
                 {
@@ -200,7 +200,7 @@ namespace SevenAuthComponente
                 String NombreEmpresa;
                 try
                 {
-                    NombreEmpresa = GetElementValue("Empre", this.XmlPM).Item2;
+                    NombreEmpresa = GetElementValue("Empre", this.XmlPM).Item2 ?? throw new ArgumentNullException("Empre");
                 }
                 catch (Exception ex)
                 {

@@ -76,7 +76,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                return mContexto.Empresa.Where(emp => emp.IdInstalacion == pInstalacion.IdInstalacion && emp.Instalacion.IdEmpresaGenerica != pInstalacion.IdEmpresaGenerica && emp.IdEmpresa != 0).OrderBy(e => e.Descripcion);
+                return mContexto.Empresa.Where(emp => emp.IdInstalacion == pInstalacion.IdInstalacion && emp.Instalacion.IdEmpresaGenerica != emp.IdEmpresa && emp.IdEmpresa != 0).OrderBy(e => e.Descripcion);
             }
             catch (ArgumentNullException ex)
             {
