@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
+using UtilesGenerales.Excepciones;
 using Xunit;
 
 namespace SevenAuthComponente.Tests
@@ -105,10 +106,12 @@ INSERT INTO Terminal (IdTerminal, IdEmpresa, Nombre, Descripcion) VALUES (0, 1, 
         }
 
         [Fact]
-        public void ModificarConVersionVencidaOFilaInexistenteSeRechaza()
+        public void RepetirUnaClaveOModificarConVersionVencidaOFilaInexistenteSeRechaza()
         {
             long vCultura = IdParametro("CulturaInstalacion");
             Valor("CulturaInstalacion", 2, 0, 0, "EN");
+            using (var vComponente = Componente())
+                Assert.Equal(312, Assert.Throws<PsigException>(() => vComponente.Insert(new ParametroGlobalEmpresaUsuario { IdParametroGlobal = vCultura, IdEmpresa = 2, Valor = "FR" }, new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
             Ejecutar("UPDATE ParametroGlobalEmpresaUsuario SET VersionFila = 3;");
             var vValidaciones = new List<Tuple<string, Exception>>();
             using (var vComponente = Componente())
