@@ -173,7 +173,7 @@ namespace SevenAuthComponente
                 if (ret.Codigo == 0)
                 {
                     mContexto.Entidad.Attach(dbSvrEntidad);
-                    if (dbSvrEntidad.Equals(pEntidad) || !EntidadExiste(pEntidad.Codigo))
+                    if (string.Equals(dbSvrEntidad.Codigo, pEntidad.Codigo, StringComparison.OrdinalIgnoreCase) || !EntidadExiste(pEntidad.Codigo))
                     {
                         //Incremento la version
                         pEntidad.VersionFila++;
