@@ -220,16 +220,25 @@ namespace SevenAuthComponente
             {
                 LoadAssemblyLock();
                 mContexto.Database.UseTransaction(lTrans);
-                String[] lNombresFiltros = new String[1] { "IdDefsCom" };
+                String[] lNombresFiltros = new String[1] { "IdDefscom" };
                 object[] lValorFiltros = new object[1] { pDefsCom.IdDefscom };
                 Defscom lDefscomLock;
                 var result = mAssemblyLock.EjecutarSentenciaLock(mContexto, lNombresFiltros, lValorFiltros, out lDefscomLock);
                 if (result.Codigo == 0)
                 {
-                    mContexto.Entry(pDefsCom).State = EntityState.Modified;
+                    mContexto.Entry(pDefsCom).State = EntityState.Detached;
 
                     mContexto.Defscom.Attach(lDefscomLock);
-                    pValidaciones.Add(new Tuple<string, Exception>(SevenUtilidades.ConstantesMenu.GetDescripcion(9), null));
+                    if (lDefscomLock.EqualsVersionFila(pDefsCom))
+                    {
+                        pDefsCom.VersionFila++;
+                        mContexto.Entry(lDefscomLock).CurrentValues.SetValues(pDefsCom);
+                        CargarDatosEntidadADiccionario(lDefscomLock, Metodos.Update, pDiccionario, "Modificación Defscom");
+                        mAssemblyLock.SaveChanges(mContexto);
+                        lTrans.Commit();
+                    }
+                    else
+                        pValidaciones.Add(new Tuple<string, Exception>(SevenUtilidades.ConstantesMenu.GetDescripcion(9), null));
                 }
                 else
                 {
@@ -358,7 +367,7 @@ namespace SevenAuthComponente
                 if (result.Codigo == 0)
                 {
                     lDefscom = pObjeto;
-                    mContexto.Entry(lDefscom).State = EntityState.Modified;
+                    mContexto.Entry(lDefscom).State = EntityState.Detached;
                     mContexto.Defscom.Attach(lDefscomLock);
                     EliminarDefsCom(mContexto, lDefscomLock);
                     try
@@ -425,7 +434,7 @@ namespace SevenAuthComponente
                         if (result.Codigo == 0)// Entidad sin acciones abiertas por el usuario
                         {
                             lDefscom = DefsComGet(itemDefsCom.IdDefscom);
-                            mContexto.Entry(lDefscom).State = EntityState.Modified;
+                            mContexto.Entry(lDefscom).State = EntityState.Detached;
                             mContexto.Defscom.Attach(lDefscomLock);
                             EliminarDefsCom(mContexto, lDefscomLock);
                         }
