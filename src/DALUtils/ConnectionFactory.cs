@@ -45,11 +45,13 @@ namespace DALUtils
         }
 
         /// <summary>
-        /// Conexión ODBC, sin abrir, a la base de datos de la empresa.
+        /// Conexión ODBC, abierta (Rutina lee por ella y la cierra con CloseConnection), a la base de datos de la empresa.
         /// </summary>
         public OdbcConnection GetOdbcConnection(Empresa pEmpresa)
         {
-            return new OdbcConnection("Driver=SQLite3;Database=" + GetArchivoBaseDatos(pEmpresa) + ";NoCreat=1;");
+            var vConexion = new OdbcConnection("Driver=SQLite3;Database=" + GetArchivoBaseDatos(pEmpresa) + ";NoCreat=1;");
+            vConexion.Open();
+            return vConexion;
         }
 
         /// <summary>

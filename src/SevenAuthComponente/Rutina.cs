@@ -496,7 +496,7 @@ namespace SevenAuthComponente.Peltezo
                     }
                     else
                     {
-                        where = " WHERE " + campoPkTabla + " like ?  OR " + campoDescripcion + " like ?";
+                        where = " WHERE (" + campoPkTabla + " like ?  OR " + campoDescripcion + " like ?)";
                     }
                     var param1 = new OdbcParameter("@param1", OdbcType.NVarChar);
                     param1.Value = "%" + pDatoLike + "%";

@@ -380,5 +380,31 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(new[] { "PANT 1 0", "PANT 0 2", "OTRA 3 0" }, vComponente.DefsComGetAllDB(vAmbiente, 1).Select(d => d.Codigo + " " + d.AccionGeneral + " " + d.AccionLinea).ToArray());
             }
         }
+
+        [Fact]
+        public void ModificarYEliminarUnaFilaQueYaNoExisteSeRechaza()
+        {
+            string vNoExiste = UtilesGenerales.Constantes.GetDescripcion(122);
+            void Rechaza<T>(EntidadesBase<T> pComponente, Action<EntidadesBase<T>> pOperacion) where T : class
+            {
+                mValidaciones.Clear();
+                using (pComponente)
+                {
+                    pComponente.Notificacion = Notificacion;
+                    pOperacion(pComponente);
+                }
+                Assert.Equal(vNoExiste, Assert.Single(mValidaciones).Item1);
+            }
+            // Un componente nuevo por llamada, como lo usa el servicio.
+            Rechaza(new ComponenteEntidad(ConnectionString), c => c.Update(new Entidad { IdEntidad = 99, Codigo = "X" }, mValidaciones, ConstantesComponenteEntidad.Entidad));
+            Rechaza(new ComponenteEntidad(ConnectionString), c => c.Delete(new Entidad { IdEntidad = 99 }, mValidaciones, "Prueba"));
+            Rechaza(new ComponenteAccionEntidad(ConnectionString), c => c.Update(new AccionEntidad { IdAccionEntidad = 99, Accion = "X" }, mValidaciones, ConstantesComponenteAccionEntidad.Entidad));
+            Rechaza(new ComponenteAccionEntidad(ConnectionString), c => c.Delete(new AccionEntidad { IdAccionEntidad = 99 }, mValidaciones, "Prueba"));
+            Rechaza(new ComponenteAccionSistema(ConnectionString), c => c.Update(new AccionSistema { IdAccionSistema = 99 }, mValidaciones, "Entidad"));
+            Rechaza(new ComponenteAccionSistema(ConnectionString), c => c.Delete(new AccionSistema { IdAccionSistema = 99 }, mValidaciones, "Prueba"));
+            Rechaza(new ComponenteDefsCom(ConnectionString), c => c.Update(new Defscom { IdDefscom = 99 }, mValidaciones, ConstantesDefsCom.Entidad));
+            Rechaza(new ComponenteDefsCom(ConnectionString), c => c.Delete(new Defscom { IdDefscom = 99 }, mValidaciones, "Prueba"));
+            Rechaza(new ComponenteDefsCom(ConnectionString), c => c.DeleteList(new List<Defscom> { new Defscom { IdDefscom = 99 } }, mValidaciones, "Prueba"));
+        }
     }
 }
