@@ -7,6 +7,7 @@ using SevenAuthComponente.Utiles;
 using SevenDatos;
 using ServidorSmtp;
 using UtilesGenerales.Encriptar;
+using UtilesGenerales.Excepciones;
 using Xunit;
 
 namespace SevenAuthComponente.Tests
@@ -19,16 +20,30 @@ namespace SevenAuthComponente.Tests
         protected const string Motor = "ManejadorMotor.SQLite, ManejadorSQLite";
         protected readonly Servidor Smtp = new Servidor();
 
-        private static CanalMetadata Metadato(string pCodigo, int pTipo, string pValor = null, bool pEncriptado = false)
+        private static CanalMetadata Metadato(string pCodigo, int pTipo, params string[] pValores)
         {
-            var vMetadato = new CanalMetadata { Codigo = pCodigo, Texto = pCodigo, Tipo = "string", Encriptado = pEncriptado, MinOccurs = 0, MaxOccurs = 10, MetadataType = pTipo };
-            if (pValor != null)
-                vMetadato.CanalMetadataValor.Add(new CanalMetadataValor { Ocurrencia = 1, Valor = pEncriptado ? new CEncriptador().Encrypt(pValor) : pValor });
+            var vMetadato = new CanalMetadata { Codigo = pCodigo, Texto = pCodigo, Tipo = "string", MinOccurs = 0, MaxOccurs = 10, MetadataType = pTipo };
+            for (int i = 0; i < pValores.Length; i++)
+                vMetadato.CanalMetadataValor.Add(new CanalMetadataValor { Ocurrencia = i + 1, Valor = pValores[i] });
             return vMetadato;
         }
 
+        protected ComponenteCanal Canales()
+        {
+            return new ComponenteCanal(ConnectionString) { Notificacion = Notificacion };
+        }
+
+        protected void Actualizar(Canal pCanal, string pOperacion, int pValidaciones = 0)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Canales())
+                vComponente.Update(pCanal, vValidaciones, pOperacion);
+            Assert.Equal(pValidaciones, vValidaciones.Count);
+        }
+
         /// <summary>
-        /// Crea, con ComponenteCanal, un canal de correo que envía al servidor SMTP de prueba.
+        /// Crea, con ComponenteCanal, un canal de correo de la empresa 1 que envía al servidor SMTP de prueba, y le agrega
+        /// la clave (que el componente encripta).
         /// </summary>
         protected Canal CrearCanalCorreo(string pCodigo, int pPuerto)
         {
@@ -36,16 +51,137 @@ namespace SevenAuthComponente.Tests
             vCanal.CanalMetadata.Add(Metadato("Host", 0, "127.0.0.1"));
             vCanal.CanalMetadata.Add(Metadato("Port", 0, pPuerto.ToString()));
             vCanal.CanalMetadata.Add(Metadato("User", 0, "envios"));
-            vCanal.CanalMetadata.Add(Metadato("Password", 0, "secreta", true));
             vCanal.CanalMetadata.Add(Metadato("From", 0, "seven@psig.test"));
             vCanal.CanalMetadata.Add(Metadato("EnableSsl", 0, "False"));
             foreach (string vCodigo in new[] { "To", "CC", "BCC", "Subject", "Body", "BodyAsHtml" })
                 vCanal.CanalMetadata.Add(Metadato(vCodigo, 1));
+            vCanal.CanalEmpresa.Add(new CanalEmpresa { IdEmpresa = 1 });
             var vValidaciones = new List<Tuple<string, Exception>>();
-            using (var vComponente = new ComponenteCanal(ConnectionString) { Notificacion = Notificacion })
+            using (var vComponente = Canales())
                 vComponente.Insert(vCanal, vValidaciones, "Prueba");
             Assert.Empty(vValidaciones);
+            var vClave = Metadato("Password", 0, "secreta");
+            vClave.IdCanal = vCanal.IdCanal;
+            vClave.Encriptado = true;
+            Actualizar(new Canal { CanalMetadata = { vClave } }, "AgregarCanalMetadata");
             return vCanal;
+        }
+
+        protected long IdMetadato(Canal pCanal, string pCodigo)
+        {
+            return (long)Escalar("SELECT IdCanalMetadata FROM CanalMetadata WHERE IdCanal = " + pCanal.IdCanal + " AND Codigo = '" + pCodigo + "'");
+        }
+
+        private static string Clase(object pImplementacion)
+        {
+            return (string)pImplementacion.GetType().GetProperty("className").GetValue(pImplementacion);
+        }
+
+        [Fact]
+        public void CrearUnCanalYLeerlo()
+        {
+            Canal vCanal = CrearCanalCorreo("mailPrueba", 25);
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Canal" && m.Metodo == "Insert");
+            long vIdHost = IdMetadato(vCanal, "Host"), vIdClave = IdMetadato(vCanal, "Password");
+            using (var vComponente = Canales())
+            {
+                Assert.Equal(1, vComponente.GetCanalCantidad());
+                Assert.Equal("mailPrueba", vComponente.CanalGetAll().Single().Codigo);
+                Assert.Equal("mailPrueba", vComponente.CanalGet(vCanal.IdCanal).Codigo);
+                Assert.Equal(12, vComponente.CanalGet("MAILPRUEBA").CanalMetadata.Count);
+                Assert.Equal("Correo mailPrueba", vComponente.CanalDescGet("mailPrueba"));
+                Assert.Equal(1L, vComponente.CanalEmpresaGet(vCanal.IdCanal).Single().IdEmpresa);
+                Assert.Equal("Host", vComponente.CanalMetadataGet(vIdHost).Codigo);
+                Assert.Equal(new CEncriptador().Encrypt("secreta"), vComponente.CanalMetadataValorGet(vIdClave).Single().Valor);
+                Assert.Equal("127.0.0.1", vComponente.CanalMetadataValorGet(vIdHost, 1).Valor);
+                Assert.Contains(vComponente.GetEnumerableImplementacionCanal(), i => Clase(i) == "SevenAuthComponente.Utiles.ManejadorCanalEmail, SevenAuthComponente");
+                Assert.Contains(vComponente.GetEnumerableImplementacionCanal(ComponenteCanal.AddCanalEmail), i => Clase(i) == "SevenAuthComponente.Utiles.ManejadorCanalEmail, SevenAuthComponente");
+            }
+            using (var vComponente = new ComponenteCanalMetadata(ConnectionString))
+            {
+                Assert.Equal(12, vComponente.CanalMetadataGetAll(vCanal.IdCanal).Count());
+                Assert.Equal("Host", vComponente.CanalMetadataGet(vIdHost).Codigo);
+                Assert.Equal(1, vComponente.CanalMetadataGet("Subject").MetadataType);
+                Assert.Equal(12, vComponente.CanalMetadataGetByCanalCode("mailPrueba").Count);
+            }
+        }
+
+        [Fact]
+        public void ModificarLaCabeceraExigeLaVersionDeFilaVigente()
+        {
+            Canal vCanal = CrearCanalCorreo("mailPrueba", 25);
+            Actualizar(new Canal { IdCanal = vCanal.IdCanal, Codigo = "mailPrueba", Descripcion = "Correo nuevo", Implementacion = vCanal.Implementacion, VersionFila = 0 }, "Entidad");
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Canal" && m.Metodo == "Update");
+            Assert.Equal(1L, Escalar("SELECT VersionFila FROM Canal"));
+            Actualizar(new Canal { IdCanal = vCanal.IdCanal, Codigo = "mailPrueba", Descripcion = "Otro", Implementacion = vCanal.Implementacion, VersionFila = 0 }, "Entidad", 1);
+            Assert.Equal("Correo nuevo", Escalar("SELECT Descripcion FROM Canal"));
+        }
+
+        private static CanalMetadata Modificado(Canal pCanal, long pId, string pCodigo, string pValor, bool pEncriptado = false)
+        {
+            var vMetadato = Metadato(pCodigo, 0, pValor);
+            vMetadato.IdCanalMetadata = pId;
+            vMetadato.IdCanal = pCanal.IdCanal;
+            vMetadato.Encriptado = pEncriptado;
+            return vMetadato;
+        }
+
+        [Fact]
+        public void AgregarModificarYEliminarMetadata()
+        {
+            Canal vCanal = CrearCanalCorreo("mailPrueba", 25);
+            long vIdHost = IdMetadato(vCanal, "Host"), vIdClave = IdMetadato(vCanal, "Password");
+            var vArchivo = Metadato("Logo", 0);
+            vArchivo.IdCanal = vCanal.IdCanal;
+            vArchivo.Tipo = "byte";
+            vArchivo.Encriptado = true;
+            Actualizar(new Canal { CanalMetadata = { vArchivo } }, "AgregarCanalMetadata", 1);
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM CanalMetadata WHERE Codigo = 'Logo'"));
+
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdHost, "Host", "smtp.psig.test") } }, "ModificarCanalMetadata");
+            Assert.Equal("smtp.psig.test", Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdHost));
+            Assert.Equal("127.0.0.1", Escalar("SELECT Valor FROM CanalMetadataHistorial WHERE IdCanalMetadata = " + vIdHost));
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "******", true) } }, "ModificarCanalMetadata");
+            Assert.Equal(new CEncriptador().Encrypt("secreta"), Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdClave));
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra", true) } }, "ModificarCanalMetadata");
+            Assert.Equal(new CEncriptador().Encrypt("otra"), Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdClave));
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra") } }, "ModificarCanalMetadata", 1);
+
+            var vVarios = Metadato("Firma", 0, "a", "b", "c", "d");
+            vVarios.IdCanal = vCanal.IdCanal;
+            Actualizar(new Canal { CanalMetadata = { vVarios } }, "AgregarCanalMetadata");
+            long vIdVarios = IdMetadato(vCanal, "Firma");
+            Ejecutar("INSERT INTO MensajeGenerado (IdEmpresa, IdCanal) VALUES (1, " + vCanal.IdCanal + ");");
+            using (var vComponente = Canales())
+                Assert.Equal(204, Assert.Throws<PsigException>(() => vComponente.Update(new Canal { CanalMetadata = { new CanalMetadata { IdCanalMetadata = vIdVarios } } }, new List<Tuple<string, Exception>>(), "EliminarCanalMetadata")).Codigo);
+            Ejecutar("DELETE FROM MensajeGenerado;");
+            Actualizar(new Canal { CanalMetadata = { new CanalMetadata { IdCanalMetadata = vIdVarios } } }, "EliminarCanalMetadata");
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM CanalMetadata WHERE IdCanalMetadata = " + vIdVarios));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdVarios));
+        }
+
+        [Fact]
+        public void EliminarUnCanalSeRechazaMientrasTengaMensajes()
+        {
+            Canal vCanal = CrearCanalCorreo("mailPrueba", 25);
+            long vIdHost = IdMetadato(vCanal, "Host");
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdHost, "Host", "uno") } }, "ModificarCanalMetadata");
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdHost, "Host", "dos") } }, "ModificarCanalMetadata");
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdHost, "Host", "tres") } }, "ModificarCanalMetadata");
+            Assert.Equal(3L, Escalar("SELECT COUNT(*) FROM CanalMetadataHistorial"));
+            Ejecutar("INSERT INTO MensajeGenerado (IdEmpresa, IdCanal) VALUES (1, " + vCanal.IdCanal + ");");
+            using (var vComponente = Canales())
+                Assert.Equal(204, Assert.Throws<PsigException>(() => vComponente.Delete(new Canal { IdCanal = vCanal.IdCanal }, new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM Canal"));
+
+            Ejecutar("DELETE FROM MensajeGenerado;");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Canales())
+                vComponente.Delete(new Canal { IdCanal = vCanal.IdCanal }, vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Canal" && m.Metodo == "Delete");
+            foreach (string vTabla in new[] { "Canal", "CanalEmpresa", "CanalMetadata", "CanalMetadataValor", "CanalMetadataHistorial" })
+                Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM " + vTabla));
         }
 
         [Fact]

@@ -314,9 +314,9 @@ namespace SevenAuthComponente.Mensajeria
 
 						if (CanalMetadataLock.CanalMetadataValor.Count > 0)
 						{
-							for (int i = 0; i < CanalMetadataLock.CanalMetadataValor.Count; i++)
+							foreach (CanalMetadataValor canalMetadataValor in CanalMetadataLock.CanalMetadataValor.ToList())
 							{
-								mContexto.CanalMetadataValor.Remove(CanalMetadataLock.CanalMetadataValor.ToList()[i]);
+								mContexto.CanalMetadataValor.Remove(canalMetadataValor);
 							}
 							CanalMetadataLock.CanalMetadataHistorial.Clear();
 						}
