@@ -184,6 +184,60 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM " + vTabla));
         }
 
+        private ComponenteMensajeGenerado Mensajes()
+        {
+            return new ComponenteMensajeGenerado(ConnectionString) { Notificacion = Notificacion };
+        }
+
+        /// <summary>
+        /// Encola, con ComponenteMensajeGenerado, un mensaje de la empresa 1 por el canal.
+        /// </summary>
+        private MensajeGenerado Encolar(Canal pCanal, string pPara, string pAsunto)
+        {
+            var vMensaje = new MensajeGenerado { IdEmpresa = 1, IdCanal = pCanal.IdCanal, MensajeGeneradoCola = new MensajeGeneradoCola() };
+            vMensaje.MensajeGeneradoValor.Add(new MensajeGeneradoValor { IdCanalMetadata = IdMetadato(pCanal, "To"), Valor = pPara });
+            vMensaje.MensajeGeneradoValor.Add(new MensajeGeneradoValor { IdCanalMetadata = IdMetadato(pCanal, "Subject"), Valor = pAsunto });
+            vMensaje.MensajeGeneradoValor.Add(new MensajeGeneradoValor { IdCanalMetadata = IdMetadato(pCanal, "Body"), Valor = "Texto de " + pAsunto });
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Mensajes())
+                vComponente.Insert(vMensaje, vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            return vMensaje;
+        }
+
+        [Fact]
+        public void EncolarYEnviarLosMensajes()
+        {
+            Ejecutar("INSERT INTO Instalacion (IdInstalacion, Descripcion, IdEmpresaGenerica) VALUES (1, 'Prueba', 1); INSERT INTO Empresa (IdEmpresa, Descripcion, CriterioAnteAusencia, CriterioAnteContradiccion, TrabajaBD, TrabajaEnSeven, IdInstalacion) VALUES (1, 'Empresa', 0, 0, 0, 1, 1);");
+            Canal vCanal = CrearCanalCorreo("mailPrueba", Smtp.Puerto);
+            MensajeGenerado vPrimero = Encolar(vCanal, "ana@psig.test", "Uno");
+            Encolar(vCanal, "luis@psig.test", "Dos");
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "MensajeGenerado" && m.Metodo == "Insert");
+            using (var vComponente = Mensajes())
+            {
+                Assert.Equal(2, vComponente.MensajeGeneradoColaGetAll().Count());
+                Assert.Equal(vCanal.IdCanal, vComponente.MensajeGeneradolGet(vPrimero.IdMensajeGenerado).IdCanal);
+                Assert.Equal("ana@psig.test", vComponente.MensajeGeneradoValorGetAll(vPrimero.IdMensajeGenerado, IdMetadato(vCanal, "To")).Single().Valor);
+            }
+
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Mensajes())
+                Assert.Null(vComponente.EnviarTodosMensajes(vValidaciones));
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "ana@psig.test", "luis@psig.test" }, Smtp.Mensajes.Select(m => m.Destinatarios.Single()));
+            Assert.Contains("Subject: Dos", Smtp.Mensajes[1].Datos);
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM MensajeGeneradoCola"));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM MensajeGenerado WHERE FechaHoraEnviados IS NULL OR VersionFila <> 1"));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "MensajeGenerado" && m.Metodo == "Update");
+
+            Encolar(vCanal, "eva@psig.test", "Tres");
+            Smtp.Dispose();
+            using (var vComponente = Mensajes())
+                Assert.Equal(224, Assert.Throws<PsigException>(() => vComponente.EnviarTodosMensajes(vValidaciones)).Codigo);
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM MensajeGeneradoCola"));
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM MensajeGenerado WHERE FechaHoraEnviados IS NULL"));
+        }
+
         [Fact]
         public void EnviarUnCorreoPorElCanalDelParametro()
         {

@@ -20,7 +20,7 @@ namespace SevenAuthComponente.Mensajeria
         #region Constructores
 
         public ComponenteMensajeGenerado(string pConnectionString)
-            : base(pConnectionString) { }
+            : base(pConnectionString) { LoadFullClassNameMotorBD(); }
         #endregion
 
         private List<MetadataCanal> MetadataMensajeGeneradoGet(MensajeGenerado pMensajeGenerado, Canal pCanal)
