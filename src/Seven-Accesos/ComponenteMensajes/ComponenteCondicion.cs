@@ -81,7 +81,7 @@ namespace SevenAuthComponente.Mensajes
             {
                 retorno.Propiedad.Add(item.TrimStart().Split(' ')[0]);
                 retorno.Operador.Add(item.TrimStart().Split(' ')[1]);
-                valor = item.TrimStart().Split(' ')[2];
+                valor = item.TrimStart().Split(new char[] { ' ' }, 3)[2];
                 retorno.Valor.Add(valor.Split('\'')[1]); //Limpio los ' ' que se traen por bd
             }
             //Voy recorriendo la cadena armando diccionario y guardando los operadores And y Or

@@ -247,7 +247,7 @@ namespace SevenAuthComponente.Mensajes
             {
                 if (item.Valor != null && item.Valor != "")
                 {
-                    tipoMensajeBaseDatos.TipoMensajeCanalCondicion.First().TipoMensajeCanalCondicionValor.Add(new TipoMensajeCanalCondicionValor { Valor = item.Valor, Variable = item.Variable, IdTipoMensajeCanalCondicion = tipoMensajeBaseDatos.TipoMensajeCanalCondicion.First().IdCondicion });
+                    tipoMensajeBaseDatos.TipoMensajeCanalCondicion.First().TipoMensajeCanalCondicionValor.Add(new TipoMensajeCanalCondicionValor { Valor = item.Valor, Variable = item.Variable, IdTipoMensajeCanalCondicion = tipoMensajeBaseDatos.TipoMensajeCanalCondicion.First().IdTipoMensajeCanalCondicion });
                 }
             }
             return tipoMensajeBaseDatos;
@@ -289,7 +289,7 @@ namespace SevenAuthComponente.Mensajes
                 RetornoNegocio error = mAssemblyLock.EjecutarSentenciaLock(mContexto, parametros, valores, out tipoMensajeCanalBdd, cantidadBloqueoReintento, "");
                 if (error.Codigo == 0)
                 {
-                mContexto.TipoMensajeCanal.Attach(tipoMensajeCanalBdd);
+                tipoMensajeCanalBdd = mContexto.TipoMensajeCanal.Find(pId);
 
                                 List<TipoMensajeCanalCondicionValor> lstx = new List<TipoMensajeCanalCondicionValor>(tipoMensajeCanalBdd.TipoMensajeCanalCondicion.First().TipoMensajeCanalCondicionValor.ToList());
                                 for (int i = 0; i < lstx.Count; i++)
