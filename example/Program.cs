@@ -64,6 +64,27 @@ static class Program
         using (var c = new ComponenteIconos(vConexion))
             Console.WriteLine("  iconos cargados: {0}", c.IconoGetAll().Count());
 
+        Console.WriteLine("Correo (canal de correo y servidor SMTP de prueba):");
+        using (var vSmtp = new ServidorSmtp.Servidor())
+        {
+            var vCanal = new Canal { Codigo = "mailEjemplo", Descripcion = "Correo del ejemplo", Implementacion = "SevenAuthComponente.Utiles.ManejadorCanalEmail, SevenAuthComponente" };
+            foreach (var d in new[] { "Host=127.0.0.1", "Port=" + vSmtp.Puerto, "From=seven@ejemplo.test", "To", "CC", "BCC", "Subject", "Body", "BodyAsHtml" })
+            {
+                var m = new CanalMetadata { Codigo = d.Split('=')[0], Texto = d.Split('=')[0], Tipo = "string", MaxOccurs = 10, MetadataType = d.Contains("=") ? 0 : 1 };
+                if (d.Contains("=")) m.CanalMetadataValor.Add(new CanalMetadataValor { Ocurrencia = 1, Valor = d.Split('=')[1] });
+                vCanal.CanalMetadata.Add(m);
+            }
+            using (var c = new SevenAuthComponente.Mensajeria.ComponenteCanal(vConexion) { Notificacion = vNotificacion })
+                c.Insert(vCanal, vValidaciones, "Ejemplo");
+            using (var vCnn = new SQLiteConnection(vConexion))
+            {
+                vCnn.Open();
+                new SQLiteCommand("INSERT INTO ParametroGlobalEmpresaUsuario (IdParametroGlobal, IdEmpresa, Valor) SELECT IdParametroGlobal, 0, 'mailEjemplo' FROM ParametroGlobal WHERE Nombre = 'CanalEnvioMail'", vCnn).ExecuteNonQuery();
+            }
+            var r = new SevenAuthComponente.Utiles.EmailCanal(vConexion, "ManejadorMotor.SQLite, ManejadorSQLite", 1).EnviarEmail(new List<string> { "ana@ejemplo.test" }, new List<string>(), new List<string>(), "Bienvenida", "Hola Ana", false);
+            Console.WriteLine("  envío: código {0}; el servidor recibió {1} mensaje(s) para {2}", r.Codigo, vSmtp.Mensajes.Count, String.Join(", ", vSmtp.Mensajes.SelectMany(x => x.Destinatarios)));
+        }
+
         foreach (var v in vValidaciones)
             Console.WriteLine("  validación: {0}", v.Item1);
         return vValidaciones.Count == 0 ? 0 : 1;
