@@ -161,6 +161,19 @@ namespace SevenAuthComponente.Tests
         }
 
         [Fact]
+        public void ModificarYEliminarVariosMetadatosEnUnaLlamada()
+        {
+            Canal vCanal = CrearCanalCorreo("mailPrueba", 25);
+            long vIdHost = IdMetadato(vCanal, "Host"), vIdClave = IdMetadato(vCanal, "Password"), vIdDe = IdMetadato(vCanal, "From");
+            Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdHost, "Host", "smtp.psig.test"), Modificado(vCanal, vIdClave, "Password", "******", true), Modificado(vCanal, vIdDe, "From", "otro@psig.test") } }, "ModificarCanalMetadata");
+            Assert.Equal(new CEncriptador().Encrypt("secreta"), Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdClave));
+            Assert.Equal("seven@psig.test", Escalar("SELECT Valor FROM CanalMetadataHistorial WHERE IdCanalMetadata = " + vIdDe));
+
+            Actualizar(new Canal { CanalMetadata = { new CanalMetadata { IdCanalMetadata = vIdHost }, new CanalMetadata { IdCanalMetadata = vIdDe } } }, "EliminarCanalMetadata");
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM CanalMetadata WHERE IdCanalMetadata IN (" + vIdHost + ", " + vIdDe + ")"));
+        }
+
+        [Fact]
         public void EliminarUnCanalSeRechazaMientrasTengaMensajes()
         {
             Canal vCanal = CrearCanalCorreo("mailPrueba", 25);

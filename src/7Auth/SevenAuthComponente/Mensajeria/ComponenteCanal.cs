@@ -340,14 +340,13 @@ namespace SevenAuthComponente.Mensajeria
 						{
 							throw new PsigException(string.Format(Constantes.GetDescripcion(355), Constantes.GetDescripcion(424)), ex, ex.Codigo);
 						}
-
-						dbTransaction.Commit();
 					}
 					else
 					{
 						pValidaciones.Add(new Tuple<string, Exception>(Constantes.GetDescripcion((int)resultadoBlock.Codigo), resultadoBlock.ExcepcionPsig));
 					}
 				}
+				dbTransaction.Commit();
 
 				return pCanal;
 			}
@@ -394,7 +393,7 @@ namespace SevenAuthComponente.Mensajeria
 
 				foreach (CanalMetadata canalMetadata in pObjeto.CanalMetadata)
 				{
-					if (canalMetadataViejo == null) canalMetadataViejo = mContexto.CanalMetadata.Find(canalMetadata.IdCanalMetadata);
+					canalMetadataViejo = mContexto.CanalMetadata.Find(canalMetadata.IdCanalMetadata);
 
 					if (canalMetadataViejo.Encriptado != canalMetadata.Encriptado)
 					{
