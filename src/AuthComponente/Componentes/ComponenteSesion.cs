@@ -322,7 +322,7 @@ namespace SevenAuthComponente
             }
             catch (Exception ex)
             {
-                DBTransaction.Rollback();
+                DBTransaction?.Rollback();
                 if (ex is Excepciones.PsigException)
                 {
                     throw ex;
@@ -667,7 +667,7 @@ namespace SevenAuthComponente
                 }
                 catch (Exception ex)
                 {
-                    DBTransaction.Rollback();
+                    DBTransaction?.Rollback();
                     if (ex is Excepciones.PsigException)
                     {
                         throw ex;
@@ -751,7 +751,7 @@ namespace SevenAuthComponente
             try
             {
                 var sesionesExpiradas = GetListSesionExpire();
-                DeleteList(sesionesExpiradas, validaciones, "Desloguear Sesion", pUsuario.IdUsuario);
+                DeleteList(sesionesExpiradas, new List<Tuple<String, Exception>>(), "Desloguear Sesion", pUsuario.IdUsuario);
             }
             catch (Exception eaux)
             {

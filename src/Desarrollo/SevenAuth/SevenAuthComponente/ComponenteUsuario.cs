@@ -354,7 +354,7 @@ namespace SevenAuthComponente
                 sesion.IpPublica = UtilesGral.GetIPString();
                 sesion.SistemaOperarivo = pSistemaOperativo;
                 sesion.TipoAcceso = "Psig";
-                sesion.FechaLogueo = DateTime.Now;
+                sesion.FechaLogueo = sesion.UltimaAccion = DateTime.Now;
                 
                 if (!string.IsNullOrEmpty(pIdProceso))
                 {

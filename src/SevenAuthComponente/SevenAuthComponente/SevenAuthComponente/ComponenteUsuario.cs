@@ -155,7 +155,7 @@ namespace SevenAuthComponente
             }
             if (cambiaFechaUltimoIntento)
             {
-                mContexto.Entry(pUsuario).State = EntityState.Modified;
+                mContexto.Entry(pUsuario).State = EntityState.Detached;
                 List<ModificacionesEntidades> pModificaciones = new List<ModificacionesEntidades>();
                 UsuarioModificar(pUsuario, pValidaciones, pModificaciones, pPrograma, false, true);
                 AfterUpdate(pUsuario, pModificaciones);
@@ -597,7 +597,7 @@ namespace SevenAuthComponente
         {
             pUsuario.Password = mEncriptar.Decrypt(pUsuario.Password);
             mContexto.Database.Connection.Close();
-            mContexto.Entry(pUsuario).State = EntityState.Modified;
+            mContexto.Entry(pUsuario).State = EntityState.Detached;
             List<ModificacionesEntidades> pModificaciones = new List<ModificacionesEntidades>();
             UsuarioModificar(pUsuario, pValidaciones, pModificaciones, pPrograma, false, true);
             AfterUpdate(pUsuario, pModificaciones);
