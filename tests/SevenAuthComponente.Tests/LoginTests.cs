@@ -61,9 +61,12 @@ namespace SevenAuthComponente.Tests
 
     public class LoginTests : DatosSesion
     {
+        /// <summary>
+        /// El login del PSIG 6, con el componente que construye su servicio (con el manejador del motor).
+        /// </summary>
         private RetornoAutenticacion Autenticar(string pUsuario, string pPassword, long? pIdSesion = null)
         {
-            using (var vUsuarios = Usuarios())
+            using (var vUsuarios = new ComponenteUsuario(ConnectionString, "ManejadorMotor.SQLite, ManejadorSQLite", true) { Notificacion = Notificacion })
                 return vUsuarios.Autenticar(pUsuario, pPassword, "PC1", "Linux", pIdSesion == null ? null : "P1", "LogIn Usuario", pIdSesion, "P2");
         }
 
