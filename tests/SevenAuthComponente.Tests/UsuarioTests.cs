@@ -25,7 +25,7 @@ namespace SevenAuthComponente.Tests
             mConexionSur = "Data Source=" + Path.Combine(Path.GetDirectoryName(Archivo), mArchivoSur) + ";Pooling=True";
             Ejecutar("INSERT INTO Instalacion (IdInstalacion, Descripcion, IdEmpresaGenerica) VALUES (1, 'Central', 1);" +
                      "INSERT INTO Empresa (IdEmpresa, Descripcion, CriterioAnteAusencia, CriterioAnteContradiccion, TrabajaBD, TrabajaEnSeven, IdInstalacion, Proveedor, DirectorioPsig, NombreBiblioteca, UNCPsig) VALUES " +
-                     "(1, 'Genérica', 0, 0, 0, 0, 1, NULL, NULL, NULL, NULL), (2, 'Norte', 1, 0, 1, 0, 1, 'System.Data.SQLite', 'C:\\Norte', 'NORLIB', '\\\\srv\\norte'), (3, 'Sur', 0, 0, 1, 1, 1, 'System.Data.SQLite', 'C:\\Sur', 'SURLIB', NULL);" +
+                     "(1, 'Genérica', 0, 0, 0, 0, 1, NULL, NULL, NULL, NULL), (2, 'Norte', 1, 0, 1, 0, 1, 'System.Data.SqlClient', 'C:\\Norte', 'NORLIB', '\\\\srv\\norte'), (3, 'Sur', 0, 0, 1, 1, 1, 'System.Data.SQLite', 'C:\\Sur', 'SURLIB', NULL);" +
                      "INSERT INTO EmpresaAtributosConexion SELECT 3, IdAtributoConexion, '" + mArchivoSur + "' FROM AtributosConexion WHERE Nombre = 'Database';" +
                      "INSERT INTO EmpresaAtributosConexion SELECT 2, IdAtributoConexion, 'PSIG71' FROM AtributosConexion WHERE Nombre = 'VERSION_PSIG';" +
                      "INSERT INTO EmpresaAtributosConexion SELECT 2, IdAtributoConexion, 'norte' FROM AtributosConexion WHERE Nombre = 'user id';" +
@@ -49,9 +49,8 @@ namespace SevenAuthComponente.Tests
 
         private ComponenteUsuario Componente()
         {
-            var vComponente = new ComponenteUsuario(ConnectionString) { Notificacion = Notificacion };
-            vComponente.Usuario = vComponente.UsuarioGet(1);
-            return vComponente;
+            using (var vActuante = new ComponenteUsuario(ConnectionString))
+                return new ComponenteUsuario(ConnectionString) { Notificacion = Notificacion, Usuario = vActuante.UsuarioGet(1) };
         }
 
         private static Usuario NuevoUsuario(string pUsuarioPsig, params long[] pEmpresas)
@@ -326,6 +325,206 @@ namespace SevenAuthComponente.Tests
             Assert.Empty(vValidaciones);
             Assert.Equal(0, Contar("UsuariosEliminados", "IdUsuario = 103"));
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "UsuariosEliminados" && m.Metodo == "Delete");
+        }
+
+        [Fact]
+        public void LeerUsuariosYSusEmpresas()
+        {
+            long vAna = Fila("ana", pEmpresas: new long[] { 3, 2 });
+            long vBeto = Fila("Beto");
+            Ejecutar("UPDATE EmpresaUsuario SET EmpresaPrincipal = 0 WHERE IdUsuario = " + vAna + ";");
+            using (var vComponente = Componente())
+            {
+                Assert.Equal("ana", vComponente.UsuarioGet(vAna).UsuarioPsig);
+                Assert.Equal(vAna, vComponente.UsuarioGet(" ANA ").IdUsuario);
+                Assert.Null(vComponente.UsuarioGet("nadie"));
+                Assert.Equal(vBeto, vComponente.UsuarioGetPorHash("HASH-beto").IdUsuario);
+                Assert.True(vComponente.UsuarioExiste(" Beto ") && vComponente.UsuarioExiste(vBeto));
+                Assert.False(vComponente.UsuarioExiste("nadie") || vComponente.UsuarioExiste(999));
+                Assert.Equal(new[] { "ana", "Beto" }, vComponente.UsuarioGetAll().Select(u => u.UsuarioPsig).ToArray());
+                Assert.Equal(new[] { "Beto" }, vComponente.UsuarioGetAll("apebe").Select(u => u.UsuarioPsig).ToArray());
+                var vPsig = vComponente.GetPSIGUsuario(vAna);
+                Assert.Equal("ana@correo.uy|Nomana|Apeana|ES|claro", vPsig.Email + "|" + vPsig.Nombre + "|" + vPsig.Apellido + "|" + vPsig.Cultura + "|" + vPsig.Tema);
+                Assert.True(vComponente.SoyUsuarioSystem(1) && ComponenteUsuario.SoyUsuarioActu(vComponente.UsuarioGet(2)));
+                Assert.False(vComponente.SoyUsuarioSystem(vAna) || ComponenteUsuario.SoyUsuarioSystem(vComponente.UsuarioGet(2)));
+                Assert.False(vComponente.ExisteUsuariosParaMantPA());
+                Assert.Equal(new[] { "ana@correo.uy" }, vComponente.ListaMails().ToArray());
+
+                Assert.Equal(new long[] { 2, 3 }, vComponente.UsuarioGetAllEmpresaUsuario(vAna).Select(e => e.IdEmpresa).OrderBy(e => e).ToArray());
+                Assert.Equal(new[] { "Norte", "Sur" }, vComponente.UsuarioGetEmpresas(vAna).Select(e => e.Descripcion).ToArray());
+                Assert.Equal(new[] { "Norte", "Sur" }, vComponente.UsuarioGetEmpresas(1).Select(e => e.Descripcion).ToArray());
+                Assert.Empty(vComponente.UsuarioGetEmpresas(vBeto));
+                Assert.Equal(2, vComponente.UsuarioGetEmpresaUsuario(vAna).Count());
+                Assert.Equal(2, vComponente.UsuarioGetEmpresaUsuario(1).Count());
+                Assert.Equal(vAna, vComponente.UsuarioGetEmpresaUsuario(2, vAna).IdUsuario);
+                Assert.Null(vComponente.UsuarioGetEmpresaUsuario(2, vBeto));
+                Assert.Equal(new[] { "Norte:NORLIB:1", "Sur:SURLIB:1" }, vComponente.UsuarioGetPSIGEmpresas(vAna).Select(e => e.Descripcion + ":" + e.NombreBiblioteca + ":" + e.IdInstalacion).ToArray());
+                Assert.Equal(2, vComponente.UsuarioGetPSIGEmpresas(1).Count);
+                Assert.Empty(vComponente.UsuarioGetEmpresasDisponibles(vAna));
+                Assert.Equal(new[] { "Norte", "Sur" }, vComponente.UsuarioGetEmpresasDisponibles(vBeto).Select(e => e.Descripcion).ToArray());
+                // sin empresa principal marcada: la primera; SYSTEM: la primera por descripción.
+                Assert.Equal(3L, vComponente.UsuarioGetEmpresaUsuarioPrincipal(vAna).IdEmpresa);
+                Assert.Equal("Norte", vComponente.UsuarioGetEmpresaPrincipal(1).Descripcion);
+                Assert.Null(vComponente.UsuarioGetEmpresaUsuarioPrincipal(vBeto));
+                Assert.Equal(new[] { "Norte", "Sur" }, vComponente.EmpresasDelUsuario(vAna).Select(e => e.Item2).ToArray());
+                Assert.Equal(new[] { "Norte", "Sur" }, vComponente.EmpresasDelUsuario(2).Select(e => e.Item2).ToArray());
+                Assert.Empty(vComponente.EmpresasDelUsuario(vBeto));
+            }
+            Ejecutar("UPDATE EmpresaUsuario SET EmpresaPrincipal = 1 WHERE IdUsuario = " + vAna + " AND IdEmpresa = 2;");
+            using (var vComponente = Componente())
+                Assert.Equal("Norte", vComponente.UsuarioGetEmpresaPrincipal(vAna).Descripcion);
+        }
+
+        [Fact]
+        public void DatosDeConexionParaElPsig()
+        {
+            long vAna = Fila("ana", pEmpresas: 2);
+            Ejecutar("UPDATE EmpresaUsuario SET ComAutoExec = 'INICIO' WHERE IdUsuario = " + vAna + ";");
+            long vBeto = Fila("beto", pEmpresas: 2);
+            using (var vComponente = Componente())
+            {
+                Assert.Equal(new[] { "C:\\Norte", "1", "NORLIB", "\\\\srv\\norte", "norte", "secreta", "PSIG71" }, new[] { "Dir", "EsBD", "NombreBiblioteca", "UNCPsig", "UsuarioBD", "ClaveBD", "VERSION_PSIG" }.Select(a => vComponente.GetValorAtributo(2, a)).ToArray());
+                Assert.Equal(200, Assert.Throws<PsigException>(() => vComponente.GetValorAtributo(2, "Servidor")).Codigo);
+                Assert.Equal((int)SevenUtilidades.ConstantesEmpresa.EEmpresa.Empresa_no_existe, Assert.Throws<PsigException>(() => vComponente.GetValorAtributo(99, "Dir")).Codigo);
+                var vAtributos = vComponente.AtributosEmpresa(2);
+                Assert.Equal("Dir=C:\\Norte,EsBD=1,NombreBiblioteca=NORLIB,UNCPsig=\\\\srv\\norte,user id=norte,password=" + Encriptador.Encrypt("secreta") + ",VERSION_PSIG=PSIG71,UsuarioBD=norte,ClaveBD=secreta",
+                    string.Join(",", vAtributos.Select(a => a.Item1 + "=" + a.Item2)));
+                Assert.Equal("INICIO", vComponente.GetAutoexec(2, vAna));
+                Assert.Equal("AUTOEXEC", vComponente.GetAutoexec(2, vBeto));
+                Assert.Equal("AUTOEXEC", vComponente.GetAutoexec(3, 1));
+                Assert.Throws<PsigException>(() => vComponente.GetAutoexec(3, vAna));
+                var vExcel = vComponente.GetEmpresasDeUsuarioExcel("ana");
+                Assert.Equal(vAna, vExcel.IdUsuario);
+                Assert.Equal("Norte:3", string.Join(",", vExcel.ListaEmpresas.Select(e => e.Descripcion + ":" + e.AtributosConexion.Count)));
+                Assert.Equal("Genérica:0,Norte:3,Sur:1", string.Join(",", vComponente.GetEmpresasDeUsuarioExcel("system").ListaEmpresas.Select(e => e.Descripcion + ":" + e.AtributosConexion.Count)));
+                var vTodas = vComponente.GetEmpresasAtributosConexion();
+                Assert.Equal(0L, vTodas.IdUsuario);
+                Assert.Equal(mArchivoSur, vTodas.ListaEmpresas.Single(e => e.IdEmpresa == 3).AtributosConexion.Single().Item2);
+            }
+        }
+
+        private void Politica(string pNumero, string pMayuscula, string pMinuscula, string pSimbolo, string pLargo)
+        {
+            Ejecutar("DELETE FROM ParametroGlobalEmpresaUsuario;");
+            var vValores = new[] { Tuple.Create("numero", pNumero), Tuple.Create("mayuscula", pMayuscula), Tuple.Create("minuscula", pMinuscula), Tuple.Create("simbolo", pSimbolo), Tuple.Create("largo minimo", pLargo) };
+            foreach (var vValor in vValores.Where(v => v.Item2 != null))
+                Ejecutar("INSERT INTO ParametroGlobalEmpresaUsuario (IdParametroGlobal, IdEmpresa, Valor) SELECT IdParametroGlobal, 1, '" + vValor.Item2 + "' FROM ParametroGlobal WHERE Nombre = '" + vValor.Item1 + "';");
+        }
+
+        private List<Tuple<string, Exception>> CambiarClave(long pIdUsuario, string pNueva, string pVieja, bool pSinControl = false)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+                vComponente.UsuarioChangePassword(pIdUsuario, pNueva, pVieja, vValidaciones, pSinControl);
+            return vValidaciones;
+        }
+
+        [Fact]
+        public void CambiarLaContraseña()
+        {
+            long vId = Fila("ana");
+            Politica("true", "true", null, null, "8");
+            Assert.Empty(CambiarClave(vId, "Nueva2024", "Clave1"));
+            Assert.Equal(Encriptador.Encrypt("Nueva2024") + "|4", Escalar("SELECT Password || '|' || VersionFila FROM Usuario WHERE IdUsuario = " + vId));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Usuario" && m.Metodo == "Update");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+                Assert.True(vComponente.UsuarioChangePassword("ANA", "Otra2025x", "Nueva2024", vValidaciones, false));
+            Assert.Empty(vValidaciones);
+            Assert.Equal(Encriptador.Encrypt("Otra2025x"), Escalar("SELECT Password FROM Usuario WHERE IdUsuario = " + vId));
+        }
+
+        [Fact]
+        public void LaContraseñaNuevaSeControla()
+        {
+            long vId = Fila("ana");
+            Politica("true", "true", null, null, "8");
+            Assert.Equal("La contraseña debe tener al menos un número, al menos una mayúscula y un largo mayor a 7", Assert.Single(CambiarClave(vId, "corta1", "Clave1")).Item1);
+            Politica("true", "true", null, null, null);
+            Assert.Equal("La contraseña debe tener al menos un número y al menos una mayúscula", Assert.Single(CambiarClave(vId, "sinnumero", "Clave1")).Item1);
+            Politica("true", "true", null, "true", null);
+            Assert.Equal("La contraseña debe tener al menos un número, al menos una mayúscula y al menos un símbolo", Assert.Single(CambiarClave(vId, "Sinsimbolo1", "Clave1")).Item1);
+            Politica(null, null, "true", null, null);
+            Assert.Empty(CambiarClave(vId, "minuscula", "Clave1"));
+            Assert.Equal("La contraseña debe tener al menos una minúscula", Assert.Single(CambiarClave(vId, "MAYUS", "minuscula")).Item1);
+            // la anterior no coincide: 17; la misma que la actual: 56; SYSTEM y $ACTU: 50; no existe: 3.
+            Assert.Equal(SevenUtilidades.ConstantesUsuario.GetDescripcion(17), Assert.Single(CambiarClave(vId, "otra", "mala")).Item1);
+            Assert.Equal(SevenUtilidades.ConstantesUsuario.GetDescripcion(56), Assert.Single(CambiarClave(vId, "minuscula", "minuscula")).Item1);
+            Assert.Equal(SevenUtilidades.ConstantesUsuario.GetDescripcion(50), Assert.Single(CambiarClave(2, "otra", "x")).Item1);
+            Assert.Equal(SevenUtilidades.ConstantesUsuario.GetDescripcion(3), Assert.Single(CambiarClave(99, "otra", "x")).Item1);
+            Assert.Empty(CambiarClave(vId, "sincontrol", "mala", true));
+            Assert.Equal(Encriptador.Encrypt("sincontrol"), Escalar("SELECT Password FROM Usuario WHERE IdUsuario = " + vId));
+        }
+
+        [Fact]
+        public void RestablecerLaContraseña()
+        {
+            long vId = Fila("ana");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+                Assert.Equal(358, Assert.IsType<PeltezoException>(Record.Exception(() => vComponente.UsuarioGeneratePasswordReset(" ana ", "https://seven.uy", vValidaciones))).Codigo);
+            Assert.Empty(vValidaciones);
+            string vHash = (string)Escalar("SELECT Hash FROM Usuario WHERE IdUsuario = " + vId);
+            Assert.NotEqual("hash-ana", vHash);
+            using (var vComponente = Componente())
+                vComponente.ResetPassword(vHash, "Nueva1", vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(Encriptador.Encrypt("Nueva1") + "|", Escalar("SELECT Password || '|' || IFNULL(Hash, '') FROM Usuario WHERE IdUsuario = " + vId));
+            // el enlace ya usado: vencido.
+            using (var vComponente = Componente())
+                vComponente.ResetPassword(vHash, "Otra1", vValidaciones);
+            Assert.Equal("El enlace para cambiar la contraseña venció o ya fue usado.", Assert.Single(vValidaciones).Item1);
+        }
+
+        [Fact]
+        public void RestablecerLaContraseñaRechazos()
+        {
+            Fila("pendiente", pEstado: 0);
+            Ejecutar("UPDATE Usuario SET Hash = 'h-system' WHERE IdUsuario = 1; INSERT INTO Usuario (UsuarioPsig, Email, Password, Hash, VersionFila, Rol, EstadoRegistracion, FechaRegistro, FechaPassword, IntentosLoginRealizados) VALUES ('ana@correo.uy', 'ana@correo.uy', 'x', 'h-mail', 0, 0, 1, '2020-01-01', '2020-01-01', 0);");
+            var vCasos = new[] { Tuple.Create("pendiente", "El usuario no existe o no confirmó su registración."), Tuple.Create("system", SevenUtilidades.ConstantesUsuario.GetDescripcion(50)), Tuple.Create("nadie", UtilesGenerales.Constantes.GetDescripcion(122)) };
+            foreach (var vCaso in vCasos)
+            {
+                var vValidaciones = new List<Tuple<string, Exception>>();
+                using (var vComponente = Componente())
+                    vComponente.UsuarioGeneratePasswordReset(vCaso.Item1, "https://seven.uy", vValidaciones);
+                Assert.Equal(vCaso.Item2, Assert.Single(vValidaciones).Item1);
+            }
+            Assert.Equal("h-system", Escalar("SELECT Hash FROM Usuario WHERE IdUsuario = 1"));
+            foreach (var vCaso in new[] { Tuple.Create("h-system", SevenUtilidades.ConstantesUsuario.GetDescripcion(50)), Tuple.Create("h-mail", SevenUtilidades.ConstantesUsuario.GetDescripcion(8)) })
+            {
+                var vValidaciones = new List<Tuple<string, Exception>>();
+                using (var vComponente = Componente())
+                    vComponente.ResetPassword(vCaso.Item1, "Nueva1", vValidaciones);
+                Assert.Equal(vCaso.Item2, Assert.Single(vValidaciones).Item1);
+            }
+            Assert.Equal("x", Escalar("SELECT Password FROM Usuario WHERE Hash = 'h-mail'"));
+        }
+
+        [Fact]
+        public void ReenviarElCorreoDeActivacion()
+        {
+            Fila("ana", pEstado: 0);
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+                Assert.Equal(358, Assert.IsType<PeltezoException>(Record.Exception(() => vComponente.ReenviarMailActivacion("ana", "https://seven.uy", vValidaciones, false))).Codigo);
+        }
+
+        [Fact]
+        public void ContraseñaVencida()
+        {
+            string vHace10Dias = DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss");
+            long vAna = Fila("ana", pFechaPassword: vHace10Dias, pEmpresas: new long[] { 2, 3 });
+            long vBeto = Fila("beto", pFechaPassword: vHace10Dias, pEmpresas: 2);
+            long vCarla = Fila("carla", pFechaPassword: vHace10Dias);
+            using (var vComponente = Componente())
+                Assert.False(vComponente.CambioContraseña(vComponente.UsuarioGet(vAna)));
+            Ejecutar("UPDATE Empresa SET DuracionPassword = 30 WHERE IdEmpresa = 2; UPDATE Empresa SET DuracionPassword = 7 WHERE IdEmpresa = 3;");
+            using (var vComponente = Componente())
+            {
+                Assert.True(vComponente.CambioContraseña(vComponente.UsuarioGet(vAna)));
+                Assert.False(vComponente.CambioContraseña(vComponente.UsuarioGet(vBeto)));
+                Assert.False(vComponente.CambioContraseña(vComponente.UsuarioGet(vCarla)));
+            }
         }
     }
 }

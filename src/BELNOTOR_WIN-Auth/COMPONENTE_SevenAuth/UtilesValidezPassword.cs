@@ -181,9 +181,9 @@ namespace SevenAuthComponente
                 if (ActivarCriterioNumero)
                 {
                     if (!ActivarCriterioSimbolos && !ActivarCriterioMinuscula && ActivarCriterioMinimoLargo == -1)
-                        retornar += ",";
-                    else
                         retornar += Entidades._Y;
+                    else
+                        retornar += ",";
                 }
                 retornar += Entidades._Mayuscula;
             }

@@ -296,8 +296,7 @@ namespace SevenAuthComponente
 
                 mContexto.Entry(usuario).State = System.Data.Entity.EntityState.Detached;
 
-                var pValidacionesLocal = new List<Tuple<string, Exception>>();
-                Update(usuarioUpd, pValidacionesLocal, "Entidad");
+                Update(usuarioUpd, pValidaciones, "Entidad");
             }
             else
             {
