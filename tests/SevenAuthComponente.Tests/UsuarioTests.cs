@@ -526,5 +526,137 @@ namespace SevenAuthComponente.Tests
                 Assert.False(vComponente.CambioContraseña(vComponente.UsuarioGet(vCarla)));
             }
         }
+
+        private void EjecutarSur(string pSql)
+        {
+            using (var vConexion = new System.Data.SQLite.SQLiteConnection(mConexionSur))
+            {
+                vConexion.Open();
+                using (var vComando = new System.Data.SQLite.SQLiteCommand(pSql, vConexion))
+                    vComando.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Ana en Norte (permisos en la base del sistema) y en Sur (en la base de la empresa), con su sesión 50; Beto con otros pesos de ausencia.</summary>
+        private Tuple<long, long> Permisos()
+        {
+            long vAna = Fila("ana", pEmpresas: new long[] { 2, 3 });
+            long vBeto = Fila("beto", pEmpresas: 2);
+            Ejecutar("INSERT INTO Sesion (IdSesion, IdUsuario, IdEmpresa, TipoAcceso, FechaLogueo, UltimaAccion) VALUES (50, " + vAna + ", 2, 'Psig', '2026-01-01 00:00:00', '" + DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss") + "');" +
+                     "INSERT INTO PermisoAccionSistemaExplotado (IdEmpresa, IdUsuario, IdAccionSistema, ControladorPsig, AccionPsig, CriterioAuthAccionSistema) VALUES " +
+                     "(2, " + vAna + ", 10, 'Clientes', 'Ver', 1), (2, " + vAna + ", 11, 'Clientes', 'Borrar', 0), (2, " + vAna + ", 0, '$AUSENCIA', '$AUSENCIA', 1), (2, " + vBeto + ", 0, '$AUSENCIA', '$AUSENCIA', 0);" +
+                     "INSERT INTO PermisoDatoExplotado (IdEmpresa, IdUsuario, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo) VALUES " +
+                     "(2, " + vAna + ", 'CLIENTE', 'Ver', 'C001', 1, 1), (2, " + vAna + ", 'CLIENTE', 'Ver', '$TODOS', 1, 0), (2, " + vAna + ", '$AUSENCIA', '$AUSENCIA', '$AUSENCIA', 0, 1), (2, " + vBeto + ", '$AUSENCIA', '$AUSENCIA', '$AUSENCIA', 0, 0);");
+            EjecutarSur("INSERT INTO permisoaccionsistemaexplotado (idusuario, idaccionsistema, controladorpsig, accionpsig, criterioauthaccion) VALUES (" + vAna + ", 10, 'Clientes', 'Ver', 0), (" + vAna + ", 0, '$TODOS', '$TODOS', 1), (" + vBeto + ", 0, '$AUSENCIA', '$AUSENCIA', 1);" +
+                        "INSERT INTO permisodatoexplotado (idusuario, entidadcodigo, accion, indiceaccion, valor, criterioauthpositivo) VALUES (" + vAna + ", 'CLIENTE', 'Ver', 1, 'C002', 1), (" + vAna + ", '$AUSENCIA', '$AUSENCIA', 0, '$AUSENCIA', 0), (" + vBeto + ", '$AUSENCIA', '$AUSENCIA', 0, '$AUSENCIA', 1);");
+            return Tuple.Create(vAna, vBeto);
+        }
+
+        private static string Respuesta(RetornoValidarPermiso pRetorno)
+        {
+            return (pRetorno.EsValido ? "si" : "no") + (pRetorno.ValorDeterminado ? "" : "?");
+        }
+
+        [Fact]
+        public void ValidarPermisoDeAccionDelSistema()
+        {
+            var vUsuarios = Permisos();
+            long vAna = vUsuarios.Item1, vBeto = vUsuarios.Item2;
+            using (var vComponente = Componente())
+            {
+                // Norte en la base del sistema; Sur en la base de la empresa; de vuelta a Norte; "?" cuando responde el $TODOS o el $AUSENCIA.
+                var vRespuestas = new[] { Tuple.Create(2L, "Clientes", "Ver"), Tuple.Create(2L, "Clientes", "Borrar"), Tuple.Create(2L, "Facturas", "Ver"), Tuple.Create(3L, "Clientes", "Ver"), Tuple.Create(3L, "Facturas", "Ver"), Tuple.Create(2L, "Facturas", "Anular") }
+                    .Select(c => vComponente.UsuarioValidarPermisoAccionSistema(vAna, c.Item1, c.Item2, c.Item3, 50)).ToList();
+                Assert.Equal("si,no,si?,no,si?,si?", string.Join(",", vRespuestas.Select(Respuesta)));
+                Assert.DoesNotContain(vRespuestas, r => r.ExpiroSesion);
+                // otro usuario en la misma empresa: sus propios pesos, no los de Ana; sin sesión, la sesión expiró.
+                var vBetoNorte = vComponente.UsuarioValidarPermisoAccionSistema(vBeto, 2, "Facturas", "Anular", 51);
+                Assert.Equal("no?", Respuesta(vBetoNorte));
+                Assert.True(vBetoNorte.ExpiroSesion);
+                Assert.Equal("si", Respuesta(vComponente.UsuarioValidarPermisoAccionSistema(1, 2, "Clientes", "Borrar", 0)));
+                Assert.Equal("no?", Respuesta(vComponente.UsuarioValidarPermisoAccionSistema(99, 2, "Clientes", "Ver", 0)));
+            }
+            Assert.True(DateTime.Parse((string)Escalar("SELECT UltimaAccion FROM Sesion WHERE IdSesion = 50")) > DateTime.Now.AddMinutes(-1));
+            using (var vComponente = Componente())
+            {
+                var vLista = new List<AccionSistema> { new AccionSistema { ControladorPsig = "Clientes", AccionPsig = "Ver" }, new AccionSistema { ControladorPsig = "Clientes", AccionPsig = "Borrar" }, new AccionSistema { ControladorPsig = "Facturas", AccionPsig = "Ver" } };
+                Assert.Equal(new[] { "Ver", "Ver" }, vComponente.UsuarioValidarPermisoAccionSistema(vAna, 2, vLista).Select(a => a.AccionPsig).ToArray());
+                Assert.Equal(new[] { "Borrar", "Ver" }, vComponente.UsuarioValidarPermisoAccionSistema(vAna, 3, vLista).Select(a => a.AccionPsig).ToArray());
+                Assert.Empty(vComponente.UsuarioValidarPermisoAccionSistema(vBeto, 2, vLista));
+                Assert.Equal(3, vComponente.UsuarioValidarPermisoAccionSistema(vBeto, 3, vLista).Count);
+                Assert.Equal(3, vComponente.UsuarioValidarPermisoAccionSistema(1, 2, vLista).Count);
+            }
+        }
+
+        [Fact]
+        public void ValidarPermisoSobreUnDato()
+        {
+            var vUsuarios = Permisos();
+            long vAna = vUsuarios.Item1, vBeto = vUsuarios.Item2;
+            using (var vComponente = Componente())
+            {
+                // por índice de la acción y por su nombre; "?" cuando responde el $TODOS o el $AUSENCIA.
+                var vPorIndice = new[] { Tuple.Create(2L, "C001"), Tuple.Create(2L, "C002"), Tuple.Create(3L, "C002"), Tuple.Create(3L, "C001") }
+                    .Select(c => Respuesta(vComponente.UsuarioValidarPermisoDato(vAna, c.Item1, "CLIENTE", 1, c.Item2)));
+                Assert.Equal("si,no?,si,no?", string.Join(",", vPorIndice));
+                var vPorAccion = new[] { Tuple.Create(2L, "Ver", "C001"), Tuple.Create(2L, "Ver", "C009"), Tuple.Create(2L, "Editar", "C001"), Tuple.Create(3L, "Ver", "C002"), Tuple.Create(3L, "Editar", "C002") }
+                    .Select(c => Respuesta(vComponente.UsuarioValidarPermisoDato(vAna, c.Item1, "CLIENTE", c.Item2, c.Item3)));
+                Assert.Equal("si,no?,si?,si,no?", string.Join(",", vPorAccion));
+                // otro usuario en la misma empresa: sus propios pesos, no los de Ana.
+                Assert.Equal("si?", Respuesta(vComponente.UsuarioValidarPermisoDato(vAna, 2, "CLIENTE", "Editar", "C001")));
+                Assert.Equal("no?", Respuesta(vComponente.UsuarioValidarPermisoDato(vBeto, 2, "CLIENTE", "Editar", "C001")));
+                Assert.Equal("si?", Respuesta(vComponente.UsuarioValidarPermisoDato(vAna, 2, "CLIENTE", 2, "C009")));
+                Assert.Equal("no?", Respuesta(vComponente.UsuarioValidarPermisoDato(vBeto, 2, "CLIENTE", 2, "C009")));
+                Assert.Equal("si", Respuesta(vComponente.UsuarioValidarPermisoDato(vAna, 3, "CLIENTE", 1, "C002")));
+                Assert.Equal("no?", Respuesta(vComponente.UsuarioValidarPermisoDato(vAna, 3, "CLIENTE", 3, "C009")));
+                Assert.Equal("si?", Respuesta(vComponente.UsuarioValidarPermisoDato(vBeto, 3, "CLIENTE", 3, "C009")));
+                Assert.Equal("si", Respuesta(vComponente.UsuarioValidarPermisoDato(1, 3, "CLIENTE", 1, "C009")));
+            }
+        }
+
+        [Fact]
+        public void CantidadDeLineasPorUsuario()
+        {
+            long vAna = Fila("ana");
+            using (var vComponente = Componente())
+            {
+                Assert.Equal(10, vComponente.CantidadLineasUsuario(vAna, 1));
+                Ejecutar("INSERT INTO ParametroGlobalEmpresaUsuario (IdParametroGlobal, IdEmpresa, Valor) SELECT IdParametroGlobal, 1, '30' FROM ParametroGlobal WHERE Nombre = 'CantidadLineasVisualizar';");
+                Assert.Equal(30, vComponente.UsuarioConfiguracionCantidadLineasGet(vAna, 1));
+            }
+            foreach (var vValor in new[] { "25", "25", "40" })
+                using (var vComponente = Componente())
+                    vComponente.UsuarioConfiguracionCantidadLineasSet(new ConfiguracionUsuario { IdUsuario = vAna, Parametro = "CantidadLineas", ValorParametro = vValor, VigenciaDesde = DateTime.Now });
+            Assert.Equal("25,40", Escalar("SELECT GROUP_CONCAT(ValorParametro) FROM (SELECT ValorParametro FROM ConfiguracionUsuario WHERE IdUsuario = " + vAna + " ORDER BY VigenciaDesde)"));
+            using (var vComponente = Componente())
+            {
+                Assert.Equal(40, vComponente.CantidadLineasUsuario(vAna, 1));
+                Assert.Equal(40, vComponente.UsuarioConfiguracionCantidadLineasGet(vAna, 1));
+            }
+        }
+
+        [Fact]
+        public void LecturaSecuencialDeUsuarios()
+        {
+            Fila("carla", "Clave3");
+            Fila("ana", "Clave1");
+            Fila("Beto", "Clave2");
+            var vLeidos = new List<string>();
+            string vUltimo = "";
+            using (var vComponente = Componente())
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    var vFila = vComponente.LecturaSecuencialPnetUtil(vUltimo, false).Single();
+                    vLeidos.Add(vFila.Item2);
+                    vUltimo = vFila.Item2.Split(';')[0];
+                }
+                // pasado el último, el código termina en error (200) en lugar de devolver una lista vacía.
+                Assert.Equal(200, Assert.Throws<PsigException>(() => vComponente.LecturaSecuencialPnetUtil(vUltimo, false)).Codigo);
+                Assert.Equal("Beto;NomBeto;ApeBeto;Clave2", vComponente.LecturaSecuencialPnetUtil("BETO", true).Single().Item2);
+                Assert.Equal(200, Assert.Throws<PsigException>(() => vComponente.LecturaSecuencialPnetUtil("nadie", true)).Codigo);
+            }
+            Assert.Equal(new[] { "ana;Nomana;Apeana;Clave1", "Beto;NomBeto;ApeBeto;Clave2", "carla;Nomcarla;Apecarla;Clave3" }, vLeidos.ToArray());
+        }
     }
 }

@@ -103,7 +103,7 @@ namespace SevenAuthComponente
             }
             bool retorno;
             var criterio = (from bcd in ListaBufferCriterioDato
-                            where bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffAccion == pAccion
+                            where bcd.BuffIdUsuario == pIdUsuario && bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffAccion == pAccion
                             select bcd).FirstOrDefault();
             if (criterio == null)
             {
@@ -137,6 +137,7 @@ namespace SevenAuthComponente
                     }
                 }
                 BufferCriterioDato buffCriterioDato = new BufferCriterioDato();
+                buffCriterioDato.BuffIdUsuario = pIdUsuario;
                 buffCriterioDato.BuffIdEmpresa = pIdEmpresa;
                 buffCriterioDato.BuffEntidadCodigo = pEntidadCodigo;
                 buffCriterioDato.BuffAccion = pAccion;
@@ -160,7 +161,7 @@ namespace SevenAuthComponente
             }
             bool retorno;
             var criterio = (from bcd in ListaBufferCriterioDato
-                            where bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffAccion == pAccion
+                            where bcd.BuffIdUsuario == pIdUsuario && bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffAccion == pAccion
                             select bcd).FirstOrDefault();
             if (criterio == null)
             {
@@ -196,6 +197,7 @@ namespace SevenAuthComponente
                     }
                 }
                 BufferCriterioDato buffCriterioDato = new BufferCriterioDato();
+                buffCriterioDato.BuffIdUsuario = pIdUsuario;
                 buffCriterioDato.BuffIdEmpresa = pIdEmpresa;
                 buffCriterioDato.BuffEntidadCodigo = pEntidadCodigo;
                 buffCriterioDato.BuffAccion = pAccion;
@@ -219,7 +221,7 @@ namespace SevenAuthComponente
             }
             bool retorno;
             var criterio = (from bcd in ListaBufferCriterioDato
-                            where bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffIndiceAccion == pIndiceAccion
+                            where bcd.BuffIdUsuario == pIdUsuario && bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffIndiceAccion == pIndiceAccion
                             select bcd).FirstOrDefault();
             if (criterio == null)
             {
@@ -253,6 +255,7 @@ namespace SevenAuthComponente
                     }
                 }
                 BufferCriterioDato buffCriterioDato = new BufferCriterioDato();
+                buffCriterioDato.BuffIdUsuario = pIdUsuario;
                 buffCriterioDato.BuffIdEmpresa = pIdEmpresa;
                 buffCriterioDato.BuffEntidadCodigo = pEntidadCodigo;
                 buffCriterioDato.BuffIndiceAccion = pIndiceAccion;
@@ -276,7 +279,7 @@ namespace SevenAuthComponente
             }
             bool retorno;
             var criterio = (from bcd in ListaBufferCriterioDato
-                            where bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffIndiceAccion == pIndiceAccion
+                            where bcd.BuffIdUsuario == pIdUsuario && bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffEntidadCodigo == pEntidadCodigo && bcd.BuffIndiceAccion == pIndiceAccion
                             select bcd).FirstOrDefault();
             if (criterio == null)
             {
@@ -312,6 +315,7 @@ namespace SevenAuthComponente
                     }
                 }
                 BufferCriterioDato buffCriterioDato = new BufferCriterioDato();
+                buffCriterioDato.BuffIdUsuario = pIdUsuario;
                 buffCriterioDato.BuffIdEmpresa = pIdEmpresa;
                 buffCriterioDato.BuffEntidadCodigo = pEntidadCodigo;
                 buffCriterioDato.BuffIndiceAccion = pIndiceAccion;
@@ -336,7 +340,7 @@ namespace SevenAuthComponente
             }
             bool retorno;
             var criterio = (from bcd in ListaBufferCriterioAccionSistema
-                            where bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffControladorPsig == pControladorPsig && bcd.BuffAccionPsig == pAccionPsig
+                            where bcd.BuffIdUsuario == pIdUsuario && bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffControladorPsig == pControladorPsig && bcd.BuffAccionPsig == pAccionPsig
                             select bcd).FirstOrDefault();
 
             if (criterio == null)
@@ -371,6 +375,7 @@ namespace SevenAuthComponente
                     }
                 }
                 BufferCriterioAccionSistema buffCriterioDato = new BufferCriterioAccionSistema();
+                buffCriterioDato.BuffIdUsuario = pIdUsuario;
                 buffCriterioDato.BuffIdEmpresa = pIdEmpresa;
                 buffCriterioDato.BuffControladorPsig = pControladorPsig;
                 buffCriterioDato.BuffAccionPsig = pAccionPsig;
@@ -393,7 +398,7 @@ namespace SevenAuthComponente
             }
             bool retorno;
             var criterio = (from bcd in ListaBufferCriterioAccionSistema
-                            where bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffControladorPsig == pControlador && bcd.BuffAccionPsig == pAccion
+                            where bcd.BuffIdUsuario == pIdUsuario && bcd.BuffIdEmpresa == pIdEmpresa && bcd.BuffControladorPsig == pControlador && bcd.BuffAccionPsig == pAccion
                             select bcd).FirstOrDefault();
 
             if (criterio == null)
@@ -426,6 +431,7 @@ namespace SevenAuthComponente
                     }
                 }
                 BufferCriterioAccionSistema buffCriterioDato = new BufferCriterioAccionSistema();
+                buffCriterioDato.BuffIdUsuario = pIdUsuario;
                 buffCriterioDato.BuffIdEmpresa = pIdEmpresa;
                 buffCriterioDato.BuffControladorPsig = pControlador;
                 buffCriterioDato.BuffAccionPsig = pAccion;
@@ -541,6 +547,7 @@ namespace SevenAuthComponente
 
     class BufferCriterioDato
     {
+        internal long BuffIdUsuario { get; set; }
         internal long BuffIdEmpresa { get; set; }
         internal string BuffEntidadCodigo { get; set; }
         internal int BuffIndiceAccion { get; set; }
@@ -549,6 +556,7 @@ namespace SevenAuthComponente
     }
     class BufferCriterioAccionSistema
     {
+        internal long BuffIdUsuario { get; set; }
         internal long BuffIdEmpresa { get; set; }
         internal string BuffControladorPsig { get; set; }
         internal string BuffAccionPsig { get; set; }
