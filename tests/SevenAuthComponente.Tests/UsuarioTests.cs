@@ -18,6 +18,7 @@ namespace SevenAuthComponente.Tests
     {
         private readonly string mArchivoSur = "sur-" + Guid.NewGuid().ToString("N") + ".db";
         private readonly string mConexionSur;
+        private ServidorSmtp.Servidor mSmtp;
         private static readonly CEncriptador Encriptador = new CEncriptador();
 
         public UsuarioTests()
@@ -41,8 +42,46 @@ namespace SevenAuthComponente.Tests
             }
         }
 
+        /// <summary>
+        /// El canal de correo "mailUsuarios" (el del parámetro CanalEnvioMail), creado con ComponenteCanal, que envía al
+        /// servidor SMTP de prueba.
+        /// </summary>
+        private ServidorSmtp.Servidor Correo()
+        {
+            mSmtp = new ServidorSmtp.Servidor();
+            var vCanal = new Canal { Codigo = "mailUsuarios", Descripcion = "Correo", Implementacion = "SevenAuthComponente.Utiles.ManejadorCanalEmail, SevenAuthComponente" };
+            foreach (var vFijo in new[] { Tuple.Create("Host", "127.0.0.1"), Tuple.Create("Port", mSmtp.Puerto.ToString()), Tuple.Create("From", "seven@seven.uy"), Tuple.Create("EnableSsl", "False") })
+                vCanal.CanalMetadata.Add(new CanalMetadata { Codigo = vFijo.Item1, Texto = vFijo.Item1, Tipo = "string", MaxOccurs = 1, CanalMetadataValor = { new CanalMetadataValor { Ocurrencia = 1, Valor = vFijo.Item2 } } });
+            foreach (var vCampo in new[] { "To", "CC", "BCC", "Subject", "Body", "BodyAsHtml" })
+                vCanal.CanalMetadata.Add(new CanalMetadata { Codigo = vCampo, Texto = vCampo, Tipo = "string", MaxOccurs = 10, MetadataType = 1 });
+            vCanal.CanalEmpresa.Add(new CanalEmpresa { IdEmpresa = 1 });
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = new Mensajeria.ComponenteCanal(ConnectionString) { Notificacion = Notificacion })
+                vComponente.Insert(vCanal, vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Ejecutar("INSERT INTO ParametroGlobalEmpresaUsuario (IdParametroGlobal, IdEmpresa, Valor) SELECT IdParametroGlobal, 0, 'mailUsuarios' FROM ParametroGlobal WHERE Nombre = 'CanalEnvioMail';");
+            Notificacion.Recibidas.Clear();
+            return mSmtp;
+        }
+
+        /// <summary>Destinatario, asunto y cuerpo (decodificado) del único correo recibido.</summary>
+        private string Recibido()
+        {
+            var vMensaje = Assert.Single(mSmtp.Mensajes);
+            var vPartes = vMensaje.Datos.Split(new[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
+            string vAsunto = vPartes[0].Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("Subject: ")).Substring(9);
+            if (vAsunto.StartsWith("=?utf-8?B?", StringComparison.OrdinalIgnoreCase))
+                vAsunto = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(vAsunto.Substring(10, vAsunto.Length - 12)));
+            string vCuerpo = vPartes[1].Trim();
+            if (vPartes[0].Contains("Content-Transfer-Encoding: base64"))
+                vCuerpo = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(vCuerpo.Replace("\r\n", "")));
+            return string.Join(",", vMensaje.Destinatarios) + "|" + vAsunto + "|" + vCuerpo;
+        }
+
         public new void Dispose()
         {
+            if (mSmtp != null)
+                mSmtp.Dispose();
             base.Dispose();
             File.Delete(Path.Combine(Path.GetDirectoryName(Archivo), mArchivoSur));
         }
@@ -103,14 +142,13 @@ namespace SevenAuthComponente.Tests
         [Fact]
         public void CrearUnUsuario()
         {
+            Correo();
             var vValidaciones = new List<Tuple<string, Exception>>();
             long vId;
             using (var vComponente = Componente())
             {
-                var vUsuario = NuevoUsuario("ana", 2, 3);
-                var vError = Record.Exception(() => vComponente.Insert(vUsuario, vValidaciones, "Prueba"));
-                vId = vUsuario.IdUsuario;
-                Assert.Equal(358, Assert.IsType<PeltezoException>(vError).Codigo);
+                vComponente.UrlDomain = "https://seven.uy";
+                vId = vComponente.Insert(NuevoUsuario("ana", 2, 3), vValidaciones, "Prueba").IdUsuario;
             }
             Assert.Empty(vValidaciones);
             Assert.Equal("ana|ana@correo.uy|1", Escalar("SELECT UsuarioPsig || '|' || Email || '|' || EstadoRegistracion FROM Usuario WHERE IdUsuario = " + vId));
@@ -123,6 +161,15 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(1, ContarSur("permisoaccionsistemaexplotado", "idusuario = " + vId + " AND controladorpsig = '$AUSENCIA' AND criterioauthaccion = 0"));
             Assert.Equal(0, Contar("PermisoAccionSistemaLog", "1"));
             Assert.Equal(0, Contar("Semaforo", "1"));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Usuario" && m.Metodo == "Insert");
+            Assert.Equal("ana@correo.uy|Novedades de su usuario|Hola Ana Pérez:<br/>Su usuario ana fue habilitado. Puede ingresar en <a href=\"https://seven.uy\">https://seven.uy</a>.", Recibido());
+            // InsertActivacionSinLink: el alta deja al usuario registrado (estado 1), así que también envía la notificación.
+            mSmtp.Mensajes.Clear();
+            using (var vComponente = Componente())
+                vId = vComponente.InsertActivacionSinLink(NuevoUsuario("beto", 2), vValidaciones, "Prueba").IdUsuario;
+            Assert.Empty(vValidaciones);
+            Assert.Equal("1", Escalar("SELECT EstadoRegistracion FROM Usuario WHERE IdUsuario = " + vId).ToString());
+            Assert.Equal("beto@correo.uy|Novedades de su usuario|Hola Ana Pérez:<br/>Su usuario beto fue habilitado.", Recibido());
         }
 
         [Fact]
@@ -460,16 +507,19 @@ namespace SevenAuthComponente.Tests
         public void RestablecerLaContraseña()
         {
             long vId = Fila("ana");
+            Correo();
             var vValidaciones = new List<Tuple<string, Exception>>();
             using (var vComponente = Componente())
-                Assert.Equal(358, Assert.IsType<PeltezoException>(Record.Exception(() => vComponente.UsuarioGeneratePasswordReset(" ana ", "https://seven.uy", vValidaciones))).Codigo);
+                vComponente.UsuarioGeneratePasswordReset(" ana ", "https://seven.uy", vValidaciones);
             Assert.Empty(vValidaciones);
             string vHash = (string)Escalar("SELECT Hash FROM Usuario WHERE IdUsuario = " + vId);
             Assert.NotEqual("hash-ana", vHash);
+            Assert.Equal("ana@correo.uy|Recuperación de contraseña|Hola Nomana Apeana:<br/>Para elegir una nueva contraseña ingrese a <a href=\"https://seven.uy/Usuarios/ResetPassword?hash=" + vHash + "\">https://seven.uy/Usuarios/ResetPassword?hash=" + vHash + "</a>.", Recibido());
             using (var vComponente = Componente())
                 vComponente.ResetPassword(vHash, "Nueva1", vValidaciones);
             Assert.Empty(vValidaciones);
             Assert.Equal(Encriptador.Encrypt("Nueva1") + "|", Escalar("SELECT Password || '|' || IFNULL(Hash, '') FROM Usuario WHERE IdUsuario = " + vId));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Usuario" && m.Metodo == "Update");
             // el enlace ya usado: vencido.
             using (var vComponente = Componente())
                 vComponente.ResetPassword(vHash, "Otra1", vValidaciones);
@@ -505,8 +555,18 @@ namespace SevenAuthComponente.Tests
         {
             Fila("ana", pEstado: 0);
             var vValidaciones = new List<Tuple<string, Exception>>();
+            // sin canal de correo: 358, el error del envío.
             using (var vComponente = Componente())
                 Assert.Equal(358, Assert.IsType<PeltezoException>(Record.Exception(() => vComponente.ReenviarMailActivacion("ana", "https://seven.uy", vValidaciones, false))).Codigo);
+            Correo();
+            using (var vComponente = Componente())
+                vComponente.ReenviarMailActivacion("ana", "https://seven.uy", vValidaciones, false);
+            Assert.Equal("ana@correo.uy|Activación de su usuario|Hola Nomana Apeana:<br/>Se creó su usuario ana. Para activarlo ingrese a <a href=\"https://seven.uy/Usuarios/ActivarUsuario?usuarioPeltezo=ana&hash=hash-ana\">https://seven.uy/Usuarios/ActivarUsuario?usuarioPeltezo=ana&hash=hash-ana</a>.", Recibido());
+            mSmtp.Mensajes.Clear();
+            using (var vComponente = Componente())
+                vComponente.ReenviarMailActivacion("ana", null, vValidaciones, true);
+            Assert.Equal("ana@correo.uy|Activación de su usuario|Hola Nomana Apeana:<br/>Se creó su usuario ana. Un administrador lo activará.", Recibido());
+            Assert.Empty(vValidaciones);
         }
 
         [Fact]

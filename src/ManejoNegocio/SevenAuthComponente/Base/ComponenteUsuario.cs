@@ -264,7 +264,7 @@ namespace SevenAuthComponente
                             throw new PeltezoException(ConstantesUsuario.GetDescripcion(peltezoEx.Codigo), peltezoEx, peltezoEx.Codigo);
                         }
 
-                        EnviarMailRecuperarContraseña(lUsuario.Email, urlDomain, pUsuarioPeltezo);
+                        EnviarMailRecuperarContraseña(lUsuario.Email, urlDomain, pUsuarioPeltezo.Trim());
                     }
                 }
                 else
