@@ -280,10 +280,10 @@ namespace SevenAuthComponente.Tests
         [Fact]
         public void AgregarUnRolEmpresaAUnUsuario()
         {
-            long vId = Fila("ana", pEmpresas: 2);
+            long vId = Fila("ana", pEmpresas: new long[] { 2, 3 });
             Ejecutar("INSERT INTO AccionSistema (IdAccionSistema, Concepto, ControladorPsig, AccionPsig, AccionGeneral, AccionLinea, AccionMarca, AccionToolBar, AccionMenu) VALUES (10, 'Clientes', 'Clientes', 'Ver', 0, 0, 0, 0, 0);" +
-                     "INSERT INTO RolEmpresa (IdRolEmpresa, IdEmpresa, NombreRol) VALUES (7, 2, 'Vendedor');" +
-                     "INSERT INTO RolEmpresaAccionSistema (IdRolEmpresa, IdAccionSistema, CriterioAuthAccionSistema) VALUES (7, 10, 1);");
+                     "INSERT INTO RolEmpresa (IdRolEmpresa, IdEmpresa, NombreRol) VALUES (7, 2, 'Vendedor'), (8, 3, 'Vendedor');" +
+                     "INSERT INTO RolEmpresaAccionSistema (IdRolEmpresa, IdAccionSistema, CriterioAuthAccionSistema) VALUES (7, 10, 1), (8, 10, 1);");
             var vUsuario = new Usuario { IdUsuario = vId, UsuarioPsig = "ana" };
             vUsuario.RolEmpresaUsuario.Add(new RolEmpresaUsuario { IdUsuario = vId, IdRolEmpresa = 7, EsBase = true, MotivoCreate = "Alta" });
             var vValidaciones = new List<Tuple<string, Exception>>();
@@ -292,10 +292,19 @@ namespace SevenAuthComponente.Tests
             Assert.Empty(vValidaciones);
             Assert.Equal(1, Contar("RolEmpresaUsuario", "IdUsuario = " + vId + " AND IdRolEmpresa = 7 AND EsBase = 1"));
             Assert.Equal(1, Contar("PermisoAccionSistemaExplotado", "IdUsuario = " + vId + " AND IdEmpresa = 2 AND ControladorPsig = 'Clientes' AND AccionPsig = 'Ver' AND CriterioAuthAccionSistema = 1"));
+            // en Sur (trabaja en Seven) los permisos explotados se exportan a la base de la empresa.
+            vUsuario = new Usuario { IdUsuario = vId, UsuarioPsig = "ana" };
+            vUsuario.RolEmpresaUsuario.Add(new RolEmpresaUsuario { IdUsuario = vId, IdRolEmpresa = 8, EsBase = false });
+            using (var vComponente = Componente())
+                vComponente.Update(vUsuario, vValidaciones, "AgregarUsuarioRolEmpresa");
+            Assert.Empty(vValidaciones);
+            Assert.Equal(1, ContarSur("permisoaccionsistemaexplotado", "idusuario = " + vId + " AND controladorpsig = 'Clientes' AND accionpsig = 'Ver' AND criterioauthaccion = 1"));
+            Assert.Equal(0, Contar("PermisoAccionSistemaLog", "1") + Contar("Semaforo", "1"));
+            Assert.Equal(1, Contar("RolEmpresaUsuario", "IdUsuario = " + vId + " AND EsBase = 1"));
             using (var vComponente = Componente())
             {
                 Assert.Equal(new long[] { 7 }, vComponente.UsuarioGetEmpresaRol(vId, 2).Select(r => r.IdRolEmpresa).ToArray());
-                Assert.Empty(vComponente.UsuarioGetEmpresaRol(vId, 3));
+                Assert.Equal(new long[] { 8 }, vComponente.UsuarioGetEmpresaRol(vId, 3).Select(r => r.IdRolEmpresa).ToArray());
                 Assert.Equal(new[] { vId }, vComponente.GetUsuariosEmpresaRol(7, 2).ToArray());
                 Assert.True(vComponente.UsuarioGetRolEmpresaUsuario(7, vId).EsBase);
                 Assert.Null(vComponente.UsuarioGetRolEmpresaUsuario(7, 1));
@@ -323,6 +332,8 @@ namespace SevenAuthComponente.Tests
             long vId = Fila("ana", pEmpresas: new long[] { 2, 3 });
             Ejecutar("INSERT INTO PermisoAccionSistemaExplotado (IdEmpresa, IdUsuario, IdAccionSistema, ControladorPsig, AccionPsig, CriterioAuthAccionSistema) VALUES (2, " + vId + ", 0, '$AUSENCIA', '$AUSENCIA', 1);" +
                      "INSERT INTO PermisoDatoExplotado (IdEmpresa, IdUsuario, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo) VALUES (2, " + vId + ", '$AUSENCIA', '$AUSENCIA', '$AUSENCIA', 0, 1);");
+            EjecutarSur("INSERT INTO permisoaccionsistemaexplotado (idusuario, idaccionsistema, controladorpsig, accionpsig, criterioauthaccion) VALUES (" + vId + ", 0, '$AUSENCIA', '$AUSENCIA', 0), (" + (vId + 1) + ", 0, '$AUSENCIA', '$AUSENCIA', 0);" +
+                        "INSERT INTO permisodatoexplotado (idusuario, entidadcodigo, accion, indiceaccion, valor, criterioauthpositivo) VALUES (" + vId + ", '$AUSENCIA', '$AUSENCIA', 0, '$AUSENCIA', 0);");
             var vValidaciones = new List<Tuple<string, Exception>>();
             using (var vComponente = Componente())
                 vComponente.Delete(vComponente.UsuarioGet(vId), vValidaciones, "Prueba");
@@ -331,6 +342,8 @@ namespace SevenAuthComponente.Tests
             Assert.Equal("ana|" + Encriptador.Encrypt("Clave1"), Escalar("SELECT UsuarioPsig || '|' || Password FROM UsuariosEliminados WHERE IdUsuario = " + vId));
             Assert.Equal(0, Contar("EmpresaUsuario", "IdUsuario = " + vId) + Contar("InstalacionUsuario", "IdUsuario = " + vId));
             Assert.Equal(0, Contar("PermisoAccionSistemaExplotado", "IdUsuario = " + vId) + Contar("PermisoDatoExplotado", "IdUsuario = " + vId));
+            Assert.Equal(0, ContarSur("permisoaccionsistemaexplotado", "idusuario = " + vId) + ContarSur("permisodatoexplotado", "idusuario = " + vId));
+            Assert.Equal(1, ContarSur("permisoaccionsistemaexplotado", "1"));
             Assert.Equal(0, Contar("Semaforo", "1") + Contar("PermisoAccionSistemaLog", "1"));
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Usuario" && m.Metodo == "Delete");
             using (var vComponente = Componente())
