@@ -101,17 +101,6 @@ namespace SevenAuthComponente.Tests
             return vUsuario;
         }
 
-        private long Crear(string pUsuarioPsig, params long[] pEmpresas)
-        {
-            var vValidaciones = new List<Tuple<string, Exception>>();
-            using (var vComponente = Componente())
-            {
-                var vUsuario = vComponente.Insert(NuevoUsuario(pUsuarioPsig, pEmpresas), vValidaciones, "Prueba");
-                Assert.Empty(vValidaciones);
-                return vUsuario.IdUsuario;
-            }
-        }
-
         /// <summary>Un usuario escrito en la base (estado 1: registrado), con sus empresas (la primera, principal) e instalación 1.</summary>
         private long Fila(string pUsuarioPsig, string pClave = "Clave1", short pEstado = 1, string pFechaPassword = "2020-01-01 00:00:00", params long[] pEmpresas)
         {
