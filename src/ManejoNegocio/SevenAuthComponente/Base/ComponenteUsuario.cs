@@ -264,7 +264,7 @@ namespace SevenAuthComponente
                             throw new PeltezoException(ConstantesUsuario.GetDescripcion(peltezoEx.Codigo), peltezoEx, peltezoEx.Codigo);
                         }
 
-                        EnviarMailRecuperarContraseña(lUsuario.Email, urlDomain, pUsuarioPeltezo);
+                        EnviarMailRecuperarContraseña(lUsuario.Email, urlDomain, pUsuarioPeltezo.Trim());
                     }
                 }
                 else
@@ -296,8 +296,7 @@ namespace SevenAuthComponente
 
                 mContexto.Entry(usuario).State = System.Data.Entity.EntityState.Detached;
 
-                var pValidacionesLocal = new List<Tuple<string, Exception>>();
-                Update(usuarioUpd, pValidacionesLocal, "Entidad");
+                Update(usuarioUpd, pValidaciones, "Entidad");
             }
             else
             {
