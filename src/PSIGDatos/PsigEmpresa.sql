@@ -21,3 +21,9 @@ CREATE TABLE IF NOT EXISTS permisodatoexplotado (
     versionfila INTEGER NOT NULL DEFAULT 0
 );
 CREATE INDEX IF NOT EXISTS ix_permisodatoexplotado_usuario ON permisodatoexplotado (idusuario, entidadcodigo);
+-- Cola de procesos asincrónicos del PSIG (una fila por proceso pendiente), que leen y cancelan los manejadores
+-- ManejadorEstandar / ManejadorNoEstandar por el nombre de la tabla.
+CREATE TABLE IF NOT EXISTS colaprocesoasincronico (
+    fila INTEGER PRIMARY KEY AUTOINCREMENT,
+    proceso TEXT COLLATE NOCASE
+);
