@@ -132,5 +132,103 @@ INSERT INTO EmpresaActualizador (IdEmpresaActualizador, IdEmpresa, IdActualizado
                 Assert.Empty(vComponente.ActualizadorGetEmpresas(vNorte, "10.0.0.2"));
             }
         }
+
+        [Fact]
+        public void EmpresaActualizadorInsertarModificarYConsultar()
+        {
+            CargarActualizadores();
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            long vId;
+            using (var vComponente = EmpresaActualizadores())
+                vId = vComponente.Insert(new EmpresaActualizador { IdEmpresa = 3, IdActualizador = 1, IdServidoresActualizadores = 2, Mensaje = "Nuevo" }, vValidaciones, "Prueba").IdEmpresaActualizador;
+            Assert.Empty(vValidaciones);
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "EmpresaActualizador" && m.Metodo == "Insert");
+
+            using (var vLectura = EmpresaActualizadores())
+            {
+                Assert.Equal(vId, vLectura.EmpresaActualizadorGet(3, 1, "10.0.0.2").IdEmpresaActualizador);
+                Assert.Equal(vId, vLectura.EmpresaActualizadorGet(3, 1, 2L).IdEmpresaActualizador);
+                Assert.Null(vLectura.EmpresaActualizadorGet(3, 1, "10.0.0.1"));
+                Assert.Equal(3, vLectura.EmpresaActualizadorGetAll().Count());
+
+                // El servicio pide arrancarlo: queda pedido (NotificacionCambioEstado), el estado y el mensaje siguen los guardados.
+                var vPedido = vLectura.EmpresaActualizadorGet(vId);
+                vPedido.EstadoLogico = true;
+                vPedido.Mensaje = "Otro";
+                using (var vComponente = EmpresaActualizadores())
+                    vComponente.Update(vPedido, vValidaciones, "Entidad");
+                Assert.Empty(vValidaciones);
+                Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "EmpresaActualizador" && m.Metodo == "Update");
+                Assert.Equal("0|1|Nuevo|1", Escalar("SELECT EstadoLogico || '|' || NotificacionCambioEstado || '|' || Mensaje || '|' || VersionFila FROM EmpresaActualizador WHERE IdEmpresaActualizador = " + vId));
+
+                vPedido.VersionFila = 0;
+                using (var vComponente = EmpresaActualizadores())
+                    vComponente.Update(vPedido, vValidaciones, "Entidad");
+                Assert.Single(vValidaciones);
+            }
+        }
+
+        [Fact]
+        public void EmpresaActualizadorEliminarSeRechazaMientrasEsteActivo()
+        {
+            CargarActualizadores();
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = EmpresaActualizadores())
+                vComponente.Delete(vComponente.EmpresaActualizadorGet(1), vValidaciones, "Prueba");
+            Assert.Single(vValidaciones);
+
+            vValidaciones.Clear();
+            using (var vComponente = EmpresaActualizadores())
+                vComponente.Delete(vComponente.EmpresaActualizadorGet(2), vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "EmpresaActualizador" && m.Metodo == "Delete");
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM EmpresaActualizador"));
+        }
+
+        [Fact]
+        public void EmpresaActualizadorEliminarDentroDeLaTransaccionDelLlamador()
+        {
+            CargarActualizadores();
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vContexto = SevenAuthEntities.GetSevenAuthEntities(ConnectionString))
+            {
+                // Como la baja de una empresa: borra sus actualizadores en su transacción y la deshace ante un rechazo.
+                vContexto.Database.Connection.Open();
+                var vTransaccion = vContexto.Database.Connection.BeginTransaction();
+                vContexto.Database.UseTransaction(vTransaccion);
+                var vComponente = new ComponenteEmpresaActualizador(vContexto, ConnectionString, LockMotorBD) { Notificacion = Notificacion };
+                vComponente.Delete(vContexto.EmpresaActualizador.Find(2L), vValidaciones, "Prueba");
+                Assert.Empty(vValidaciones);
+                Assert.Equal(0L, Convert.ToInt64(vContexto.Database.SqlQuery<long>("SELECT COUNT(*) FROM EmpresaActualizador WHERE IdEmpresaActualizador = 2").Single()));
+                vComponente.Delete(vContexto.EmpresaActualizador.Find(1L), vValidaciones, "Prueba");
+                Assert.Single(vValidaciones);
+                vTransaccion.Rollback();
+            }
+            Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM EmpresaActualizador"));
+        }
+
+        [Fact]
+        public void ColaDeProcesosAsincronicosPorElManejador()
+        {
+            EjecutarEnEmpresa("INSERT INTO colaprocesoasincronico (fila, proceso) VALUES (7, 'Facturar'), (9, 'Cerrar caja');");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vContexto = SevenAuthEntities.GetSevenAuthEntities(ConnectionString))
+            using (var vComponente = EmpresaActualizadores())
+            {
+                var vAmbiente = Ambiente(vContexto, 2);
+                var vCola = vComponente.GetProcesoAsincronicoGetCola(vAmbiente, true, "colaprocesoasincronico");
+                Assert.Equal("Estandar", vCola.Actualizador);
+                Assert.Equal(new[] { "7 Facturar", "9 Cerrar caja" }, vCola.ListaCola.Select(c => c.Fila + " " + c.Proceso).ToArray());
+                Assert.Equal("ContAuto", vComponente.GetProcesoAsincronicoGetCola(vAmbiente, false, "colaprocesoasincronico").Actualizador);
+
+                vComponente.CancelarProcesoAsincronico(vAmbiente, "ActuGeneral.ContAuto, ActuGeneral", "colaprocesoasincronico", 7, vValidaciones);
+                Assert.Empty(vValidaciones);
+                Assert.Equal(new[] { 9 }, vComponente.GetProcesoAsincronicoGetCola(vAmbiente, true, "colaprocesoasincronico").ListaCola.Select(c => c.Fila).ToArray());
+
+                vComponente.CancelarProcesoAsincronico(vAmbiente, "Actu.Ventas, Actu", "colaprocesoasincronico", 7, vValidaciones);
+                Assert.Single(vValidaciones);
+                Assert.Equal((int)PsigInterfaces.CodigosError.SQL_ERROR, Assert.Throws<PsigException>(() => vComponente.GetProcesoAsincronicoGetCola(vAmbiente, true, "otracola")).Codigo);
+            }
+        }
     }
 }
