@@ -39,7 +39,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                var manejadorAccionesLogUsuario = (IManejadorPsigMenu)FactoryManejadores.GetManejador(pAmbienteDeEjecucion, UtilesGral.GetManejadorClass("Manejadoraccioneslogusuario"), true);
+                var manejadorAccionesLogUsuario = (IManejadorPsigMenu)FactoryManejadores.GetManejador(pAmbienteDeEjecucion, UtilesGral.GetManejadorClass("ManejadorPsigMenuUsuario"), true);
                 var idEmpresa = pAmbienteDeEjecucion.Empresa.IdEmpresa;
                 var menus = manejadorAccionesLogUsuario.GetListaPSIGMenu(pIdUsuario, pTipoMenu, idEmpresa, pIdMenus);
                 return menus;
@@ -543,14 +543,14 @@ namespace SevenAuthComponente
                                 {
                                     throw new PsigException(String.Format(Constantes.GetDescripcion(355), Constantes.GetDescripcion(406)), ex, ex.Codigo);
                                 }
-                                transaction.Commit();
                             }
                             else
                             {
                                 pValidaciones.Add(new ResultadoOp(Constantes.GetDescripcion(retorno.Codigo), retorno.ExcepcionPsig));
                             }
-                            return pList;
                         }
+                        transaction.Commit();
+                        return pList;
                     }
                     catch (PsigException ex)
                     {

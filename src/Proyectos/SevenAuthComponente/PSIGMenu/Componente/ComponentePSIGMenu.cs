@@ -249,6 +249,7 @@ namespace SevenAuthComponente
                 UtilesGenerales.UtilesConexion.BeginTransaction(mContexto, ref transaccion);
                 LoadAssemblyLock();
                 mContexto.Database.UseTransaction(transaccion);
+                mContexto.PSIGMenuUsuario.Add(pObjeto);
                 try
                 {
                     ((IGestorMotor)mAssemblyLock).SaveChanges(mContexto);
@@ -257,6 +258,7 @@ namespace SevenAuthComponente
                 {
                     throw new PsigException(ConstantesMenu.GetDescripcion(pex.Codigo), pex, pex.Codigo);
                 }
+                transaccion.Commit();
                 return pObjeto;
             }
             catch (PsigException pexc)
