@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Data.SQLite;
+using SevenDatos;
+using SevenUtilidades.AuthComponente;
+using UtilesGenerales.Excepciones;
+using Xunit;
+
+namespace SevenAuthComponente.Tests
+{
+    /// <summary>
+    /// Roles de empresa, sus miembros, sus acciones del sistema y la explosión de permisos.
+    /// Empresa 0: la genérica; 1: no trabaja en Seven; 2: trabaja en Seven (su base es ArchivoEmpresa).
+    /// Usuarios 1 (Ana, quien opera), 2 (Beto) y 3 (Caro), en las empresas 1 y 2.
+    /// </summary>
+    public class RolesTests : BaseDeDatos, IDisposable
+    {
+        protected readonly string ArchivoEmpresa;
+
+        public RolesTests()
+        {
+            ArchivoEmpresa = Path.ChangeExtension(Archivo, ".empresa.db");
+            using (var vConexion = new SQLiteConnection("Data Source=" + ArchivoEmpresa))
+            using (var vRecurso = new StreamReader(typeof(PSIGDatos.PsigEntities).Assembly.GetManifestResourceStream("PSIGDatos.PsigEmpresa.sql")))
+            {
+                vConexion.Open();
+                using (var vComando = new SQLiteCommand(vRecurso.ReadToEnd(), vConexion))
+                    vComando.ExecuteNonQuery();
+            }
+            Ejecutar(@"INSERT INTO Instalacion (IdInstalacion, Descripcion, IdEmpresaGenerica) VALUES (1, 'Inst', 0);
+INSERT INTO Empresa (IdEmpresa, Descripcion, Proveedor, CriterioAnteAusencia, CriterioAnteContradiccion, TrabajaBD, TrabajaEnSeven, IdInstalacion) VALUES
+ (0, 'Genérica', 'System.Data.SQLite', 0, 1, 1, 0, 1), (1, 'Uno', 'System.Data.SQLite', 0, 0, 1, 0, 1), (2, 'Dos', 'System.Data.SQLite', 0, 0, 1, 1, 1);
+INSERT INTO EmpresaAtributosConexion (IdEmpresa, IdAtributoConexion, Valor) SELECT 2, IdAtributoConexion, '" + Path.GetFileName(ArchivoEmpresa) + @"' FROM AtributosConexion WHERE Nombre = 'Database';
+INSERT INTO Usuario (IdUsuario, Nombre, Apellido, Email, UsuarioPsig, Rol, EstadoRegistracion, FechaRegistro, FechaPassword, IntentosLoginRealizados) VALUES
+ (1, 'Ana', 'Alba', 'ana@x.com', 'ANA', 0, 0, '2020-01-01 00:00:00', '2020-01-01 00:00:00', 0),
+ (2, 'Beto', 'Bravo', 'beto@x.com', 'BETO', 0, 0, '2020-01-01 00:00:00', '2020-01-01 00:00:00', 0),
+ (3, 'Caro', 'Cruz', 'caro@x.com', 'CARO', 0, 0, '2020-01-01 00:00:00', '2020-01-01 00:00:00', 0);
+INSERT INTO EmpresaUsuario (IdEmpresa, IdUsuario, EmpresaPrincipal) VALUES (1, 1, 1), (1, 2, 1), (1, 3, 1), (2, 1, 0), (2, 2, 0), (2, 3, 0);
+INSERT INTO AccionSistema (IdAccionSistema, Concepto, ControladorPsig, AccionPsig, Descripcion, AccionGeneral, AccionLinea, AccionMarca, AccionToolBar, AccionMenu) VALUES
+ (1, 'Ventas', 'Factura', 'Alta', 'Alta de facturas', 1, 0, 0, 0, 0), (2, 'Ventas', 'Factura', 'Anular', 'Anular facturas', 1, 0, 0, 0, 0);
+INSERT INTO Entidad (IdEntidad, Codigo) VALUES (1, 'CLIENTE'), (2, 'DEPOSITO');
+INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VALUES (1, 1, 'Ver', 1), (2, 1, 'Modificar', 2), (3, 2, 'Ver', 1);");
+        }
+
+        public new void Dispose()
+        {
+            base.Dispose();
+            File.Delete(ArchivoEmpresa);
+        }
+
+        protected static Empresa Uno { get { return new Empresa { IdEmpresa = 1, Instalacion = new Instalacion { IdEmpresaGenerica = 0 } }; } }
+
+        protected Usuario Ana { get { return new Usuario { IdUsuario = 1 }; } }
+
+        protected ComponenteRolEmpresa Roles()
+        {
+            return new ComponenteRolEmpresa(ConnectionString) { Notificacion = Notificacion, Usuario = Ana };
+        }
+
+        protected long CrearRol(long pIdEmpresa, string pNombre)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+            {
+                long vId = vRoles.Insert(new RolEmpresa { IdEmpresa = pIdEmpresa, NombreRol = pNombre, DescripcionRol = " Rol " + pNombre }, vValidaciones, "Prueba").IdRolEmpresa;
+                Assert.Empty(vValidaciones);
+                return vId;
+            }
+        }
+
+        protected void Miembros(long pIdRol, string pConstante, params RolEmpresaUsuario[] pMiembros)
+        {
+            var vRol = new RolEmpresa { IdRolEmpresa = pIdRol, Empresa = new Empresa() };
+            foreach (var vMiembro in pMiembros)
+                vRol.RolEmpresaUsuario.Add(vMiembro);
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                vRoles.Update(vRol, vValidaciones, pConstante);
+            Assert.Empty(vValidaciones);
+        }
+
+        protected void Acciones(long pIdRol, MantenimientoAccionSistema[] pQuitar, params MantenimientoAccionSistema[] pAgregar)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                Assert.Null(vRoles.RolEmpresaMantenimientoAcciones(pIdRol, null, pQuitar.ToList(), pAgregar.ToList(), vValidaciones));
+            Assert.Empty(vValidaciones);
+        }
+
+        protected static MantenimientoAccionSistema Accion(long pId, bool pCriterio)
+        {
+            return new MantenimientoAccionSistema { IdAccionSistema = pId, Criterio = pCriterio };
+        }
+
+        /// <summary>Filas de una tabla de permisos, "usuario:columnas" ordenadas.</summary>
+        protected string[] Filas(string pTabla, string pColumnas, string pDonde = "1 = 1")
+        {
+            var vFilas = new List<string>();
+            using (var vConexion = new SQLiteConnection(ConnectionString))
+            {
+                vConexion.Open();
+                using (var vComando = new SQLiteCommand("SELECT " + pColumnas + " FROM " + pTabla + " WHERE " + pDonde, vConexion))
+                using (var vLector = vComando.ExecuteReader())
+                    while (vLector.Read())
+                        vFilas.Add(string.Join(":", Enumerable.Range(0, vLector.FieldCount).Select(i => Convert.ToString(vLector.GetValue(i)))));
+            }
+            vFilas.Sort(StringComparer.Ordinal);
+            return vFilas.ToArray();
+        }
+
+        protected string[] FilasEmpresa(string pTabla, string pColumnas)
+        {
+            var vFilas = new List<string>();
+            using (var vConexion = new SQLiteConnection("Data Source=" + ArchivoEmpresa))
+            {
+                vConexion.Open();
+                using (var vComando = new SQLiteCommand("SELECT " + pColumnas + " FROM " + pTabla, vConexion))
+                using (var vLector = vComando.ExecuteReader())
+                    while (vLector.Read())
+                        vFilas.Add(string.Join(":", Enumerable.Range(0, vLector.FieldCount).Select(i => Convert.ToString(vLector.GetValue(i)))));
+            }
+            vFilas.Sort(StringComparer.Ordinal);
+            return vFilas.ToArray();
+        }
+
+        [Fact]
+        public void CrearRolTomaElGenericoYRechazaNombreRepetidoYEmpresaInexistente()
+        {
+            long vGenerico = CrearRol(0, "Vendedor");
+            long vRol = CrearRol(1, "Vendedor");
+            long vOtro = CrearRol(1, "Cajero");
+            Assert.Equal(new[] { vGenerico + ":0", vRol + ":" + vGenerico, vOtro + ":0" }, Filas("RolEmpresa", "IdRolEmpresa, IdRolGenerico"));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "RolEmpresa" && m.Metodo == "Insert");
+            using (var vRoles = Roles())
+            {
+                Assert.Equal(2, Assert.Throws<PsigException>(() => vRoles.Insert(new RolEmpresa { IdEmpresa = 1, NombreRol = "vendedor" }, new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
+                Assert.Equal(3, Assert.Throws<PsigException>(() => vRoles.Insert(new RolEmpresa { IdEmpresa = 9, NombreRol = "Nuevo" }, new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
+            }
+            Assert.Equal(3L, Escalar("SELECT COUNT(*) FROM RolEmpresa"));
+        }
+
+        [Fact]
+        public void RenombrarExigeLaVersionDeFilaVigente()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                vRoles.Update(new RolEmpresa { IdRolEmpresa = vRol, NombreRol = "Caja", DescripcionRol = "Cobra", VersionFila = 0, Empresa = Uno }, vValidaciones, "Entidad");
+            Assert.Empty(vValidaciones);
+            using (var vRoles = Roles())
+                vRoles.Update(new RolEmpresa { IdRolEmpresa = vRol, NombreRol = "Otro", DescripcionRol = "Otro", VersionFila = 0, Empresa = Uno }, vValidaciones, "Entidad");
+            Assert.Single(vValidaciones);
+            Assert.Equal(new[] { "Caja:Cobra:1" }, Filas("RolEmpresa", "NombreRol, DescripcionRol, VersionFila"));
+        }
+
+        [Fact]
+        public void LeerRoles()
+        {
+            long vCajero = CrearRol(1, "Cajero");
+            long vVendedor = CrearRol(1, "Vendedor");
+            long vOtro = CrearRol(2, "Auditor");
+            Ejecutar("INSERT INTO RolEmpresaUsuario (IdUsuario, IdRolEmpresa, EsBase) VALUES (2, " + vCajero + ", 1);"
+                + "INSERT INTO AccionEntidadRolEmpresa (IdAccionEntidadRolEmpresa, IdRolEmpresa, IdAccionEntidad) VALUES (1, " + vVendedor + ", 1);"
+                + "INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) VALUES (1, 'C01', 1);");
+            using (var vRoles = Roles())
+            {
+                Assert.Equal("Uno", vRoles.RolEmpresaGet(vCajero).Empresa.Descripcion);
+                Assert.Null(vRoles.RolEmpresaGet(99));
+                Assert.True(vRoles.RolEmpresaExiste(vOtro));
+                Assert.False(vRoles.RolEmpresaExiste(99));
+                Assert.True(vRoles.RolEmpresaExiste(1, "cajero"));
+                Assert.False(vRoles.RolEmpresaExiste(2, "Cajero"));
+                Assert.Equal(3, vRoles.RolEmpresaGetAll().Count());
+                Assert.Equal(new[] { vVendedor }, vRoles.RolEmpresaGetAll("C01").Select(r => r.IdRolEmpresa).ToArray());
+                Assert.Empty(vRoles.RolEmpresaGetAll("C02"));
+                Assert.Equal(new[] { "Vendedor", "Cajero" }, vRoles.RolesEmpresasGetAscendientes(r => r.IdEmpresa == 1, r => r.DescripcionRol).Select(r => r.NombreRol).Reverse().ToArray());
+                Assert.True(vRoles.RolEmpresaUsuarioGet(vCajero, 2).EsBase);
+                Assert.Null(vRoles.RolEmpresaUsuarioGet(vCajero, 3));
+                Assert.Equal(new[] { "ana@x.com", "caro@x.com" }, vRoles.RolEmpresaGetUsuariosDisponibles(vRoles.RolEmpresaGet(vCajero)).Select(u => u.Email).ToArray());
+            }
+        }
+
+        [Fact]
+        public void AgregarMiembrosExplotaSusPermisos()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            Acciones(vRol, new MantenimientoAccionSistema[0], Accion(1, true), Accion(2, false));
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, MotivoCreate = "Alta" }, new RolEmpresaUsuario { IdUsuario = 3 });
+            Assert.Equal(new[] { "2:0:Alta", "3:0:" }, Filas("RolEmpresaUsuario", "IdUsuario, EsBase, MotivoCreate"));
+            Assert.Equal(new[] { "2:0:$AUSENCIA:0", "2:1:Alta:1", "2:2:Anular:0", "3:0:$AUSENCIA:0", "3:1:Alta:1", "3:2:Anular:0" },
+                Filas("PermisoAccionSistemaExplotado", "IdUsuario, IdAccionSistema, AccionPsig, CriterioAuthAccionSistema", "IdEmpresa = 1"));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "RolEmpresaUsuario" && m.Metodo == "Insert");
+        }
+    }
+}
