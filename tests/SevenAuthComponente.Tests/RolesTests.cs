@@ -72,7 +72,7 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
 
         protected void Miembros(long pIdRol, string pConstante, params RolEmpresaUsuario[] pMiembros)
         {
-            var vRol = new RolEmpresa { IdRolEmpresa = pIdRol, Empresa = new Empresa() };
+            var vRol = new RolEmpresa { IdRolEmpresa = pIdRol };
             foreach (var vMiembro in pMiembros)
                 vRol.RolEmpresaUsuario.Add(vMiembro);
             var vValidaciones = new List<Tuple<string, Exception>>();
@@ -192,6 +192,75 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
             Assert.Equal(new[] { "2:0:$AUSENCIA:0", "2:1:Alta:1", "2:2:Anular:0", "3:0:$AUSENCIA:0", "3:1:Alta:1", "3:2:Anular:0" },
                 Filas("PermisoAccionSistemaExplotado", "IdUsuario, IdAccionSistema, AccionPsig, CriterioAuthAccionSistema", "IdEmpresa = 1"));
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "RolEmpresaUsuario" && m.Metodo == "Insert");
+        }
+
+        [Fact]
+        public void EditarMiembroDejaUnSoloRolBasePorEmpresaYReexplota()
+        {
+            long vCajero = CrearRol(1, "Cajero");
+            long vVendedor = CrearRol(1, "Vendedor");
+            Acciones(vCajero, new MantenimientoAccionSistema[0], Accion(1, false));
+            Acciones(vVendedor, new MantenimientoAccionSistema[0], Accion(1, true));
+            Ejecutar("INSERT INTO AccionEntidadRolEmpresa (IdRolEmpresa, IdAccionEntidad, CriterioAuthPositivo) VALUES (" + vCajero + ", 1, 0), (" + vVendedor + ", 1, 1);");
+            Miembros(vCajero, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Miembros(vVendedor, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            // contradicción sin rol base: decide el criterio de la empresa 1 (falso)
+            Assert.Equal(new[] { "0:0", "1:0" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema, CriterioAuthAccionSistema"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:0", "CLIENTE:$TODOS:0" }, Filas("PermisoDatoExplotado", "EntidadCodigo, Valor, CriterioAuthPositivo"));
+
+            Miembros(vVendedor, "EditarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vVendedor, EsBase = true });
+            Assert.Equal(new[] { "1:1" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema, CriterioAuthAccionSistema", "IdAccionSistema = 1"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:0", "CLIENTE:$TODOS:1" }, Filas("PermisoDatoExplotado", "EntidadCodigo, Valor, CriterioAuthPositivo"));
+            Miembros(vCajero, "EditarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vCajero, EsBase = true });
+            Assert.Equal(new[] { vCajero + ":1:1", vVendedor + ":0:1" }, Filas("RolEmpresaUsuario", "IdRolEmpresa, EsBase, VersionFila"));
+        }
+
+        [Fact]
+        public void EliminarMiembroReexplotaSusPermisos()
+        {
+            long vCajero = CrearRol(1, "Cajero");
+            long vVendedor = CrearRol(1, "Vendedor");
+            Acciones(vCajero, new MantenimientoAccionSistema[0], Accion(1, true));
+            Acciones(vVendedor, new MantenimientoAccionSistema[0], Accion(2, true));
+            Miembros(vCajero, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Miembros(vVendedor, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Miembros(vCajero, "EliminarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vCajero });
+            Assert.Equal(new[] { "2:" + vVendedor }, Filas("RolEmpresaUsuario", "IdUsuario, IdRolEmpresa"));
+            Assert.Equal(new[] { "0", "2" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema"));
+        }
+
+        [Fact]
+        public void MantenimientoDeAccionesDelRolReexplotaASusMiembros()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Acciones(vRol, new MantenimientoAccionSistema[0], Accion(1, true), Accion(2, true));
+            Assert.Equal(new[] { "0:0", "1:1", "2:1" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema, CriterioAuthAccionSistema"));
+            Acciones(vRol, new[] { Accion(1, true) }, Accion(2, false));
+            Assert.Equal(new[] { vRol + ":2:0" }, Filas("RolEmpresaAccionSistema", "IdRolEmpresa, IdAccionSistema, CriterioAuthAccionSistema"));
+            Assert.Equal(new[] { "0:0", "2:0" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema, CriterioAuthAccionSistema"));
+        }
+
+        [Fact]
+        public void EliminarRolReexplotaASusMiembros()
+        {
+            long vCajero = CrearRol(1, "Cajero");
+            long vVendedor = CrearRol(1, "Vendedor");
+            Acciones(vCajero, new MantenimientoAccionSistema[0], Accion(1, true));
+            Acciones(vVendedor, new MantenimientoAccionSistema[0], Accion(2, true));
+            Miembros(vCajero, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Miembros(vVendedor, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Ejecutar("INSERT INTO AccionEntidadRolEmpresa (IdAccionEntidadRolEmpresa, IdRolEmpresa, IdAccionEntidad, CriterioAuthPositivo) VALUES (1, " + vCajero + ", 1, 1);"
+                + "INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) VALUES (1, 'C01', 0);");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                vRoles.Delete(new RolEmpresa { IdRolEmpresa = vCajero }, vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { vVendedor.ToString() }, Filas("RolEmpresa", "IdRolEmpresa"));
+            Assert.Empty(Filas("AccionEntidadRolEmpresa", "*"));
+            Assert.Empty(Filas("AccionEntidadRolEmpresaDato", "*"));
+            Assert.Equal(new[] { "2:" + vVendedor }, Filas("RolEmpresaUsuario", "IdUsuario, IdRolEmpresa"));
+            Assert.Equal(new[] { "0", "2" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema"));
         }
     }
 }

@@ -1519,7 +1519,7 @@ namespace SevenAuthComponente
                             Usuario pUsuario = rolEuser.Usuario;
                             try
                             {
-                                pue.RolEmpresaUsuarioEditar(mContexto, pRolEmpresa, pUsuario, mConnectionString, mAssemblyLock);
+                                pue.RolEmpresaUsuarioEditar(mContexto, rolEuser.RolEmpresa, pUsuario, mConnectionString, mAssemblyLock);
                             }
                             catch (Exception ex)
                             {
