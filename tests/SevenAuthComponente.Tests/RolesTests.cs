@@ -254,13 +254,39 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
                 + "INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) VALUES (1, 'C01', 0);");
             var vValidaciones = new List<Tuple<string, Exception>>();
             using (var vRoles = Roles())
-                vRoles.Delete(new RolEmpresa { IdRolEmpresa = vCajero }, vValidaciones, "Prueba");
+                vRoles.Delete(new RolEmpresa { IdRolEmpresa = vCajero, IdEmpresa = 1 }, vValidaciones, "Prueba");
             Assert.Empty(vValidaciones);
             Assert.Equal(new[] { vVendedor.ToString() }, Filas("RolEmpresa", "IdRolEmpresa"));
             Assert.Empty(Filas("AccionEntidadRolEmpresa", "*"));
             Assert.Empty(Filas("AccionEntidadRolEmpresaDato", "*"));
             Assert.Equal(new[] { "2:" + vVendedor }, Filas("RolEmpresaUsuario", "IdUsuario, IdRolEmpresa"));
             Assert.Equal(new[] { "0", "2" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema"));
+        }
+
+        [Fact]
+        public void EnUnaEmpresaQueTrabajaEnSevenLosCambiosSeExportanASuBase()
+        {
+            long vCajero = CrearRol(2, "Cajero");
+            long vVendedor = CrearRol(2, "Vendedor");
+            Ejecutar("INSERT INTO AccionEntidadRolEmpresa (IdRolEmpresa, IdAccionEntidad, CriterioAuthPositivo) VALUES (" + vVendedor + ", 1, 1);");
+            Acciones(vCajero, new MantenimientoAccionSistema[0], Accion(1, true));
+            Miembros(vCajero, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Miembros(vVendedor, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Assert.Equal(new[] { "2:0:$AUSENCIA:0", "2:1:Alta:1" }, FilasEmpresa("permisoaccionsistemaexplotado", "idusuario, idaccionsistema, accionpsig, criterioauthaccion"));
+            Assert.Equal(new[] { "2:$AUSENCIA:$AUSENCIA:0", "2:CLIENTE:$TODOS:1" }, FilasEmpresa("permisodatoexplotado", "idusuario, entidadcodigo, valor, criterioauthpositivo"));
+
+            Miembros(vVendedor, "EditarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vVendedor, EsBase = true });
+            Miembros(vCajero, "EliminarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vCajero });
+            Assert.Equal(new[] { "2:0:$AUSENCIA:0" }, FilasEmpresa("permisoaccionsistemaexplotado", "idusuario, idaccionsistema, accionpsig, criterioauthaccion"));
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                vRoles.Delete(new RolEmpresa { IdRolEmpresa = vVendedor, IdEmpresa = 2 }, vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "2:$AUSENCIA:$AUSENCIA:0" }, FilasEmpresa("permisodatoexplotado", "idusuario, entidadcodigo, valor, criterioauthpositivo"));
+            Assert.Empty(Filas("PermisoAccionSistemaLog", "*"));
+            Assert.Empty(Filas("PermisoDatoLog", "*"));
+            Assert.Empty(Filas("PermisoAccionSistemaExplotado", "*"));
+            Assert.Empty(Filas("Semaforo", "*"));
         }
     }
 }

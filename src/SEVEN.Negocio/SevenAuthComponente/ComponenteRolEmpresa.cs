@@ -1536,10 +1536,10 @@ namespace SevenAuthComponente
                                 {
                                     //no requiere explotación porque esto es una UPDATE y lo que estamos cambiando es la relación del rol, no las entidades relacionadas en si mismas
                                     SevenAuthComponente.Peltezo.Rutina rProcesoPsig = new SevenAuthComponente.Peltezo.Rutina(rolEuser.RolEmpresa.Empresa, mConnectionString);
-                                    Tuple<string, Exception> error = rProcesoPsig.ExportarPermisosAEmpresa(mContexto, pRolEmpresa.Empresa.IdEmpresa, true, true); //recupero el error que me pudo haber llegado
+                                    Tuple<string, Exception> error = rProcesoPsig.ExportarPermisosAEmpresa(mContexto, rolEuser.RolEmpresa.IdEmpresa, true, true); //recupero el error que me pudo haber llegado
                                     if (error == null)
                                     {
-                                        error = this.BorrarPermisosExplotados(pRolEmpresa.Empresa.IdEmpresa);
+                                        error = this.BorrarPermisosExplotados(rolEuser.RolEmpresa.IdEmpresa);
 
                                         if (error != null)
                                         {
