@@ -288,5 +288,42 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
             Assert.Empty(Filas("PermisoAccionSistemaExplotado", "*"));
             Assert.Empty(Filas("Semaforo", "*"));
         }
+
+        private string PuedoExplotar(long pIdUsuario)
+        {
+            using (var vContexto = SevenAuthEntities.GetSevenAuthEntities(ConnectionString))
+                return ManejoSemaforo.PuedoExplotar(vContexto.Empresa.Find(2L), vContexto, pIdUsuario, new ManejadorMotor.SQLite());
+        }
+
+        [Fact]
+        public void ElSemaforoRechazaOtraExplotacionDeLaEmpresaHastaQueSeLibera()
+        {
+            long vRol = CrearRol(2, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Assert.Equal("", PuedoExplotar(3));
+            Assert.Contains("Caro Cruz", PuedoExplotar(1));
+
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                Assert.Equal("", vRoles.RolEmpresaMantenimientoAcciones(vRol, null, new List<MantenimientoAccionSistema>(), new List<MantenimientoAccionSistema> { Accion(1, true) }, vValidaciones));
+            Assert.Contains("Caro Cruz", vValidaciones.Single().Item1);
+            vValidaciones.Clear();
+            var vEditar = new RolEmpresa { IdRolEmpresa = vRol };
+            vEditar.RolEmpresaUsuario.Add(new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vRol, EsBase = true });
+            using (var vRoles = Roles())
+                vRoles.Update(vEditar, vValidaciones, "EditarRolEmpresaUsuario");
+            Assert.Contains("Caro Cruz", vValidaciones.Single().Item1);
+            Assert.Empty(Filas("RolEmpresaAccionSistema", "*"));
+            Assert.Equal(new[] { "0" }, Filas("RolEmpresaUsuario", "EsBase"));
+
+            vValidaciones.Clear();
+            using (var vContexto = SevenAuthEntities.GetSevenAuthEntities(ConnectionString))
+                ManejoSemaforo.BorrarSemaforoExplotacion(vContexto.Empresa.Find(2L), vContexto, new ManejadorMotor.SQLite(), vValidaciones, true, null, true, ConnectionString);
+            Assert.Empty(vValidaciones);
+            Assert.Empty(Filas("Semaforo", "*"));
+
+            Ejecutar("INSERT INTO PermisoDatoLog (IdEmpresa, IdUsuario, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo, AccionLog) VALUES (2, 2, 'CLIENTE', 'Ver', 'C01', 1, 1, 1);");
+            Assert.Equal(SevenUtilidades.ConstantesEmpresa.GetDescripcion(25), PuedoExplotar(1));
+        }
     }
 }

@@ -1438,6 +1438,7 @@ namespace SevenAuthComponente
                 string rExplotar = ManejoSemaforo.PuedoExplotar(rolAEditar.Empresa, mContexto, Usuario.IdUsuario, mAssemblyLock);
                 if (!String.IsNullOrWhiteSpace(rExplotar))
                 {
+                    pValidaciones.Add(new Tuple<string, Exception>(rExplotar, null));
                     return rolAEditar;
                 }
 
