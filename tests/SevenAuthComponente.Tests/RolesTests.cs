@@ -325,5 +325,163 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
             Ejecutar("INSERT INTO PermisoDatoLog (IdEmpresa, IdUsuario, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo, AccionLog) VALUES (2, 2, 'CLIENTE', 'Ver', 'C01', 1, 1, 1);");
             Assert.Equal(SevenUtilidades.ConstantesEmpresa.GetDescripcion(25), PuedoExplotar(1));
         }
+
+        protected ComponenteAccionEntidadRolEmpresa Permisos()
+        {
+            return new ComponenteAccionEntidadRolEmpresa(ConnectionString) { Notificacion = Notificacion, Usuario = Ana };
+        }
+
+        protected AccionEntidadRolEmpresa Aere(long pIdRol, long pIdAccionEntidad)
+        {
+            using (var vPermisos = Permisos())
+            {
+                var vAere = vPermisos.AccionEntidadRolEmpresaGetDeRol(pIdRol).Single(a => a.IdAccionEntidad == pIdAccionEntidad);
+                return new AccionEntidadRolEmpresa { IdAccionEntidadRolEmpresa = vAere.IdAccionEntidadRolEmpresa, IdRolEmpresa = pIdRol, IdAccionEntidad = pIdAccionEntidad, CriterioAuthPositivo = vAere.CriterioAuthPositivo, VersionFila = vAere.VersionFila };
+            }
+        }
+
+        protected static AccionesSobreDatos Datos(long pIdAere, params DatoSeleccionado[] pDatos)
+        {
+            return new AccionesSobreDatos { IdAccionEntidadRolEmpresa = pIdAere, ListaDatos = pDatos.ToList() };
+        }
+
+        protected static DatoSeleccionado Dato(string pDato, bool? pSeleccionado)
+        {
+            return new DatoSeleccionado { Dato = pDato, IsSelected = pSeleccionado };
+        }
+
+        protected string[] PermisosDato(long pIdUsuario)
+        {
+            return Filas("PermisoDatoExplotado", "EntidadCodigo, Accion, Valor, CriterioAuthPositivo", "IdUsuario = " + pIdUsuario);
+        }
+
+        [Fact]
+        public void AgregarEntidadesAlRolExplotaSusAcciones()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vPermisos = Permisos())
+                Assert.Null(vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, true, vValidaciones));
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "1:1", "2:1" }, Filas("AccionEntidadRolEmpresa", "IdAccionEntidad, CriterioAuthPositivo"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Modificar:$TODOS:1", "CLIENTE:Ver:$TODOS:1" }, PermisosDato(2));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "AccionEntidadRolEmpresa" && m.Metodo == "Insert");
+
+            // una entidad que no existe: nada se guarda
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarEntidades(vRol, new List<long> { 2, 9 }, false, vValidaciones);
+            Assert.Single(vValidaciones);
+            Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM AccionEntidadRolEmpresa"));
+        }
+
+        [Fact]
+        public void GuardarCambiosDeCriterioGeneralYPorValor()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, true, new List<Tuple<string, Exception>>());
+            var vVer = Aere(vRol, 1);
+            vVer.CriterioAuthPositivo = false;
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vPermisos = Permisos())
+                vPermisos.GuardarCambiosEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, new List<AccionesSobreDatos> { Datos(vVer.IdAccionEntidadRolEmpresa, Dato("C01", true), Dato("C02", false)) }, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "C01:1", "C02:0" }, Filas("AccionEntidadRolEmpresaDato", "Valor, CriterioAuthPositivo"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Modificar:$TODOS:1", "CLIENTE:Ver:$TODOS:0", "CLIENTE:Ver:C01:1" }, PermisosDato(2));
+
+            // cambio de un valor y baja de otro; una versión vieja se rechaza
+            vVer = Aere(vRol, 1);
+            using (var vPermisos = Permisos())
+                vPermisos.GuardarCambiosEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, new List<AccionesSobreDatos> { Datos(vVer.IdAccionEntidadRolEmpresa, Dato("C01", false), Dato("C02", null)) }, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "C01:0" }, Filas("AccionEntidadRolEmpresaDato", "Valor, CriterioAuthPositivo"));
+            vVer.VersionFila = 0;
+            vVer.CriterioAuthPositivo = true;
+            using (var vPermisos = Permisos())
+                vPermisos.GuardarCambiosEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, new List<AccionesSobreDatos>(), vValidaciones);
+            Assert.Single(vValidaciones);
+            Assert.Equal(new[] { "1:0:1", "2:1:0" }, Filas("AccionEntidadRolEmpresa", "IdAccionEntidad, CriterioAuthPositivo, VersionFila"));
+        }
+
+        [Fact]
+        public void AgregarYEliminarValoresDeUnaAccion()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, false, new List<Tuple<string, Exception>>());
+            var vVer = Aere(vRol, 1);
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarDatoEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, new List<AccionesSobreDatos> { Datos(vVer.IdAccionEntidadRolEmpresa, Dato("C01", true), Dato("C02", true)) }, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "C01:1", "C02:1" }, Filas("AccionEntidadRolEmpresaDato", "Valor, CriterioAuthPositivo"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Modificar:$TODOS:0", "CLIENTE:Ver:$TODOS:0", "CLIENTE:Ver:C01:1", "CLIENTE:Ver:C02:1" }, PermisosDato(2));
+
+            vVer.AccionEntidadRolEmpresaDato.Add(new AccionEntidadRolEmpresaDato { IdAccionEntidadRolEmpresa = vVer.IdAccionEntidadRolEmpresa, Valor = "C01" });
+            using (var vPermisos = Permisos())
+                vPermisos.EliminarDatoEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "C02:1" }, Filas("AccionEntidadRolEmpresaDato", "Valor, CriterioAuthPositivo"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Modificar:$TODOS:0", "CLIENTE:Ver:$TODOS:0", "CLIENTE:Ver:C02:1" }, PermisosDato(2));
+        }
+
+        [Fact]
+        public void EliminarEntidadesDelRolBorraSusPermisos()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarEntidades(vRol, new List<long> { 1, 2 }, true, new List<Tuple<string, Exception>>());
+            Ejecutar("INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) SELECT IdAccionEntidadRolEmpresa, 'C01', 0 FROM AccionEntidadRolEmpresa WHERE IdAccionEntidad = 1;");
+            var vRolEmpresa = new RolEmpresa { IdRolEmpresa = vRol, IdEmpresa = 1, NombreRol = "Cajero", Empresa = Uno };
+            var vBorrar = new[] { 1L, 2L }.Select(a => Aere(vRol, a)).ToList();
+            vBorrar.ForEach(a => a.RolEmpresa = vRolEmpresa);
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vPermisos = Permisos())
+                vPermisos.EliminarEntidades(vBorrar, vRolEmpresa, vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "3" }, Filas("AccionEntidadRolEmpresa", "IdAccionEntidad"));
+            Assert.Empty(Filas("AccionEntidadRolEmpresaDato", "*"));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "DEPOSITO:Ver:$TODOS:1" }, PermisosDato(2));
+        }
+
+        [Fact]
+        public void LeerPermisosDeEntidadesDelRol()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, null, new List<Tuple<string, Exception>>());
+            var vVer = Aere(vRol, 1);
+            var vModificar = Aere(vRol, 2);
+            Ejecutar("INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) VALUES (" + vVer.IdAccionEntidadRolEmpresa + ", 'A,C01', 1), ("
+                + vVer.IdAccionEntidadRolEmpresa + ", 'B,C02', 0), (" + vModificar.IdAccionEntidadRolEmpresa + ", 'A,C01', 0), (" + vModificar.IdAccionEntidadRolEmpresa + ", 'A,D03', 1);");
+            using (var vPermisos = Permisos())
+            {
+                Assert.Equal(new[] { "CLIENTE" }, vPermisos.AccionEntidadRolEmpresaGetEntidades(vRol).Select(e => e.Codigo).ToArray());
+                Assert.Equal(new[] { "DEPOSITO" }, vPermisos.AccionEntidadRolEmpresaGetEntidadesDisponibles(vRol).Select(e => e.Codigo).ToArray());
+                Assert.Equal(new[] { "Ver", "Modificar" }, vPermisos.AccionEntidadRolEmpresaGetAccionesDeEntidad(vRol, 1).Select(a => a.Accion).ToArray());
+                Assert.Equal(2, vPermisos.AccionEntidadRolEmpresaGet(vRol, 1).Count);
+                Assert.Empty(vPermisos.AccionEntidadRolEmpresaGet(vRol, 2));
+                Assert.Equal(1, vPermisos.AccionEntidadRolEmpresaGet(vVer.IdAccionEntidadRolEmpresa).IdAccionEntidad);
+                Assert.Equal(2, vPermisos.AccionEntidadRolEmpresaGetUna(vModificar.IdAccionEntidadRolEmpresa).IdAccionEntidad);
+                Assert.True(vPermisos.AccionEntidadRolEmpresaExiste(vVer.IdAccionEntidadRolEmpresa));
+                Assert.False(vPermisos.AccionEntidadRolEmpresaExiste(99));
+                Assert.Equal(new bool?[] { true, false }, vPermisos.AccionEntidadRolEmpresaGet(vRol, 1, "A,C01").OrderBy(a => a.IdAccionEntidad).Select(a => a.CriterioAuthPositivo).ToArray());
+                Assert.False(vPermisos.AccionEntidadRolEmpresaDatoGet(vVer.IdAccionEntidadRolEmpresa, "B,C02").CriterioAuthPositivo);
+                Assert.True(vPermisos.AccionEntidadRolEmpresaDatoExiste(vModificar.IdAccionEntidadRolEmpresa, "A,D03"));
+                Assert.False(vPermisos.AccionEntidadRolEmpresaDatoExiste(vModificar.IdAccionEntidadRolEmpresa, "B,C02"));
+
+                var vAmbas = new List<AccionEntidadRolEmpresa> { vVer, vModificar };
+                Assert.Equal(3, vPermisos.AccionEntidadRolEmpresaDatoConjuntoCantidad(vAmbas, null));
+                Assert.Equal(2, vPermisos.AccionEntidadRolEmpresaDatoConjuntoCantidad(vAmbas, "A,"));
+                Assert.Equal(new[] { "A,C01", "A,D03" }, vPermisos.AccionEntidadRolEmpresaDatoConjunto(vAmbas, 2, 1, null, null).Select(c => c.Codigo).ToArray());
+                Assert.Equal(new[] { "B,C02" }, vPermisos.AccionEntidadRolEmpresaDatoConjunto(vAmbas, 2, 2, null, null).Select(c => c.Codigo).ToArray());
+                Assert.Equal(new[] { "A,D03" }, vPermisos.AccionEntidadRolEmpresaDatoConjunto(vAmbas, 5, 1, "D", "A").Select(c => c.Codigo).ToArray());
+                Assert.Equal(new[] { "B,C02" }, vPermisos.AccionEntidadRolEmpresaDatoConjunto(vAmbas, 5, 1, "B", null).Select(c => c.Codigo).ToArray());
+            }
+        }
     }
 }

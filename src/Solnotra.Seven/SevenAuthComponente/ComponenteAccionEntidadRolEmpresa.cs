@@ -499,7 +499,7 @@ namespace SevenAuthComponente
                     pValidaciones.Add(new Tuple<string, Exception>(
                                 string.Format(ConstantesRolEmpresa.GetDescripcion(3)), null));
                 }
-                if (string.IsNullOrWhiteSpace(vMensajeRetorno))
+                if (pValidaciones.Count == 0)
                 {
                     if (vTransaccion != null)
                     {
@@ -1071,6 +1071,7 @@ namespace SevenAuthComponente
                 mContexto.Database.UseTransaction(vTransaccion);
                 foreach (AccionEntidadRolEmpresa unaAereEditada in pAccionEntidadRolEmpresaEditadas)
                 {
+                    unaAereEditada.RolEmpresa = vRolEmpresa;
                     this.Update(unaAereEditada, pValidaciones, "AgregarDatoEnAccionEntidadRolEmpresa");
                 }
 
