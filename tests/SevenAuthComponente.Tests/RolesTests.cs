@@ -483,5 +483,55 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
                 Assert.Equal(new[] { "B,C02" }, vPermisos.AccionEntidadRolEmpresaDatoConjunto(vAmbas, 5, 1, "B", null).Select(c => c.Codigo).ToArray());
             }
         }
+
+        /// <summary>
+        /// Roles genéricos 10 (acción 1 permitida) y 11 (acción 1 negada); en la empresa pIdEmpresa, el rol 20 del genérico 10,
+        /// el 21 del genérico 11 y el 22 propio (acción 2, y CLIENTE Ver permitido salvo el valor C01).
+        /// Beto (2) y Caro (3) tienen los tres; Caro, con criterios propios ante ausencia y contradicción (permitir).
+        /// </summary>
+        private void RolesConGenericos(long pIdEmpresa)
+        {
+            Ejecutar(@"INSERT INTO RolEmpresa (IdRolEmpresa, IdEmpresa, NombreRol, IdRolGenerico) VALUES (10, 0, 'Vendedor', 0), (11, 0, 'Cajero', 0),
+ (20, " + pIdEmpresa + @", 'Vendedor', 10), (21, " + pIdEmpresa + @", 'Cajero', 11), (22, " + pIdEmpresa + @", 'Propio', 0);
+INSERT INTO RolEmpresaAccionSistema (IdRolEmpresa, IdAccionSistema, CriterioAuthAccionSistema) VALUES (10, 1, 1), (11, 1, 0), (22, 2, 1);
+INSERT INTO RolEmpresaUsuario (IdUsuario, IdRolEmpresa, EsBase) VALUES (2, 20, 0), (2, 21, 0), (2, 22, 0), (3, 20, 0), (3, 21, 0), (3, 22, 0);
+INSERT INTO AccionEntidadRolEmpresa (IdAccionEntidadRolEmpresa, IdRolEmpresa, IdAccionEntidad, CriterioAuthPositivo) VALUES (1, 22, 1, 1);
+INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) VALUES (1, 'C01', 0);
+UPDATE EmpresaUsuario SET CriterioAnteAusencia = 1, CriterioAnteContradiccion = 1 WHERE IdUsuario = 3;");
+        }
+
+        [Fact]
+        public void ExplosionCompletaDeUnaEmpresaQueNoTrabajaEnSeven()
+        {
+            RolesConGenericos(1);
+            var vExplotador = new SevenAuthComponente.PermisosExplotados.PermisosUsuariosExplotados();
+            Assert.Null(vExplotador.ExplotarPermisoAccionSistema(1, ConnectionString));
+            // la contradicción entre los dos genéricos la decide el criterio del usuario en la empresa 1 (Beto: negar; Caro: permitir)
+            Assert.Equal(new[] { "1:$AUSENCIA:0", "2:$AUSENCIA:0", "2:Alta:0", "2:Anular:1", "3:$AUSENCIA:1", "3:Alta:1", "3:Anular:1" },
+                Filas("PermisoAccionSistemaExplotado", "IdUsuario, AccionPsig, CriterioAuthAccionSistema", "IdEmpresa = 1"));
+
+            Assert.Null(vExplotador.ExplotarPermisoDatos(1, ConnectionString));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0" }, PermisosDato(1));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Ver:$TODOS:1", "CLIENTE:Ver:C01:0" }, PermisosDato(2));
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:1", "CLIENTE:Ver:$TODOS:1", "CLIENTE:Ver:C01:0" }, PermisosDato(3));
+            Assert.Equal("La empresa no existe", vExplotador.ExplotarPermisoAccionSistema(9, ConnectionString).Item1);
+        }
+
+        [Fact]
+        public void ExplosionCompletaDeUnaEmpresaQueTrabajaEnSevenSeExportaASuBase()
+        {
+            RolesConGenericos(2);
+            var vExplotador = new SevenAuthComponente.PermisosExplotados.PermisosUsuariosExplotados();
+            Assert.Null(vExplotador.ExplotarPermisoAccionSistema(2, ConnectionString));
+            Assert.Null(vExplotador.ExplotarPermisoDatos(2, ConnectionString));
+            Assert.Equal(new[] { "1:$AUSENCIA:0", "2:$AUSENCIA:0", "2:Alta:0", "2:Anular:1", "3:$AUSENCIA:1", "3:Alta:1", "3:Anular:1" },
+                FilasEmpresa("permisoaccionsistemaexplotado", "idusuario, accionpsig, criterioauthaccion"));
+            Assert.Equal(new[] { "1:$AUSENCIA:$AUSENCIA:0", "2:$AUSENCIA:$AUSENCIA:0", "2:CLIENTE:$TODOS:1", "2:CLIENTE:C01:0", "3:$AUSENCIA:$AUSENCIA:1", "3:CLIENTE:$TODOS:1", "3:CLIENTE:C01:0" },
+                FilasEmpresa("permisodatoexplotado", "idusuario, entidadcodigo, valor, criterioauthpositivo"));
+            Assert.Empty(Filas("PermisoAccionSistemaLog", "*"));
+            Assert.Empty(Filas("PermisoDatoLog", "*"));
+            Assert.Empty(Filas("PermisoAccionSistemaExplotado", "*"));
+            Assert.Empty(Filas("PermisoDatoExplotado", "*"));
+        }
     }
 }

@@ -123,7 +123,7 @@ namespace SevenAuthComponente.PermisosExplotados
                                     //Evaluar el criterio en caso de 2 roles genericos para la misma accion sistema
                                     //Saca el criterio base de la empresa del usuario para decidir
                                     PermisosGenerales pg = new PermisosGenerales();
-                                    return pg.DameCriterioContradiccionDelUsuario(pCtx, pIdUsuario, resas.RolEmpresa.Empresa);
+                                    return pg.DameCriterioContradiccionDelUsuario(pCtx, pIdUsuario, unRolEmpresa.Empresa);
 
                                 }
                             }
