@@ -227,6 +227,7 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
             Miembros(vCajero, "EliminarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vCajero });
             Assert.Equal(new[] { "2:" + vVendedor }, Filas("RolEmpresaUsuario", "IdUsuario, IdRolEmpresa"));
             Assert.Equal(new[] { "0", "2" }, Filas("PermisoAccionSistemaExplotado", "IdAccionSistema"));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "RolEmpresaUsuario" && m.Metodo == "Delete");
         }
 
         [Fact]

@@ -1306,7 +1306,7 @@ namespace SevenAuthComponente
                     Usuario ue = rolEuser.Usuario;
                     mContexto.RolEmpresaUsuario.Remove(rolEuser);
                     ComponenteRolEmpresaUsuario compRolEmpUsuario = new ComponenteRolEmpresaUsuario(mContexto);
-                    compRolEmpUsuario.CargarDatosEntidadADiccionario(rolEmpresaUsuario, EntidadesBase<RolEmpresaUsuario>.Metodos.Update, pDiccionario, pPrograma);
+                    compRolEmpUsuario.CargarDatosEntidadADiccionario(rolEmpresaUsuario, EntidadesBase<RolEmpresaUsuario>.Metodos.Delete, pDiccionario, pPrograma);
                     try
                     {
                         //Guardo los cambios generales del update
