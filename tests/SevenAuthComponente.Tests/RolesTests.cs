@@ -534,5 +534,28 @@ UPDATE EmpresaUsuario SET CriterioAnteAusencia = 1, CriterioAnteContradiccion = 
             Assert.Empty(Filas("PermisoAccionSistemaExplotado", "*"));
             Assert.Empty(Filas("PermisoDatoExplotado", "*"));
         }
+
+        [Fact]
+        public void RechazosDeMiembrosAccionesYEntidades()
+        {
+            long vRol = CrearRol(1, "Cajero");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vRoles = Roles())
+                vRoles.Update(new RolEmpresa { IdRolEmpresa = vRol }, vValidaciones, "AgregarRolEmpresaUsuario");
+            Assert.Single(vValidaciones);
+            var vConDesconocido = new RolEmpresa { IdRolEmpresa = vRol };
+            vConDesconocido.RolEmpresaUsuario.Add(new RolEmpresaUsuario { IdUsuario = 2 });
+            vConDesconocido.RolEmpresaUsuario.Add(new RolEmpresaUsuario { IdUsuario = 9 });
+            using (var vRoles = Roles())
+                Assert.Equal(3, Assert.Throws<PsigException>(() => vRoles.Update(vConDesconocido, new List<Tuple<string, Exception>>(), "AgregarRolEmpresaUsuario")).Codigo);
+            Assert.Empty(Filas("RolEmpresaUsuario", "*"));
+            Assert.Empty(Filas("PermisoAccionSistemaExplotado", "*"));
+            using (var vRoles = Roles())
+                Assert.Equal(105, Assert.Throws<PsigException>(() => vRoles.RolEmpresaMantenimientoAcciones(99, null, new List<MantenimientoAccionSistema>(), new List<MantenimientoAccionSistema>(), new List<Tuple<string, Exception>>())).Codigo);
+            vValidaciones.Clear();
+            using (var vPermisos = Permisos())
+                Assert.Null(vPermisos.AgregarEntidades(vRol, new List<long>(), true, vValidaciones));
+            Assert.Single(vValidaciones);
+        }
     }
 }
