@@ -557,5 +557,30 @@ UPDATE EmpresaUsuario SET CriterioAnteAusencia = 1, CriterioAnteContradiccion = 
                 Assert.Null(vPermisos.AgregarEntidades(vRol, new List<long>(), true, vValidaciones));
             Assert.Single(vValidaciones);
         }
+
+        [Fact]
+        public void PermisosDeEntidadesEnUnaEmpresaQueTrabajaEnSevenSeExportan()
+        {
+            long vRol = CrearRol(2, "Cajero");
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vPermisos = Permisos())
+                vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, true, vValidaciones);
+            var vVer = Aere(vRol, 1);
+            using (var vPermisos = Permisos())
+                vPermisos.GuardarCambiosEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, new List<AccionesSobreDatos> { Datos(vVer.IdAccionEntidadRolEmpresa, Dato("C01", false), Dato("C02", false)) }, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Modificar:$TODOS:1", "CLIENTE:Ver:$TODOS:1", "CLIENTE:Ver:C01:0", "CLIENTE:Ver:C02:0" },
+                FilasEmpresa("permisodatoexplotado", "entidadcodigo, accion, valor, criterioauthpositivo"));
+            vVer = Aere(vRol, 1);
+            vVer.AccionEntidadRolEmpresaDato.Add(new AccionEntidadRolEmpresaDato { IdAccionEntidadRolEmpresa = vVer.IdAccionEntidadRolEmpresa, Valor = "C01" });
+            using (var vPermisos = Permisos())
+                vPermisos.EliminarDatoEnAccionEntidadRolEmpresa(new List<AccionEntidadRolEmpresa> { vVer }, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(new[] { "$AUSENCIA:$AUSENCIA:$AUSENCIA:0", "CLIENTE:Modificar:$TODOS:1", "CLIENTE:Ver:$TODOS:1", "CLIENTE:Ver:C02:0" },
+                FilasEmpresa("permisodatoexplotado", "entidadcodigo, accion, valor, criterioauthpositivo"));
+            Assert.Empty(Filas("PermisoDatoLog", "*"));
+            Assert.Empty(Filas("Semaforo", "*"));
+        }
     }
 }
