@@ -582,5 +582,15 @@ UPDATE EmpresaUsuario SET CriterioAnteAusencia = 1, CriterioAnteContradiccion = 
             Assert.Empty(Filas("PermisoDatoLog", "*"));
             Assert.Empty(Filas("Semaforo", "*"));
         }
+
+        [Fact]
+        public void CambiarAccionesDeUnRolGenericoReexplotaASusUsuariosEnCadaEmpresa()
+        {
+            RolesConGenericos(1);
+            Acciones(11, new[] { Accion(1, false) }, Accion(2, false));
+            // Beto: la acción 1 sólo por el genérico 10; la 2, contradicción entre el genérico 11 y el rol 22 (criterio de la empresa 1: negar)
+            Assert.Equal(new[] { "$AUSENCIA:0", "Alta:1", "Anular:0" }, Filas("PermisoAccionSistemaExplotado", "AccionPsig, CriterioAuthAccionSistema", "IdUsuario = 2 AND IdEmpresa = 1"));
+            Assert.Equal(new[] { "$AUSENCIA:1", "Alta:1", "Anular:1" }, Filas("PermisoAccionSistemaExplotado", "AccionPsig, CriterioAuthAccionSistema", "IdUsuario = 3 AND IdEmpresa = 1"));
+        }
     }
 }
