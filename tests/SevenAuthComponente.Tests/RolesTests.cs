@@ -175,7 +175,7 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
                 Assert.Equal(3, vRoles.RolEmpresaGetAll().Count());
                 Assert.Equal(new[] { vVendedor }, vRoles.RolEmpresaGetAll("C01").Select(r => r.IdRolEmpresa).ToArray());
                 Assert.Empty(vRoles.RolEmpresaGetAll("C02"));
-                Assert.Equal(new[] { "Vendedor", "Cajero" }, vRoles.RolesEmpresasGetAscendientes(r => r.IdEmpresa == 1, r => r.DescripcionRol).Select(r => r.NombreRol).Reverse().ToArray());
+                Assert.Equal(new[] { "Cajero", "Vendedor" }, vRoles.RolesEmpresasGetAscendientes(r => r.IdEmpresa == 1, r => r.DescripcionRol).Select(r => r.NombreRol).ToArray());
                 Assert.True(vRoles.RolEmpresaUsuarioGet(vCajero, 2).EsBase);
                 Assert.Null(vRoles.RolEmpresaUsuarioGet(vCajero, 3));
                 Assert.Equal(new[] { "ana@x.com", "caro@x.com" }, vRoles.RolEmpresaGetUsuariosDisponibles(vRoles.RolEmpresaGet(vCajero)).Select(u => u.Email).ToArray());
