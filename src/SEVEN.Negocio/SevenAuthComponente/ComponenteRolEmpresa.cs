@@ -1306,7 +1306,7 @@ namespace SevenAuthComponente
                     Usuario ue = rolEuser.Usuario;
                     mContexto.RolEmpresaUsuario.Remove(rolEuser);
                     ComponenteRolEmpresaUsuario compRolEmpUsuario = new ComponenteRolEmpresaUsuario(mContexto);
-                    compRolEmpUsuario.CargarDatosEntidadADiccionario(rolEmpresaUsuario, EntidadesBase<RolEmpresaUsuario>.Metodos.Update, pDiccionario, pPrograma);
+                    compRolEmpUsuario.CargarDatosEntidadADiccionario(rolEmpresaUsuario, EntidadesBase<RolEmpresaUsuario>.Metodos.Delete, pDiccionario, pPrograma);
                     try
                     {
                         //Guardo los cambios generales del update
@@ -1438,6 +1438,7 @@ namespace SevenAuthComponente
                 string rExplotar = ManejoSemaforo.PuedoExplotar(rolAEditar.Empresa, mContexto, Usuario.IdUsuario, mAssemblyLock);
                 if (!String.IsNullOrWhiteSpace(rExplotar))
                 {
+                    pValidaciones.Add(new Tuple<string, Exception>(rExplotar, null));
                     return rolAEditar;
                 }
 
@@ -1519,7 +1520,7 @@ namespace SevenAuthComponente
                             Usuario pUsuario = rolEuser.Usuario;
                             try
                             {
-                                pue.RolEmpresaUsuarioEditar(mContexto, pRolEmpresa, pUsuario, mConnectionString, mAssemblyLock);
+                                pue.RolEmpresaUsuarioEditar(mContexto, rolEuser.RolEmpresa, pUsuario, mConnectionString, mAssemblyLock);
                             }
                             catch (Exception ex)
                             {
@@ -1536,10 +1537,10 @@ namespace SevenAuthComponente
                                 {
                                     //no requiere explotación porque esto es una UPDATE y lo que estamos cambiando es la relación del rol, no las entidades relacionadas en si mismas
                                     SevenAuthComponente.Peltezo.Rutina rProcesoPsig = new SevenAuthComponente.Peltezo.Rutina(rolEuser.RolEmpresa.Empresa, mConnectionString);
-                                    Tuple<string, Exception> error = rProcesoPsig.ExportarPermisosAEmpresa(mContexto, pRolEmpresa.Empresa.IdEmpresa, true, true); //recupero el error que me pudo haber llegado
+                                    Tuple<string, Exception> error = rProcesoPsig.ExportarPermisosAEmpresa(mContexto, rolEuser.RolEmpresa.IdEmpresa, true, true); //recupero el error que me pudo haber llegado
                                     if (error == null)
                                     {
-                                        error = this.BorrarPermisosExplotados(pRolEmpresa.Empresa.IdEmpresa);
+                                        error = this.BorrarPermisosExplotados(rolEuser.RolEmpresa.IdEmpresa);
 
                                         if (error != null)
                                         {
