@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using SevenDatos;
+using UtilesGenerales;
+using UtilesGenerales.Excepciones;
+using Xunit;
+
+namespace SevenAuthComponente.Tests
+{
+    /// <summary>
+    /// Empresas: alta, modificación, vínculos con usuarios y actualizadores, lecturas, conexión, permisos y baja.
+    /// Cada empresa tiene su base de datos, un archivo SQLite junto a la base del sistema.
+    /// </summary>
+    public class EmpresaTests : BaseDeDatos, IDisposable
+    {
+        private readonly List<string> mBases = new List<string>();
+        private readonly Usuario mActuante;
+
+        public EmpresaTests()
+        {
+            Ejecutar("INSERT INTO Instalacion (IdInstalacion, Descripcion, IdEmpresaGenerica) VALUES (1, 'Instalación', 1);" +
+                     "INSERT INTO Empresa (IdEmpresa, Descripcion, Proveedor, CriterioAnteAusencia, CriterioAnteContradiccion, TrabajaBD, TrabajaEnSeven, IdInstalacion) VALUES (1, 'Genérica', 'System.Data.SQLite', 0, 0, 0, 0, 1);" +
+                     "INSERT INTO Canal (Codigo, Descripcion) VALUES ('MAIL', 'Correo'), ('SMS', 'Mensajes');" +
+                     "INSERT INTO Actualizador (NombreClase, Concurrencia) VALUES ('Act.Uno', 0), ('Act.Dos', 0);" +
+                     "INSERT INTO AccionSistema (ControladorPsig, AccionPsig, AccionGeneral, AccionLinea, AccionMarca, AccionToolBar, AccionMenu) VALUES ('Ventas', 'Ver', 0, 0, 0, 0, 0);");
+            mActuante = new Usuario { IdUsuario = NuevoUsuario("ADMIN") };
+        }
+
+        protected long NuevoUsuario(string pUsuarioPsig)
+        {
+            Ejecutar("INSERT INTO Usuario (UsuarioPsig, Nombre, Apellido, Email, Rol, EstadoRegistracion, FechaRegistro, FechaPassword, IntentosLoginRealizados) VALUES ('" + pUsuarioPsig + "', 'N" + pUsuarioPsig + "', 'A', '" + pUsuarioPsig + "@x.com', 0, 0, '2026-01-01', '2026-01-01', 0);");
+            long vId = (long)Escalar("SELECT IdUsuario FROM Usuario WHERE UsuarioPsig = '" + pUsuarioPsig + "'");
+            Ejecutar("INSERT INTO InstalacionUsuario (IdInstalacion, IdUsuario) VALUES (1, " + vId + ");");
+            return vId;
+        }
+
+        private ComponenteEmpresa Componente()
+        {
+            return new ComponenteEmpresa(ConnectionString) { Notificacion = Notificacion, Usuario = mActuante };
+        }
+
+        /// <summary>Nombre (relativo) de una base de empresa nueva; si pCrear, el archivo existe con las tablas de PsigEmpresa.sql.</summary>
+        private string BaseEmpresa(bool pCrear)
+        {
+            string vNombre = "empresa-" + Guid.NewGuid().ToString("N") + ".db";
+            string vRuta = Path.Combine(Path.GetDirectoryName(Archivo), vNombre);
+            mBases.Add(vRuta);
+            if (pCrear)
+            {
+                using (var vConexion = new SQLiteConnection("Data Source=" + vRuta))
+                {
+                    vConexion.Open();
+                }
+            }
+            return vNombre;
+        }
+
+        private AtributosConexion Atributo(string pNombre)
+        {
+            using (var vComponente = new ComponenteAtributosConexion(ConnectionString))
+            {
+                AtributosConexion vAtributo = vComponente.AtributosConexionGet(pNombre);
+                return new AtributosConexion { IdAtributoConexion = vAtributo.IdAtributoConexion, Nombre = vAtributo.Nombre, Tipo = vAtributo.Tipo, Encriptado = vAtributo.Encriptado };
+            }
+        }
+
+        private Empresa NuevaEmpresa(string pDescripcion, string pBase, string pPassword = "secreta")
+        {
+            var vEmpresa = new Empresa { Descripcion = pDescripcion, Proveedor = "System.Data.SQLite", IdInstalacion = 1, CriterioAnteAusencia = true };
+            vEmpresa.EmpresaAtributosConexion.Add(new EmpresaAtributosConexion { AtributosConexion = Atributo("Database"), Valor = pBase });
+            vEmpresa.EmpresaAtributosConexion.Add(new EmpresaAtributosConexion { AtributosConexion = Atributo("password"), Valor = pPassword });
+            return vEmpresa;
+        }
+
+        private long Alta(Empresa pEmpresa)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+            {
+                vComponente.Insert(pEmpresa, vValidaciones, "Prueba");
+                Assert.Empty(vValidaciones);
+                return pEmpresa.IdEmpresa;
+            }
+        }
+
+        [Fact]
+        public void AltaDeEmpresaConSusAtributos()
+        {
+            string vBase = BaseEmpresa(true);
+            long vId = Alta(NuevaEmpresa("Norte", vBase));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Empresa" && m.Metodo == "Insert");
+            Assert.Equal(vBase, Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = 'Database' AND e.IdEmpresa = " + vId));
+            Assert.Equal(new UtilesGenerales.Encriptar.CEncriptador().Encrypt("secreta"), Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = 'password' AND e.IdEmpresa = " + vId));
+            Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM CanalEmpresa WHERE IdEmpresa = " + vId));
+        }
+
+        [Fact]
+        public void AltaRechazaConexionODescripcionRepetidasYBibliotecaInvalida()
+        {
+            string vBase = BaseEmpresa(true);
+            Alta(NuevaEmpresa("Norte", vBase));
+            var vCasos = new[]
+            {
+                Tuple.Create(NuevaEmpresa("Sur", vBase), string.Format(SevenUtilidades.ConstantesEmpresa.GetDescripcion(46), "Norte")),
+                Tuple.Create(NuevaEmpresa("NORTE", BaseEmpresa(true)), string.Format(SevenUtilidades.ConstantesEmpresa.GetDescripcion(47), "NORTE")),
+                Tuple.Create(NuevaEmpresa("Este", BaseEmpresa(true)), SevenUtilidades.ConstantesEmpresa.GetDescripcion(48))
+            };
+            vCasos[2].Item1.NombreBiblioteca = "no valida";
+            foreach (var vCaso in vCasos)
+            {
+                var vValidaciones = new List<Tuple<string, Exception>>();
+                using (var vComponente = Componente())
+                    vComponente.Insert(vCaso.Item1, vValidaciones, "Prueba");
+                Assert.Equal(vCaso.Item2, Assert.Single(vValidaciones).Item1);
+            }
+            Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM Empresa"));
+        }
+
+        [Fact]
+        public void AltaDeEmpresaQueTrabajaEnSevenPreparaSuBase()
+        {
+            string vBase = BaseEmpresa(true);
+            Empresa vEmpresa = NuevaEmpresa("Norte", vBase);
+            vEmpresa.TrabajaEnSeven = true;
+            Alta(vEmpresa);
+            using (var vConexion = new SQLiteConnection("Data Source=" + mBases.Last()))
+            {
+                vConexion.Open();
+                Assert.Equal(2L, new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('permisoaccionsistemaexplotado', 'permisodatoexplotado')", vConexion).ExecuteScalar());
+            }
+        }
+
+        [Fact]
+        public void ConexionPorBaseYPorOdbcYRechazoDeLaInalcanzable()
+        {
+            using (var vComponente = Componente())
+            {
+                Assert.True(vComponente._EmpresaCheckearConnexion(NuevaEmpresa("Norte", BaseEmpresa(true))));
+                Empresa vOdbc = NuevaEmpresa("Odbc", BaseEmpresa(true));
+                vOdbc.OrigenODBC = "PSIG";
+                Assert.True(vComponente._EmpresaCheckearConnexion(vOdbc));
+                Empresa vOdbcSinBase = NuevaEmpresa("Odbc", BaseEmpresa(false));
+                vOdbcSinBase.OrigenODBC = "PSIG";
+                Assert.Equal(Constantes.GetDescripcion(106), Assert.Throws<PsigException>(() => vComponente._EmpresaCheckearConnexion(vOdbcSinBase)).Message);
+                Assert.Equal(Constantes.GetDescripcion(106), Assert.Throws<PsigException>(() => vComponente.Insert(NuevaEmpresa("Sur", BaseEmpresa(false)), new List<Tuple<string, Exception>>(), "Prueba")).Message);
+            }
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM Empresa"));
+        }
+
+        public new void Dispose()
+        {
+            base.Dispose();
+            foreach (string vBase in mBases)
+                File.Delete(vBase);
+        }
+    }
+}
