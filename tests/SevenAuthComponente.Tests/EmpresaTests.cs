@@ -150,6 +150,108 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM Empresa"));
         }
 
+        private string Valor(long pIdEmpresa, string pAtributo)
+        {
+            return (string)Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = '" + pAtributo + "' AND e.IdEmpresa = " + pIdEmpresa);
+        }
+
+        private List<Tuple<string, Exception>> Modificar(Empresa pEmpresa, string pConstante)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+                vComponente.Update(pEmpresa, vValidaciones, pConstante);
+            return vValidaciones;
+        }
+
+        [Fact]
+        public void ModificarEmpresaConservaOReencriptaLaClaveYExigeLaVersionVigente()
+        {
+            string vBase = BaseEmpresa(true);
+            long vId = Alta(NuevaEmpresa("Norte", vBase));
+            string vClave = Valor(vId, "password");
+
+            Empresa vCambio = NuevaEmpresa("Norte SA", vBase, "******");
+            vCambio.IdEmpresa = vId;
+            Assert.Empty(Modificar(vCambio, "Entidad"));
+            Assert.Equal("Norte SA", Escalar("SELECT Descripcion FROM Empresa WHERE IdEmpresa = " + vId));
+            Assert.Equal(1L, Escalar("SELECT VersionFila FROM Empresa WHERE IdEmpresa = " + vId));
+            Assert.Equal(vClave, Valor(vId, "password"));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Empresa" && m.Metodo == "Update");
+
+            Empresa vViejo = NuevaEmpresa("Norte Viejo", vBase, "otra");
+            vViejo.IdEmpresa = vId;
+            Assert.Equal(Constantes.GetDescripcion(9), Assert.Single(Modificar(vViejo, "Entidad")).Item1);
+
+            Empresa vNueva = NuevaEmpresa("Norte SA", vBase, "nueva");
+            vNueva.IdEmpresa = vId;
+            vNueva.VersionFila = 1;
+            Assert.Empty(Modificar(vNueva, "Entidad"));
+            Assert.Equal(new UtilesGenerales.Encriptar.CEncriptador().Encrypt("nueva"), Valor(vId, "password"));
+            Assert.Equal("Norte SA", Escalar("SELECT Descripcion FROM Empresa WHERE IdEmpresa = " + vId));
+        }
+
+        [Fact]
+        public void AgregarModificarYEliminarUsuariosDeLaEmpresa()
+        {
+            long vId = Alta(NuevaEmpresa("Norte", BaseEmpresa(true)));
+            long vAna = NuevoUsuario("ANA");
+            long vSystem = NuevoUsuario("SYSTEM");
+
+            Empresa vAgregar = new Empresa { IdEmpresa = vId };
+            vAgregar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vAna, EmpresaPrincipal = true });
+            Assert.Empty(Modificar(vAgregar, "AgregarUsuarios"));
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM EmpresaUsuario WHERE IdEmpresa = " + vId + " AND IdUsuario = " + vAna));
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM PermisoAccionSistemaExplotado WHERE IdEmpresa = " + vId + " AND IdUsuario = " + vAna + " AND ControladorPsig = '$AUSENCIA'"));
+
+            Empresa vSoloSystem = new Empresa { IdEmpresa = vId };
+            vSoloSystem.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vSystem });
+            Assert.Equal(SevenUtilidades.ConstantesUsuario.GetDescripcion(52), Assert.Single(Modificar(vSoloSystem, "AgregarUsuarios")).Item1);
+
+            using (var vComponente = Componente())
+            {
+                Assert.Equal(new[] { "ANA" }, vComponente.ObtenerUsuarios(vId).Select(u => u.UsuarioPsig).ToArray());
+                Assert.Equal(new[] { "ADMIN" }, vComponente.EmpresasGetUsuariosSinAsginar(vComponente.EmpresaGet(vId)).Select(u => u.UsuarioPsig).ToArray());
+                Assert.NotNull(vComponente.EmpresaUsuarioGet(vId, vAna));
+            }
+
+            Empresa vUrl = new Empresa { IdEmpresa = vId, Instalacion = new Instalacion { IdEmpresaGenerica = 1 } };
+            vUrl.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, URLInicial = "/inicio" });
+            Assert.Empty(Modificar(vUrl, "ModificarURLInicialEmpresaUsuario"));
+            Assert.Equal("/inicio", Escalar("SELECT URLInicial FROM EmpresaUsuario WHERE IdUsuario = " + vAna));
+
+            Empresa vCriterio = new Empresa { IdEmpresa = vId };
+            vCriterio.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, EmpresaPrincipal = true, CriterioAnteAusencia = false, URLInicial = "/inicio" });
+            Assert.Empty(Modificar(vCriterio, "ModificarEmpresaUsuario"));
+            Assert.Equal(0L, Escalar("SELECT CriterioAnteAusencia FROM EmpresaUsuario WHERE IdUsuario = " + vAna));
+            Assert.Equal(1L, Escalar("SELECT VersionFila FROM EmpresaUsuario WHERE IdUsuario = " + vAna));
+
+            Empresa vEliminar = new Empresa { IdEmpresa = vId };
+            vEliminar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vAna });
+            Assert.Empty(Modificar(vEliminar, "EliminarUsuarios"));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM EmpresaUsuario WHERE IdEmpresa = " + vId));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM PermisoAccionSistemaExplotado WHERE IdEmpresa = " + vId));
+        }
+
+        [Fact]
+        public void AgregarYEliminarActualizadoresDeLaEmpresa()
+        {
+            long vId = Alta(NuevaEmpresa("Norte", BaseEmpresa(true)));
+            Empresa vAgregar = new Empresa { IdEmpresa = vId };
+            vAgregar.ActualizadorXEmpresa.Add(new ActualizadorXEmpresa { IdEmpresa = vId, IdActualizador = 2 });
+            Assert.Empty(Modificar(vAgregar, "AgregarActualizador"));
+            using (var vComponente = Componente())
+            {
+                Empresa vEmpresa = vComponente.EmpresaGet(vId);
+                Assert.Equal(new[] { false, true }, vComponente.ActXEmpGet(vEmpresa).OrderBy(a => a.IdActualizador).Select(a => a.Seteado).ToArray());
+                Assert.Equal(2L, vComponente.EmpresaGetActualizador(-1, vId).Single().IdActualizador);
+                Assert.Single(vComponente.EmpresaGetActualizador(2, -1));
+            }
+            Empresa vEliminar = new Empresa { IdEmpresa = vId };
+            vEliminar.ActualizadorXEmpresa.Add(new ActualizadorXEmpresa { IdEmpresa = vId, IdActualizador = 2 });
+            Assert.Empty(Modificar(vEliminar, "EliminarActualizador"));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM ActualizadorXEmpresa"));
+        }
+
         public new void Dispose()
         {
             base.Dispose();

@@ -818,6 +818,7 @@ namespace SevenAuthComponente
 
             Empresa empresaOriginal;
             Boolean trabajabaEnSeven = false;
+            Int64 idEmpresaGenerica;
             try
             {
                 empresaOriginal = EmpresaGet(pEmpresa.IdEmpresa);
@@ -844,7 +845,7 @@ namespace SevenAuthComponente
                 {
                     throw new PsigException(ConstantesUsuario.GetDescripcion(105), 105);
                 }
-                Int64 idEmpresaGenerica = empresaOriginal.Instalacion.IdEmpresaGenerica;
+                idEmpresaGenerica = empresaOriginal.Instalacion.IdEmpresaGenerica;
                 mContexto.Entry(empresaOriginal).State = System.Data.Entity.EntityState.Detached;
             }
             catch (Exception ex)
@@ -869,7 +870,7 @@ namespace SevenAuthComponente
                 ComponenteParametroGlobalEmpresaUsuario woGestorParametrosGlobales = new ComponenteParametroGlobalEmpresaUsuario(mConnectionString);
                 ParametroGlobalEmpresaUsuario woTimeoutEjecucionPasajeAlmacenado;
                 if (!cambioCriterioGlobal)
-                    woTimeoutEjecucionPasajeAlmacenado = woGestorParametrosGlobales.ParametroGetPorNombre(empresaOriginal.Instalacion.IdEmpresaGenerica, "IntentosBloqueoRegistro");
+                    woTimeoutEjecucionPasajeAlmacenado = woGestorParametrosGlobales.ParametroGetPorNombre(idEmpresaGenerica, "IntentosBloqueoRegistro");
                 else
                 {
                     ComponenteInstalacion woGestorInstalacion = new ComponenteInstalacion(mConnectionString);
@@ -1778,7 +1779,7 @@ namespace SevenAuthComponente
                 List<long> idsUsuariosEnEmpresa = pEmpresa.EmpresaUsuario.Select(s => s.Usuario.IdUsuario).ToList();
                 return mContexto.Usuario.Where(us => !idsUsuariosEnEmpresa.Contains(us.IdUsuario) &&
                                                      us.UsuarioPsig.ToUpper() != "SYSTEM" && us.UsuarioPsig.ToUpper() != "$ACTU" &&
-                                                     us.InstalacionUsuario.Where(x => x.IdInstalacion == pEmpresa.IdInstalacion).FirstOrDefault() != null);
+                                                     us.InstalacionUsuario.Any(x => x.IdInstalacion == pEmpresa.IdInstalacion));
             }
             catch (ArgumentNullException ex)
             {
