@@ -252,6 +252,87 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM ActualizadorXEmpresa"));
         }
 
+        private object EscalarEmpresa(string pSql)
+        {
+            using (var vConexion = new SQLiteConnection("Data Source=" + mBases.Last()))
+            {
+                vConexion.Open();
+                return new SQLiteCommand(pSql, vConexion).ExecuteScalar();
+            }
+        }
+
+        private void AgregarUsuario(long pIdEmpresa, long pIdUsuario)
+        {
+            Empresa vAgregar = new Empresa { IdEmpresa = pIdEmpresa };
+            vAgregar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = pIdUsuario, EmpresaPrincipal = true });
+            Assert.Empty(Modificar(vAgregar, "AgregarUsuarios"));
+        }
+
+        [Fact]
+        public void CambiarElCriterioDeLaEmpresaReexplotaLosPermisos()
+        {
+            string vBase = BaseEmpresa(true);
+            long vId = Alta(NuevaEmpresa("Norte", vBase));
+            long vAna = NuevoUsuario("ANA");
+            AgregarUsuario(vId, vAna);
+            Assert.Equal(1L, Escalar("SELECT CriterioAuthAccionSistema FROM PermisoAccionSistemaExplotado WHERE ControladorPsig = '$AUSENCIA' AND IdUsuario = " + vAna));
+
+            Empresa vCambio = NuevaEmpresa("Norte", vBase, "******");
+            vCambio.IdEmpresa = vId;
+            vCambio.CriterioAnteAusencia = false;
+            Assert.Empty(Modificar(vCambio, "Entidad"));
+            Assert.Equal(0L, Escalar("SELECT CriterioAuthAccionSistema FROM PermisoAccionSistemaExplotado WHERE ControladorPsig = '$AUSENCIA' AND IdUsuario = " + vAna));
+            using (var vComponente = Componente())
+                Assert.Equal(Tuple.Create(false, false), vComponente.ObtenerPermisos(vAna, vId));
+        }
+
+        [Fact]
+        public void EmpresaQueTrabajaEnSevenExportaLosPermisosASuBase()
+        {
+            Empresa vEmpresa = NuevaEmpresa("Norte", BaseEmpresa(true));
+            vEmpresa.TrabajaEnSeven = true;
+            long vId = Alta(vEmpresa);
+            long vAna = NuevoUsuario("ANA");
+            AgregarUsuario(vId, vAna);
+            Assert.Equal(1L, EscalarEmpresa("SELECT criterioauthaccion FROM permisoaccionsistemaexplotado WHERE controladorpsig = '$AUSENCIA' AND idusuario = " + vAna));
+            Assert.Equal(0L, Escalar("SELECT (SELECT COUNT(*) FROM PermisoAccionSistemaLog) + (SELECT COUNT(*) FROM PermisoDatoLog) + (SELECT COUNT(*) FROM Semaforo)"));
+
+            Empresa vCriterio = new Empresa { IdEmpresa = vId };
+            vCriterio.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, EmpresaPrincipal = true, CriterioAnteAusencia = false });
+            Assert.Empty(Modificar(vCriterio, "ModificarEmpresaUsuario"));
+            Assert.Equal(0L, EscalarEmpresa("SELECT criterioauthaccion FROM permisoaccionsistemaexplotado WHERE controladorpsig = '$AUSENCIA' AND idusuario = " + vAna));
+            using (var vComponente = Componente())
+            {
+                var vPermisos = vComponente.ObtenerPermisosUsuario(vAna, vComponente.EmpresaGet(vId), -1);
+                Assert.Equal(new[] { "Ventas/Ver/False" }, vPermisos.Item1.Select(p => p.ControladorPsig + "/" + p.AccionPsig + "/" + p.CriterioAuthAccionSistema).ToArray());
+            }
+
+            Empresa vEliminar = new Empresa { IdEmpresa = vId };
+            vEliminar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vAna });
+            Assert.Empty(Modificar(vEliminar, "EliminarUsuarios"));
+            Assert.Equal(0L, EscalarEmpresa("SELECT COUNT(*) FROM permisoaccionsistemaexplotado"));
+            Assert.Equal(0L, Escalar("SELECT (SELECT COUNT(*) FROM PermisoAccionSistemaLog) + (SELECT COUNT(*) FROM Semaforo)"));
+        }
+
+        [Fact]
+        public void UnaExportacionFallidaDejaElSemaforoAlUsuarioQueActua()
+        {
+            Empresa vEmpresa = NuevaEmpresa("Norte", BaseEmpresa(true));
+            vEmpresa.TrabajaEnSeven = true;
+            long vId = Alta(vEmpresa);
+            long vAna = NuevoUsuario("ANA");
+            AgregarUsuario(vId, vAna);
+            EscalarEmpresa("DROP TABLE permisoaccionsistemaexplotado");
+
+            Empresa vEliminar = new Empresa { IdEmpresa = vId };
+            vEliminar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vAna });
+            Assert.Equal(Constantes.GetDescripcion(34), Assert.Single(Modificar(vEliminar, "EliminarUsuarios")).Item1);
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM EmpresaUsuario"));
+            Assert.Equal(mActuante.IdUsuario, Escalar("SELECT IdUsuario FROM Semaforo WHERE Codigo = 'Explotacion" + vId + "'"));
+            using (var vComponente = Componente())
+                Assert.True(vComponente.ValidarSiHayParaExportar(vComponente.EmpresaGet(vId)));
+        }
+
         public new void Dispose()
         {
             base.Dispose();

@@ -1477,7 +1477,7 @@ namespace SevenAuthComponente
                 {
                     trabajaEnSeven = empresaOriginal.TrabajaEnSeven;
                     var respuestaSemaforo = ManejoSemaforo.PuedoExplotar(empresaOriginal, mContexto,
-                                                                        pIdUsuario, mAssemblyLock);
+                                                                        Usuario.IdUsuario, mAssemblyLock);
                     if (!String.IsNullOrWhiteSpace(respuestaSemaforo))
                     {
                         pValidaciones.Add(new Tuple<String, Exception>(respuestaSemaforo, null));
