@@ -333,6 +333,56 @@ namespace SevenAuthComponente.Tests
                 Assert.True(vComponente.ValidarSiHayParaExportar(vComponente.EmpresaGet(vId)));
         }
 
+        [Fact]
+        public void LeerEmpresasYSusValoresDeConexion()
+        {
+            string vClave = new UtilesGenerales.Encriptar.CEncriptador().Encrypt("clave");
+            Ejecutar("INSERT INTO AtributosConexion (Nombre, Tipo, Encriptado) VALUES ('server', 1, 0);" +
+                     "INSERT INTO Empresa (IdEmpresa, Descripcion, Proveedor, CriterioAnteAusencia, CriterioAnteContradiccion, TrabajaBD, TrabajaEnSeven, IdInstalacion, OrigenODBC) VALUES " +
+                     "(10, 'Pg', 'Npgsql', 0, 0, 0, 0, 1, NULL), (11, 'Odbc A', 'System.Data.SQLite', 0, 0, 0, 0, 1, 'PSIG'), (12, 'Odbc B', 'System.Data.SQLite', 0, 0, 0, 0, 1, 'PSIG');" +
+                     "INSERT INTO EmpresaAtributosConexion (IdEmpresa, IdAtributoConexion, Valor) SELECT 10, IdAtributoConexion, CASE Nombre " +
+                     "WHEN 'server' THEN 'srv:5432' WHEN 'user id' THEN 'pg' WHEN 'password' THEN '" + vClave + "' WHEN 'BaseDatos' THEN 'ventas' WHEN 'Instancia' THEN 'srv:5432' " +
+                     "WHEN 'Servidor' THEN 'dbl:1521' WHEN 'DLLS_CLIENTE' THEN 'cli' WHEN 'VERSION_PSIG' THEN '6.0' WHEN 'CODIGO_EMPRESA' THEN 'V1' WHEN 'AdministradorDblink' THEN 'adm' END " +
+                     "FROM AtributosConexion WHERE Nombre IN ('server', 'user id', 'password', 'BaseDatos', 'Instancia', 'Servidor', 'DLLS_CLIENTE', 'VERSION_PSIG', 'CODIGO_EMPRESA', 'AdministradorDblink');" +
+                     "INSERT INTO RolEmpresa (IdEmpresa, NombreRol) VALUES (10, 'Ventas');" +
+                     "INSERT INTO EmpresaUsuario (IdEmpresa, IdUsuario, EmpresaPrincipal) VALUES (12, " + mActuante.IdUsuario + ", 1);");
+            using (var vComponente = Componente())
+            {
+                Empresa vPg = vComponente.EmpresaGet("srv", "5432", "Npgsql", "ventas");
+                Assert.Equal(10L, vPg.IdEmpresa);
+                Assert.Null(vComponente.EmpresaGet("srv", "5433", "Npgsql", "ventas"));
+                Assert.Equal("clave", vComponente.EmpresaGetPassword(vPg, true));
+                Assert.Equal(vClave, vComponente.EmpresaGetPassword(vPg, false));
+                Assert.Equal(new[] { "srv:5432", "srv", "5432", "pg", "ventas", "dbl:1521", "dbl:1521", "dbl", "", "cli", "6.0", "POSTGRES", "V1", "adm" },
+                    new[] { vComponente.EmpresaGetServidorBD(vPg), vComponente.EmpresaGetServidorBDSinPuerto(vPg), vComponente.EmpresaGetPuerto(vPg), vComponente.EmpresaGetUsuario(vPg),
+                            vComponente.EmpresaGetBaseDeDatos(vPg), vComponente.EmpresaGetServidorPuertoDblink(vPg), vComponente.EmpresaGetServidorDblink(vPg), vComponente.GetServidorSinPuertoDblink(vPg),
+                            vComponente.EmpresaGetPuertoDblink(vPg), vComponente.EmpresaGetDLLClienteDblink(vPg), vComponente.EmpresaGetVersionPSIGDblink(vPg), vComponente.EmpresaGetMotorPSIGDblink(vPg),
+                            vComponente.EmpresaGetCodigoEmpresaGDblink(vPg), vComponente.EmpresaGetAdministradorDblink(vPg) });
+                Assert.Equal(200, Assert.Throws<PsigException>(() => vComponente.EmpresaGetPassword(vComponente.EmpresaGet(11), true)).Codigo);
+
+                Assert.Equal(new[] { "Genérica", "Odbc A", "Odbc B", "Pg" }, vComponente.EmpresaGetAll().Select(e => e.Descripcion).ToArray());
+                Assert.Equal(new[] { 12L, 11L, 10L, 1L }, vComponente.EmpresaGetAll(e => -e.IdEmpresa).Select(e => e.IdEmpresa).ToArray());
+                Assert.Equal(new[] { "Odbc A", "Odbc B", "Pg" }, vComponente.EmpresaGetAllNoGenericas().Select(e => e.Descripcion).ToArray());
+                Assert.Equal(new[] { "PSIG" }, vComponente.GetAllEmpresasODBC().ToArray());
+                Usuario vActuante = vComponente.EmpresaUsuarioGet(12, mActuante.IdUsuario).Usuario;
+                Assert.Equal(new[] { "Odbc B" }, vComponente.EmpresaGetAll(vActuante).Select(e => e.Descripcion).ToArray());
+                Assert.Equal(new[] { "Ventas" }, vComponente.EmpresaGetRoles(10).Select(r => r.NombreRol).ToArray());
+                Assert.Equal("ventas", vComponente.EmpresaAtributoConexionGet(10, vPg.EmpresaAtributosConexion.Single(a => a.AtributosConexion.Nombre == "BaseDatos").IdAtributoConexion).Valor);
+                Assert.Equal(10, vComponente.GetAllValor().Count);
+                Assert.Equal(new[] { "System.Data.SQLite" }, vComponente.ConexionGetAll().Select(c => c.Proveedor).ToArray());
+
+                Empresa vOdbc = vComponente.EmpresaGet(11);
+                vComponente.ObtenerConexionStringProveedor(vOdbc);
+                Assert.Equal("Data Source=", vOdbc.Conexion.ConexionString);
+            }
+            using (var vComponente = new ComponenteEmpresaAtributosConexion(ConnectionString))
+            {
+                long vIdBase = (long)Escalar("SELECT IdAtributoConexion FROM AtributosConexion WHERE Nombre = 'BaseDatos'");
+                Assert.Equal("ventas", vComponente.EmpresaAtributosConexionGet(10, vIdBase).Valor);
+                Assert.Null(vComponente.EmpresaAtributosConexionGet(11, vIdBase));
+            }
+        }
+
         public new void Dispose()
         {
             base.Dispose();
