@@ -383,6 +383,60 @@ namespace SevenAuthComponente.Tests
             }
         }
 
+        private List<Tuple<string, Exception>> Eliminar(long pIdEmpresa)
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+                vComponente.Delete(vComponente.EmpresaGet(pIdEmpresa), vValidaciones, "Prueba");
+            return vValidaciones;
+        }
+
+        [Fact]
+        public void EliminarEmpresaSeRechazaConRolesOUsuariosYSinoBorraLoQueCuelga()
+        {
+            long vId = Alta(NuevaEmpresa("Norte", BaseEmpresa(true)));
+            Ejecutar("INSERT INTO RolEmpresa (IdRolEmpresa, IdEmpresa, NombreRol) VALUES (7, " + vId + ", 'Ventas');");
+            Assert.Equal(string.Format(SevenUtilidades.ConstantesEmpresa.GetDescripcion(7), Constantes.GetDescripcion(402)), Assert.Single(Eliminar(vId)).Item1);
+            Ejecutar("DELETE FROM RolEmpresa; INSERT INTO EmpresaUsuario (IdEmpresa, IdUsuario, EmpresaPrincipal) VALUES (" + vId + ", " + mActuante.IdUsuario + ", 1);");
+            Assert.Equal(string.Format(SevenUtilidades.ConstantesEmpresa.GetDescripcion(7), Constantes.GetDescripcion(400)), Assert.Single(Eliminar(vId)).Item1);
+            Ejecutar("DELETE FROM EmpresaUsuario;");
+
+            Empresa vActualizador = new Empresa { IdEmpresa = vId };
+            vActualizador.ActualizadorXEmpresa.Add(new ActualizadorXEmpresa { IdEmpresa = vId, IdActualizador = 1 });
+            Assert.Empty(Modificar(vActualizador, "AgregarActualizador"));
+            string vDe = vId + ", ";
+            Ejecutar("INSERT INTO ServidoresActualizadores (IdServidoresActualizadores, IP, NombreMaquina) VALUES (1, '10.0.0.1', 'srv');" +
+                     "INSERT INTO EmpresaActualizador (IdEmpresa, IdActualizador, IdServidoresActualizadores, EstadoLogico, NotificacionCambioEstado) VALUES (" + vDe + "1, 1, 0, 0);" +
+                     "INSERT INTO Condicion (IdCondicion, Codigo) VALUES (1, 'C');" +
+                     "INSERT INTO TipoMensajeCanal (IdTipoMensajeCanal, IdTipoMensaje, IdEmpresa) VALUES (1, 1, " + vId + ");" +
+                     "INSERT INTO TipoMensajeCanalCondicion (IdTipoMensajeCanalCondicion, IdTipoMensajeCanal, IdCondicion) VALUES (1, 1, 1);" +
+                     "INSERT INTO TipoMensajeCanalCondicionValor (IdTipoMensajeCanalCondicion, Variable, Valor) VALUES (1, 'v', 'x');" +
+                     "INSERT INTO MensajeGenerado (IdMensajeGenerado, IdEmpresa, IdCanal) VALUES (1, " + vDe + "1);" +
+                     "INSERT INTO MensajeGeneradoValor (IdMensajeGenerado, IdCanalMetadata, Valor) VALUES (1, 1, 'x');" +
+                     "INSERT INTO MensajeGeneradoCola (IdMensajeGenerado) VALUES (1);" +
+                     "INSERT INTO MensajeGeneradoPsig (IdMensajeGeneradoPsig, IdEmpresa, IdSesion, IdUsuario, FechaHora) VALUES (1, " + vDe + "1, 1, '2026-01-01');" +
+                     "INSERT INTO MensajeGeneradoPsigCola (IdMensajeGeneradoPsig) VALUES (1);" +
+                     "INSERT INTO Menu (Codigo, IdEmpresa) VALUES ('M', " + vId + ");" +
+                     "INSERT INTO Padnom (Codigo, IdEmpresa) VALUES ('P', " + vId + ");" +
+                     "INSERT INTO ParametroGlobalEmpresaUsuario (IdParametroGlobal, IdEmpresa, Valor) VALUES (1, " + vId + ", 'x');");
+            Assert.Empty(Eliminar(vId));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Empresa" && m.Metodo == "Delete");
+            Assert.Equal(0L, Escalar("SELECT (SELECT COUNT(*) FROM Empresa WHERE IdEmpresa = " + vId + ") + (SELECT COUNT(*) FROM EmpresaAtributosConexion) + (SELECT COUNT(*) FROM CanalEmpresa)" +
+                                     " + (SELECT COUNT(*) FROM ActualizadorXEmpresa) + (SELECT COUNT(*) FROM EmpresaActualizador) + (SELECT COUNT(*) FROM TipoMensajeCanal) + (SELECT COUNT(*) FROM TipoMensajeCanalCondicion)" +
+                                     " + (SELECT COUNT(*) FROM TipoMensajeCanalCondicionValor) + (SELECT COUNT(*) FROM MensajeGenerado) + (SELECT COUNT(*) FROM MensajeGeneradoValor) + (SELECT COUNT(*) FROM MensajeGeneradoCola)" +
+                                     " + (SELECT COUNT(*) FROM MensajeGeneradoPsig) + (SELECT COUNT(*) FROM MensajeGeneradoPsigCola) + (SELECT COUNT(*) FROM Menu) + (SELECT COUNT(*) FROM Padnom) + (SELECT COUNT(*) FROM ParametroGlobalEmpresaUsuario)"));
+        }
+
+        [Fact]
+        public void EliminarUnAtributoDeConexionDeLaEmpresa()
+        {
+            long vId = Alta(NuevaEmpresa("Norte", BaseEmpresa(true)));
+            using (var vComponente = Componente())
+                vComponente.EmpresaAtributoConexionDelete((int)Atributo("password").IdAtributoConexion, (int)vId);
+            Assert.Null(Valor(vId, "password"));
+            Assert.NotNull(Valor(vId, "Database"));
+        }
+
         public new void Dispose()
         {
             base.Dispose();
