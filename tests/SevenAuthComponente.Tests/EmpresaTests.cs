@@ -437,6 +437,59 @@ namespace SevenAuthComponente.Tests
             Assert.NotNull(Valor(vId, "Database"));
         }
 
+        [Fact]
+        public void ExportarLosPermisosPendientesALaBaseDeLaEmpresa()
+        {
+            Empresa vEmpresa = NuevaEmpresa("Norte", BaseEmpresa(true));
+            vEmpresa.TrabajaEnSeven = true;
+            long vId = Alta(vEmpresa);
+            Ejecutar("INSERT INTO PermisoAccionSistemaLog (IdEmpresa, IdUsuario, IdAccionSistema, ControladorPsig, AccionPsig, CriterioAuthAccionSistema, AccionLog) VALUES " +
+                     "(" + vId + ", 5, 1, 'Ventas', 'Ver', 1, 1), (" + vId + ", 5, 2, 'Ventas', 'Borrar', 1, 1);" +
+                     "INSERT INTO PermisoDatoLog (IdEmpresa, IdUsuario, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo, AccionLog) VALUES " +
+                     "(" + vId + ", 5, 'CLI', 'Ver', '$TODOS', 1, 1, 1), (1, 5, 'CLI', 'Ver', 'otra empresa', 1, 1, 1);");
+            EscalarEmpresa("INSERT INTO permisoaccionsistemaexplotado (idusuario, idaccionsistema, controladorpsig, accionpsig, criterioauthaccion) VALUES (5, 3, 'Compras', 'Ver', 1)");
+            Ejecutar("INSERT INTO PermisoAccionSistemaLog (IdEmpresa, IdUsuario, IdAccionSistema, ControladorPsig, AccionPsig, CriterioAuthAccionSistema, AccionLog) VALUES (" + vId + ", 5, 3, 'Compras', 'Ver', 0, 2);");
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            using (var vComponente = Componente())
+            {
+                Empresa vNorte = vComponente.EmpresaGet(vId);
+                Assert.True(vComponente.ValidarSiHayParaExportar(vNorte));
+                vComponente.ExportarPermisosAEmpresa(vNorte, true, true, vValidaciones);
+                Assert.Empty(vValidaciones);
+                Assert.False(vComponente.ValidarSiHayParaExportar(vNorte));
+            }
+            Assert.Equal("Ventas/Borrar,Ventas/Ver", EscalarEmpresa("SELECT group_concat(controladorpsig || '/' || accionpsig) FROM (SELECT * FROM permisoaccionsistemaexplotado ORDER BY accionpsig)"));
+            Assert.Equal("CLI/Ver/$TODOS", EscalarEmpresa("SELECT group_concat(entidadcodigo || '/' || accion || '/' || valor) FROM permisodatoexplotado"));
+            Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM PermisoDatoLog WHERE IdEmpresa = 1"));
+        }
+
+        [Fact]
+        public void PermisosDelUsuarioEnUnaEmpresaDesdeLaBaseDelSistema()
+        {
+            long vId = Alta(NuevaEmpresa("Norte", BaseEmpresa(true)));
+            long vAna = NuevoUsuario("ANA");
+            string vUsuEmp = vAna + ", " + vId;
+            Ejecutar("INSERT INTO Entidad (IdEntidad, Codigo) VALUES (1, 'CLI'), (2, 'PRO');" +
+                     "INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VALUES (1, 1, 'Ver', 1), (2, 1, 'Borrar', 2), (3, 2, 'Ver', 1);" +
+                     "INSERT INTO RolEmpresa (IdRolEmpresa, IdEmpresa, NombreRol) VALUES (1, " + vId + ", 'Ventas');" +
+                     "INSERT INTO RolEmpresaUsuario (IdUsuario, IdRolEmpresa, EsBase) VALUES (" + vAna + ", 1, 0);" +
+                     "INSERT INTO AccionEntidadRolEmpresa (IdAccionEntidadRolEmpresa, IdRolEmpresa, IdAccionEntidad, CriterioAuthPositivo) VALUES (1, 1, 1, 1);" +
+                     "INSERT INTO AccionEntidadRolEmpresaDato (IdAccionEntidadRolEmpresa, Valor, CriterioAuthPositivo) VALUES (1, 'A1', 0);" +
+                     "INSERT INTO PermisoAccionSistemaExplotado (IdUsuario, IdEmpresa, IdAccionSistema, ControladorPsig, AccionPsig, CriterioAuthAccionSistema) VALUES (" + vUsuEmp + ", 0, '$AUSENCIA', '$AUSENCIA', 1);" +
+                     "INSERT INTO PermisoDatoExplotado (IdUsuario, IdEmpresa, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo) VALUES (" + vUsuEmp + ", 'CLI', 'Ver', '$TODOS', 1, 1);");
+            using (var vComponente = Componente())
+            {
+                Assert.Equal(new[] { "CLI" }, vComponente.ObtenerListaEntidadesUsuarioEmpresa(vAna, vId).Select(e => e.Codigo).ToArray());
+                Assert.Equal(new[] { "Ventas/Ver/False", "Ventas/Borrar/" }, vComponente.ObtenerDetallesDePermisosSobreUnDato(vId, vAna, 1, "A1").Select(t => t.Item1.NombreRol + "/" + t.Item2 + "/" + t.Item3).ToArray());
+                Assert.Equal("Ventas/Ver/True", vComponente.ObtenerDetallesDePermisosSobreUnDato(vId, vAna, 1, "B2").Select(t => t.Item1.NombreRol + "/" + t.Item2 + "/" + t.Item3).First());
+
+                var vPermisos = vComponente.ObtenerPermisosUsuario(vAna, vComponente.EmpresaGet(vId), -1);
+                Assert.Equal(new[] { "Ventas/Ver/True" }, vPermisos.Item1.Select(p => p.ControladorPsig + "/" + p.AccionPsig + "/" + p.CriterioAuthAccionSistema).ToArray());
+                Assert.Equal(new[] { "$TODOS/True", "A1/True" }, vPermisos.Item2.Select(p => p.Valor + "/" + p.CriterioAuthPositivo).ToArray());
+                Assert.Equal("CLI", vPermisos.Item4.Codigo);
+            }
+        }
+
         public new void Dispose()
         {
             base.Dispose();
