@@ -497,4 +497,91 @@ namespace SevenAuthComponente.Tests
                 File.Delete(vBase);
         }
     }
+
+    public class AtributosConexionTests : BaseDeDatos
+    {
+        private ComponenteAtributosConexion Componente()
+        {
+            return new ComponenteAtributosConexion(ConnectionString) { Notificacion = Notificacion };
+        }
+
+        [Fact]
+        public void LeerElCatalogoDeAtributos()
+        {
+            using (var vComponente = Componente())
+            {
+                Assert.Contains("Database", vComponente.AtributosConexionGetAllNombre());
+                AtributosConexion vClave = vComponente.AtributosConexionGet("PASSWORD");
+                Assert.True(vClave.Encriptado);
+                Assert.Equal("password", vComponente.AtributosConexionGet(vClave.IdAtributoConexion).Nombre);
+                Assert.True(vComponente.AtributoConexionExiste((int)vClave.IdAtributoConexion));
+                Assert.False(vComponente.AtributoConexionExiste(999));
+                var vIds = vComponente.AtributosConexionGetAll().Select(a => a.IdAtributoConexion).ToList();
+                Assert.Equal(vIds.OrderBy(i => i), vIds);
+            }
+        }
+
+        [Fact]
+        public void AltaModificacionYBajaDeUnAtributoYRechazoSiUnaEmpresaLoUsa()
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            long vId;
+            using (var vComponente = Componente())
+                vId = vComponente.Insert(new AtributosConexion { Nombre = "server", Tipo = 1 }, vValidaciones, "Prueba").IdAtributoConexion;
+            using (var vComponente = Componente())
+                vComponente.Update(new AtributosConexion { IdAtributoConexion = vId, Nombre = "host", Tipo = 1, Encriptado = true }, vValidaciones, "Entidad");
+            Assert.Empty(vValidaciones);
+            Assert.Equal("host/1", Escalar("SELECT Nombre || '/' || Encriptado FROM AtributosConexion WHERE IdAtributoConexion = " + vId));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "AtributosConexion" && m.Metodo == "Update");
+
+            Ejecutar("INSERT INTO EmpresaAtributosConexion (IdEmpresa, IdAtributoConexion, Valor) VALUES (1, " + vId + ", 'x');");
+            using (var vComponente = Componente())
+                Assert.Equal(313, Assert.Throws<PsigException>(() => vComponente.Delete(vComponente.AtributosConexionGet(vId), vValidaciones, "Prueba")).Codigo);
+            Ejecutar("DELETE FROM EmpresaAtributosConexion;");
+            using (var vComponente = Componente())
+                vComponente.Delete(vComponente.AtributosConexionGet(vId), vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM AtributosConexion WHERE IdAtributoConexion = " + vId));
+        }
+    }
+
+    public class ServidoresTests : BaseDeDatos
+    {
+        private ComponenteServidores Componente()
+        {
+            return new ComponenteServidores(ConnectionString) { Notificacion = Notificacion };
+        }
+
+        [Fact]
+        public void AltaLecturaModificacionYBajaDeServidores()
+        {
+            var vValidaciones = new List<Tuple<string, Exception>>();
+            long vId;
+            using (var vComponente = Componente())
+                vId = vComponente.Insert(new ServidoresActualizadores { IP = "10.0.0.1", NombreMaquina = "srv uno" }, vValidaciones, "Prueba").IdServidoresActualizadores;
+            Assert.Empty(vValidaciones);
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "ServidoresActualizadores" && m.Metodo == "Insert");
+            using (var vComponente = Componente())
+            {
+                Assert.Equal("srv uno", vComponente.ServidorGet(vId).NombreMaquina);
+                Assert.Equal(vId, vComponente.ServidorGetIP("10.0.0.1").IdServidoresActualizadores);
+                Assert.Equal(vId, vComponente.ServidorGetIpMaq("10.0.0.1 - srvuno").IdServidoresActualizadores);
+                Assert.Single(vComponente.ServidoresGetAll());
+            }
+
+            using (var vComponente = Componente())
+                vComponente.Update(new ServidoresActualizadores { IdServidoresActualizadores = vId, IP = "10.0.0.2", NombreMaquina = "srv" }, vValidaciones, "Entidad");
+            Assert.Empty(vValidaciones);
+            using (var vComponente = Componente())
+                vComponente.Update(new ServidoresActualizadores { IdServidoresActualizadores = vId, IP = "10.0.0.3", NombreMaquina = "srv" }, vValidaciones, "Entidad");
+            Assert.Equal(SevenUtilidades.ConstantesServidoresActualizadores.GetDescripcion(9), Assert.Single(vValidaciones).Item1);
+            Assert.Equal("10.0.0.2/1", Escalar("SELECT IP || '/' || VersionFila FROM ServidoresActualizadores"));
+
+            vValidaciones.Clear();
+            using (var vComponente = Componente())
+                vComponente.Delete(vComponente.ServidorGet(vId), vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM ServidoresActualizadores"));
+        }
+    }
 }

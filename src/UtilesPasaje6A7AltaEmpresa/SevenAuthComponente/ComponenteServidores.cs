@@ -223,6 +223,7 @@ namespace SevenAuthComponente
                 LoadAssemblyLock();
 
                 mContexto.Database.UseTransaction(transaction);
+                mContexto.ServidoresActualizadores.Add(pObjeto);
 
                 try
                 {
@@ -233,6 +234,7 @@ namespace SevenAuthComponente
                     throw new PsigException(ConstantesServidoresActualizadores.GetDescripcion(ex.Codigo), ex, ex.Codigo);
                 }
 
+                transaction.Commit();
                 return pObjeto;
 
             }
