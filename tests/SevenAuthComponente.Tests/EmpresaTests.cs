@@ -90,7 +90,10 @@ namespace SevenAuthComponente.Tests
         public void AltaDeEmpresaConSusAtributos()
         {
             string vBase = BaseEmpresa(true);
-            long vId = Alta(NuevaEmpresa("Norte", vBase));
+            Empresa vEmpresa = NuevaEmpresa("Norte", vBase);
+            AtributosConexion vAtributoClave = vEmpresa.EmpresaAtributosConexion.Last().AtributosConexion;
+            long vId = Alta(vEmpresa);
+            Assert.True(vAtributoClave.Encriptado);
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Empresa" && m.Metodo == "Insert");
             Assert.Equal(vBase, Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = 'Database' AND e.IdEmpresa = " + vId));
             Assert.Equal(new UtilesGenerales.Encriptar.CEncriptador().Encrypt("secreta"), Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = 'password' AND e.IdEmpresa = " + vId));

@@ -576,6 +576,7 @@ namespace SevenAuthComponente
             try
             {
                 Empresa empresaCopy = pEmpresa.ShallowCopy();
+                empresaCopy.EmpresaAtributosConexion = pEmpresa.EmpresaAtributosConexion.Select(eac => new EmpresaAtributosConexion { Valor = eac.Valor, AtributosConexion = new AtributosConexion { IdAtributoConexion = eac.AtributosConexion.IdAtributoConexion, Nombre = eac.AtributosConexion.Nombre, Tipo = eac.AtributosConexion.Tipo, Encriptado = eac.AtributosConexion.Encriptado } }).ToList();
 
                 foreach (EmpresaAtributosConexion atributo in empresaCopy.EmpresaAtributosConexion.Where(eac => eac.AtributosConexion.Encriptado).ToList())
                 {
