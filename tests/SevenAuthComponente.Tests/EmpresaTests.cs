@@ -179,7 +179,8 @@ namespace SevenAuthComponente.Tests
             Assert.Equal("Norte SA", Escalar("SELECT Descripcion FROM Empresa WHERE IdEmpresa = " + vId));
             Assert.Equal(1L, Escalar("SELECT VersionFila FROM Empresa WHERE IdEmpresa = " + vId));
             Assert.Equal(vClave, Valor(vId, "password"));
-            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Empresa" && m.Metodo == "Update");
+            var vCampo = Notificacion.Recibidas.Single(m => m.Entidad == "Empresa" && m.Metodo == "Update").Campos.Single(c => c.Nombre == "Descripcion");
+            Assert.Equal("Norte/Norte SA", vCampo.ValorAnterior + "/" + vCampo.ValorNuevo);
 
             Empresa vViejo = NuevaEmpresa("Norte Viejo", vBase, "otra");
             vViejo.IdEmpresa = vId;
@@ -235,13 +236,20 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM PermisoAccionSistemaExplotado WHERE IdEmpresa = " + vId));
         }
 
+        private void AgregarActualizador(long pIdEmpresa, long pIdActualizador)
+        {
+            Empresa vAgregar = new Empresa { IdEmpresa = pIdEmpresa };
+            using (var vComponente = Componente())
+                vAgregar.ActualizadorXEmpresa.Add(vComponente.ActXEmpGet(vComponente.EmpresaGet(pIdEmpresa)).Single(a => a.IdActualizador == pIdActualizador));
+            Assert.Empty(Modificar(vAgregar, "AgregarActualizador"));
+        }
+
         [Fact]
         public void AgregarYEliminarActualizadoresDeLaEmpresa()
         {
             long vId = Alta(NuevaEmpresa("Norte", BaseEmpresa(true)));
-            Empresa vAgregar = new Empresa { IdEmpresa = vId };
-            vAgregar.ActualizadorXEmpresa.Add(new ActualizadorXEmpresa { IdEmpresa = vId, IdActualizador = 2 });
-            Assert.Empty(Modificar(vAgregar, "AgregarActualizador"));
+            AgregarActualizador(vId, 2);
+            Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM Actualizador"));
             using (var vComponente = Componente())
             {
                 Empresa vEmpresa = vComponente.EmpresaGet(vId);
@@ -404,9 +412,7 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(string.Format(SevenUtilidades.ConstantesEmpresa.GetDescripcion(7), Constantes.GetDescripcion(400)), Assert.Single(Eliminar(vId)).Item1);
             Ejecutar("DELETE FROM EmpresaUsuario;");
 
-            Empresa vActualizador = new Empresa { IdEmpresa = vId };
-            vActualizador.ActualizadorXEmpresa.Add(new ActualizadorXEmpresa { IdEmpresa = vId, IdActualizador = 1 });
-            Assert.Empty(Modificar(vActualizador, "AgregarActualizador"));
+            AgregarActualizador(vId, 1);
             string vDe = vId + ", ";
             Ejecutar("INSERT INTO ServidoresActualizadores (IdServidoresActualizadores, IP, NombreMaquina) VALUES (1, '10.0.0.1', 'srv');" +
                      "INSERT INTO EmpresaActualizador (IdEmpresa, IdActualizador, IdServidoresActualizadores, EstadoLogico, NotificacionCambioEstado) VALUES (" + vDe + "1, 1, 0, 0);" +

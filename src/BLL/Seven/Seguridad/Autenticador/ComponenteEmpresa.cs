@@ -941,9 +941,9 @@ namespace SevenAuthComponente
                                     {
                                         try
                                         {
-                                            mAssemblyLock.SaveChanges(mContexto);
-                                            
                                             CargarDatosEntidadADiccionario(woEmpresaLock, Metodos.Update, pDiccionario, pPrograma);
+                                            
+                                            mAssemblyLock.SaveChanges(mContexto);
                                            
                                             
                                         }
@@ -1397,6 +1397,7 @@ namespace SevenAuthComponente
                 {
                     if (AxE != null)
                     {
+                        mContexto.Actualizador.Attach(AxE.Actualizador);
                         mContexto.ActualizadorXEmpresa.Add(AxE);
 
                         try
