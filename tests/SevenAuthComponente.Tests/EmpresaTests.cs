@@ -308,14 +308,23 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(1L, EscalarEmpresa("SELECT criterioauthaccion FROM permisoaccionsistemaexplotado WHERE controladorpsig = '$AUSENCIA' AND idusuario = " + vAna));
             Assert.Equal(0L, Escalar("SELECT (SELECT COUNT(*) FROM PermisoAccionSistemaLog) + (SELECT COUNT(*) FROM PermisoDatoLog) + (SELECT COUNT(*) FROM Semaforo)"));
 
-            Empresa vCriterio = new Empresa { IdEmpresa = vId };
-            vCriterio.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, EmpresaPrincipal = true, CriterioAnteAusencia = false });
-            Assert.Empty(Modificar(vCriterio, "ModificarEmpresaUsuario"));
+            Empresa vCambio = NuevaEmpresa("Norte", vEmpresa.EmpresaAtributosConexion.First().Valor, "******");
+            vCambio.IdEmpresa = vId;
+            vCambio.TrabajaEnSeven = true;
+            Assert.Empty(Modificar(vCambio, "Entidad"));
+            Assert.Equal(1L, EscalarEmpresa("SELECT criterioauthaccion FROM permisoaccionsistemaexplotado WHERE controladorpsig = '$AUSENCIA' AND idusuario = " + vAna));
+            vCambio.CriterioAnteAusencia = false;
+            Assert.Empty(Modificar(vCambio, "Entidad"));
             Assert.Equal(0L, EscalarEmpresa("SELECT criterioauthaccion FROM permisoaccionsistemaexplotado WHERE controladorpsig = '$AUSENCIA' AND idusuario = " + vAna));
+
+            Empresa vCriterio = new Empresa { IdEmpresa = vId };
+            vCriterio.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, EmpresaPrincipal = true, CriterioAnteAusencia = true });
+            Assert.Empty(Modificar(vCriterio, "ModificarEmpresaUsuario"));
+            Assert.Equal(1L, EscalarEmpresa("SELECT criterioauthaccion FROM permisoaccionsistemaexplotado WHERE controladorpsig = '$AUSENCIA' AND idusuario = " + vAna));
             using (var vComponente = Componente())
             {
                 var vPermisos = vComponente.ObtenerPermisosUsuario(vAna, vComponente.EmpresaGet(vId), -1);
-                Assert.Equal(new[] { "Ventas/Ver/False" }, vPermisos.Item1.Select(p => p.ControladorPsig + "/" + p.AccionPsig + "/" + p.CriterioAuthAccionSistema).ToArray());
+                Assert.Equal(new[] { "Ventas/Ver/True" }, vPermisos.Item1.Select(p => p.ControladorPsig + "/" + p.AccionPsig + "/" + p.CriterioAuthAccionSistema).ToArray());
             }
 
             Empresa vEliminar = new Empresa { IdEmpresa = vId };
@@ -497,6 +506,25 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(new[] { "$TODOS/True", "A1/True" }, vPermisos.Item2.Select(p => p.Valor + "/" + p.CriterioAuthPositivo).ToArray());
                 Assert.Equal("CLI", vPermisos.Item4.Codigo);
             }
+        }
+
+        [Fact]
+        public void CambiarLaInstalacionQuitaLosUsuariosQueNoEstanEnLaNueva()
+        {
+            string vBase = BaseEmpresa(true);
+            long vId = Alta(NuevaEmpresa("Norte", vBase));
+            long vAna = NuevoUsuario("ANA");
+            AgregarUsuario(vId, vAna);
+            AgregarUsuario(vId, mActuante.IdUsuario);
+            Ejecutar("INSERT INTO Instalacion (IdInstalacion, Descripcion, IdEmpresaGenerica) VALUES (2, 'Otra', 1); INSERT INTO InstalacionUsuario (IdInstalacion, IdUsuario) VALUES (2, " + mActuante.IdUsuario + ");");
+
+            Empresa vCambio = NuevaEmpresa("Norte", vBase, "******");
+            vCambio.IdEmpresa = vId;
+            vCambio.IdInstalacion = 2;
+            Assert.Empty(Modificar(vCambio, "Entidad"));
+            Assert.Equal(2L, Escalar("SELECT IdInstalacion FROM Empresa WHERE IdEmpresa = " + vId));
+            Assert.Equal(mActuante.IdUsuario.ToString(), Escalar("SELECT group_concat(IdUsuario) FROM EmpresaUsuario"));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM PermisoAccionSistemaExplotado WHERE IdUsuario = " + vAna));
         }
 
         public new void Dispose()
