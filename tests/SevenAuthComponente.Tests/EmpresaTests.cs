@@ -205,6 +205,7 @@ namespace SevenAuthComponente.Tests
             vAgregar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vAna, EmpresaPrincipal = true });
             Assert.Empty(Modificar(vAgregar, "AgregarUsuarios"));
             Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM EmpresaUsuario WHERE IdEmpresa = " + vId + " AND IdUsuario = " + vAna));
+            Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "EmpresaUsuario" && m.Metodo == "Insert" && m.Clave == "IdEmpresa=" + vId + ";IdUsuario=" + vAna);
             Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM PermisoAccionSistemaExplotado WHERE IdEmpresa = " + vId + " AND IdUsuario = " + vAna + " AND ControladorPsig = '$AUSENCIA'"));
 
             Empresa vSoloSystem = new Empresa { IdEmpresa = vId };
@@ -228,6 +229,12 @@ namespace SevenAuthComponente.Tests
             Assert.Empty(Modificar(vCriterio, "ModificarEmpresaUsuario"));
             Assert.Equal(0L, Escalar("SELECT CriterioAnteAusencia FROM EmpresaUsuario WHERE IdUsuario = " + vAna));
             Assert.Equal(1L, Escalar("SELECT VersionFila FROM EmpresaUsuario WHERE IdUsuario = " + vAna));
+            Empresa vViejo = new Empresa { IdEmpresa = vId };
+            vViejo.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, EmpresaPrincipal = true });
+            Assert.Equal(Constantes.GetDescripcion(9), Assert.Single(Modificar(vViejo, "ModificarEmpresaUsuario")).Item1);
+            Empresa vSinPrincipal = new Empresa { IdEmpresa = vId };
+            vSinPrincipal.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = vId, IdUsuario = vAna, EmpresaPrincipal = false, VersionFila = 1 });
+            Assert.Equal(4, Assert.Throws<PsigException>(() => Modificar(vSinPrincipal, "ModificarEmpresaUsuario")).Codigo);
 
             Empresa vEliminar = new Empresa { IdEmpresa = vId };
             vEliminar.EmpresaUsuario.Add(new EmpresaUsuario { IdUsuario = vAna });
