@@ -29,7 +29,7 @@ namespace SevenAuthComponente.Tests
             mActuante = new Usuario { IdUsuario = NuevoUsuario("ADMIN") };
         }
 
-        protected long NuevoUsuario(string pUsuarioPsig)
+        private long NuevoUsuario(string pUsuarioPsig)
         {
             Ejecutar("INSERT INTO Usuario (UsuarioPsig, Nombre, Apellido, Email, Rol, EstadoRegistracion, FechaRegistro, FechaPassword, IntentosLoginRealizados) VALUES ('" + pUsuarioPsig + "', 'N" + pUsuarioPsig + "', 'A', '" + pUsuarioPsig + "@x.com', 0, 0, '2026-01-01', '2026-01-01', 0);");
             long vId = (long)Escalar("SELECT IdUsuario FROM Usuario WHERE UsuarioPsig = '" + pUsuarioPsig + "'");
@@ -42,7 +42,7 @@ namespace SevenAuthComponente.Tests
             return new ComponenteEmpresa(ConnectionString) { Notificacion = Notificacion, Usuario = mActuante };
         }
 
-        /// <summary>Nombre (relativo) de una base de empresa nueva; si pCrear, el archivo existe con las tablas de PsigEmpresa.sql.</summary>
+        /// <summary>Nombre (relativo) de una base de empresa nueva; si pCrear, el archivo existe (vacío).</summary>
         private string BaseEmpresa(bool pCrear)
         {
             string vNombre = "empresa-" + Guid.NewGuid().ToString("N") + ".db";
@@ -95,8 +95,8 @@ namespace SevenAuthComponente.Tests
             long vId = Alta(vEmpresa);
             Assert.True(vAtributoClave.Encriptado);
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Empresa" && m.Metodo == "Insert");
-            Assert.Equal(vBase, Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = 'Database' AND e.IdEmpresa = " + vId));
-            Assert.Equal(new UtilesGenerales.Encriptar.CEncriptador().Encrypt("secreta"), Escalar("SELECT Valor FROM EmpresaAtributosConexion e JOIN AtributosConexion a USING (IdAtributoConexion) WHERE a.Nombre = 'password' AND e.IdEmpresa = " + vId));
+            Assert.Equal(vBase, Valor(vId, "Database"));
+            Assert.Equal(new UtilesGenerales.Encriptar.CEncriptador().Encrypt("secreta"), Valor(vId, "password"));
             Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM CanalEmpresa WHERE IdEmpresa = " + vId));
         }
 
@@ -129,11 +129,7 @@ namespace SevenAuthComponente.Tests
             Empresa vEmpresa = NuevaEmpresa("Norte", vBase);
             vEmpresa.TrabajaEnSeven = true;
             Alta(vEmpresa);
-            using (var vConexion = new SQLiteConnection("Data Source=" + mBases.Last()))
-            {
-                vConexion.Open();
-                Assert.Equal(2L, new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('permisoaccionsistemaexplotado', 'permisodatoexplotado')", vConexion).ExecuteScalar());
-            }
+            Assert.Equal(2L, EscalarEmpresa("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('permisoaccionsistemaexplotado', 'permisodatoexplotado')"));
         }
 
         [Fact]
