@@ -576,6 +576,7 @@ namespace SevenAuthComponente
             try
             {
                 Empresa empresaCopy = pEmpresa.ShallowCopy();
+                empresaCopy.EmpresaAtributosConexion = pEmpresa.EmpresaAtributosConexion.Select(eac => new EmpresaAtributosConexion { Valor = eac.Valor, AtributosConexion = new AtributosConexion { IdAtributoConexion = eac.AtributosConexion.IdAtributoConexion, Nombre = eac.AtributosConexion.Nombre, Tipo = eac.AtributosConexion.Tipo, Encriptado = eac.AtributosConexion.Encriptado } }).ToList();
 
                 foreach (EmpresaAtributosConexion atributo in empresaCopy.EmpresaAtributosConexion.Where(eac => eac.AtributosConexion.Encriptado).ToList())
                 {
@@ -818,6 +819,7 @@ namespace SevenAuthComponente
 
             Empresa empresaOriginal;
             Boolean trabajabaEnSeven = false;
+            Int64 idEmpresaGenerica;
             try
             {
                 empresaOriginal = EmpresaGet(pEmpresa.IdEmpresa);
@@ -844,7 +846,7 @@ namespace SevenAuthComponente
                 {
                     throw new PsigException(ConstantesUsuario.GetDescripcion(105), 105);
                 }
-                Int64 idEmpresaGenerica = empresaOriginal.Instalacion.IdEmpresaGenerica;
+                idEmpresaGenerica = empresaOriginal.Instalacion.IdEmpresaGenerica;
                 mContexto.Entry(empresaOriginal).State = System.Data.Entity.EntityState.Detached;
             }
             catch (Exception ex)
@@ -869,7 +871,7 @@ namespace SevenAuthComponente
                 ComponenteParametroGlobalEmpresaUsuario woGestorParametrosGlobales = new ComponenteParametroGlobalEmpresaUsuario(mConnectionString);
                 ParametroGlobalEmpresaUsuario woTimeoutEjecucionPasajeAlmacenado;
                 if (!cambioCriterioGlobal)
-                    woTimeoutEjecucionPasajeAlmacenado = woGestorParametrosGlobales.ParametroGetPorNombre(empresaOriginal.Instalacion.IdEmpresaGenerica, "IntentosBloqueoRegistro");
+                    woTimeoutEjecucionPasajeAlmacenado = woGestorParametrosGlobales.ParametroGetPorNombre(idEmpresaGenerica, "IntentosBloqueoRegistro");
                 else
                 {
                     ComponenteInstalacion woGestorInstalacion = new ComponenteInstalacion(mConnectionString);
@@ -939,9 +941,9 @@ namespace SevenAuthComponente
                                     {
                                         try
                                         {
-                                            mAssemblyLock.SaveChanges(mContexto);
-                                            
                                             CargarDatosEntidadADiccionario(woEmpresaLock, Metodos.Update, pDiccionario, pPrograma);
+                                            
+                                            mAssemblyLock.SaveChanges(mContexto);
                                            
                                             
                                         }
@@ -1395,6 +1397,7 @@ namespace SevenAuthComponente
                 {
                     if (AxE != null)
                     {
+                        mContexto.Actualizador.Attach(AxE.Actualizador);
                         mContexto.ActualizadorXEmpresa.Add(AxE);
 
                         try
@@ -1476,7 +1479,7 @@ namespace SevenAuthComponente
                 {
                     trabajaEnSeven = empresaOriginal.TrabajaEnSeven;
                     var respuestaSemaforo = ManejoSemaforo.PuedoExplotar(empresaOriginal, mContexto,
-                                                                        pIdUsuario, mAssemblyLock);
+                                                                        Usuario.IdUsuario, mAssemblyLock);
                     if (!String.IsNullOrWhiteSpace(respuestaSemaforo))
                     {
                         pValidaciones.Add(new Tuple<String, Exception>(respuestaSemaforo, null));
@@ -1778,7 +1781,7 @@ namespace SevenAuthComponente
                 List<long> idsUsuariosEnEmpresa = pEmpresa.EmpresaUsuario.Select(s => s.Usuario.IdUsuario).ToList();
                 return mContexto.Usuario.Where(us => !idsUsuariosEnEmpresa.Contains(us.IdUsuario) &&
                                                      us.UsuarioPsig.ToUpper() != "SYSTEM" && us.UsuarioPsig.ToUpper() != "$ACTU" &&
-                                                     us.InstalacionUsuario.Where(x => x.IdInstalacion == pEmpresa.IdInstalacion).FirstOrDefault() != null);
+                                                     us.InstalacionUsuario.Any(x => x.IdInstalacion == pEmpresa.IdInstalacion));
             }
             catch (ArgumentNullException ex)
             {
