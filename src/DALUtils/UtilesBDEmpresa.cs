@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
 using SevenUtilidades;
@@ -23,10 +24,7 @@ namespace DALUtils
         /// </summary>
         public static string ExisteEmpresaConMismaConexion(Empresa pEmpresa, SevenAuthEntities pContexto, bool pEsAlta, bool pMismaInstalacion)
         {
-            var vConexion = pEmpresa.EmpresaAtributosConexion
-                .Where(eac => eac.AtributosConexion.Tipo == 1 && !eac.AtributosConexion.Encriptado)
-                .Select(eac => eac.IdAtributoConexion + "=" + eac.Valor)
-                .OrderBy(v => v).ToList();
+            var vConexion = AtributosDelProveedor(pEmpresa);
             var vOtras = pContexto.Empresa.Where(e => e.Proveedor == pEmpresa.Proveedor);
             if (!pEsAlta)
             {
@@ -38,16 +36,23 @@ namespace DALUtils
             }
             foreach (Empresa vOtra in vOtras.ToList())
             {
-                var vConexionOtra = vOtra.EmpresaAtributosConexion
-                    .Where(eac => eac.AtributosConexion.Tipo == 1 && !eac.AtributosConexion.Encriptado)
-                    .Select(eac => eac.IdAtributoConexion + "=" + eac.Valor)
-                    .OrderBy(v => v).ToList();
-                if (vConexion.SequenceEqual(vConexionOtra, System.StringComparer.OrdinalIgnoreCase))
+                if (vConexion.SequenceEqual(AtributosDelProveedor(vOtra), System.StringComparer.OrdinalIgnoreCase))
                 {
                     return string.Format(ConstantesEmpresa.GetDescripcion(46), vOtra.Descripcion);
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Los atributos de conexión del proveedor (tipo 1, sin los encriptados) de la empresa, como "id=valor" ordenados.
+        /// </summary>
+        private static List<string> AtributosDelProveedor(Empresa pEmpresa)
+        {
+            return pEmpresa.EmpresaAtributosConexion
+                .Where(eac => eac.AtributosConexion.Tipo == 1 && !eac.AtributosConexion.Encriptado)
+                .Select(eac => eac.IdAtributoConexion + "=" + eac.Valor)
+                .OrderBy(v => v).ToList();
         }
 
         /// <summary>
