@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
+using System.Reflection;
 
 namespace SevenDatos
 {
@@ -45,11 +46,15 @@ namespace SevenDatos
         public Conexion Conexion { get; set; }
 
         /// <summary>
-        /// Copia superficial: los valores y las mismas referencias (navegaciones y colecciones) que el original.
+        /// Copia superficial: una Empresa simple (no el proxy de EF del original) con sus valores y las mismas referencias
+        /// (navegaciones y colecciones).
         /// </summary>
         public Empresa ShallowCopy()
         {
-            return (Empresa)this.MemberwiseClone();
+            Empresa copia = new Empresa();
+            foreach (FieldInfo campo in typeof(Empresa).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                campo.SetValue(copia, campo.GetValue(this));
+            return copia;
         }
     }
 

@@ -208,6 +208,8 @@ CREATE TABLE Entidad (
     VersionFila INTEGER NOT NULL DEFAULT 0
 );
 
+CREATE UNIQUE INDEX UX_Entidad_Codigo ON Entidad (Codigo);
+
 CREATE TABLE EntidadPsig (
     Entidad TEXT NOT NULL PRIMARY KEY COLLATE NOCASE
 );

@@ -67,7 +67,8 @@ namespace SevenDatos
             modelBuilder.Entity<EmpresaActualizador>()
                 .HasRequired(e => e.ActualizadorXEmpresa)
                 .WithMany(e => e.EmpresaActualizador)
-                .HasForeignKey(e => new { e.IdEmpresa, e.IdActualizador });
+                .HasForeignKey(e => new { e.IdEmpresa, e.IdActualizador })
+                .WillCascadeOnDelete();
             modelBuilder.Entity<MensajeGenerado>()
                 .HasRequired(e => e.CanalEmpresa)
                 .WithMany()

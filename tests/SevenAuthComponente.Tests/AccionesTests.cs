@@ -33,6 +33,7 @@ namespace SevenAuthComponente.Tests
             InsertarEntidad("ARTICULO");
             Assert.Empty(mValidaciones);
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Entidad" && m.Metodo == "Insert");
+            Assert.Equal(ConstantesEntidad.GetDescripcion(ConstantesEntidad.CodigoEntidadExistente), Assert.Throws<UtilesGenerales.Excepciones.PsigException>(() => InsertarEntidad("cliente")).Message);
             using (var vComponente = new ComponenteEntidad(ConnectionString))
             {
                 Assert.Equal("CLIENTE", vComponente.EntidadGet(vCliente).Codigo);

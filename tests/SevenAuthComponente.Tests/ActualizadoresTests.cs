@@ -92,7 +92,14 @@ INSERT INTO EmpresaActualizador (IdEmpresaActualizador, IdEmpresa, IdActualizado
                 vComponente.Delete(vComponente.ActualizadorGet(4), vValidaciones, "Prueba");
             Assert.Empty(vValidaciones);
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "Actualizador" && m.Metodo == "Delete");
-            Assert.Equal("1,2,3", Escalar("SELECT group_concat(IdActualizador) FROM (SELECT IdActualizador FROM Actualizador ORDER BY 1)"));
+
+            // Stock sólo está detenido en Norte: se va con su asignación y su vínculo
+            using (var vComponente = Actualizadores())
+                vComponente.Delete(vComponente.ActualizadorGet(3), vValidaciones, "Prueba");
+            Assert.Empty(vValidaciones);
+            Assert.Equal("1,2", Escalar("SELECT group_concat(IdActualizador) FROM (SELECT IdActualizador FROM Actualizador ORDER BY 1)"));
+            Assert.Equal("1", Escalar("SELECT group_concat(IdEmpresaActualizador) FROM EmpresaActualizador"));
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM ActualizadorXEmpresa WHERE IdActualizador = 3"));
         }
 
         [Fact]

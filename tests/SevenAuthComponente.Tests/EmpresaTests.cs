@@ -147,6 +147,11 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(Constantes.GetDescripcion(106), Assert.Throws<PsigException>(() => vComponente.Insert(NuevaEmpresa("Sur", BaseEmpresa(false)), new List<Tuple<string, Exception>>(), "Prueba")).Message);
             }
             Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM Empresa"));
+
+            // una empresa leída por el componente (un proxy de EF)
+            long vId = Alta(NuevaEmpresa("Leida", BaseEmpresa(true)));
+            using (var vComponente = Componente())
+                Assert.True(vComponente._EmpresaCheckearConnexion(vComponente.EmpresaGet(vId)));
         }
 
         private string Valor(long pIdEmpresa, string pAtributo)

@@ -141,6 +141,13 @@ namespace SevenAuthComponente.Tests
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdHost, "Host", "smtp.psig.test") } }, "ModificarCanalMetadata");
             Assert.Equal("smtp.psig.test", Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdHost));
             Assert.Equal("127.0.0.1", Escalar("SELECT Valor FROM CanalMetadataHistorial WHERE IdCanalMetadata = " + vIdHost));
+            // sin valores: queda vacío y el anterior pasa al historial
+            var vSinValor = Metadato("Host", 0);
+            vSinValor.IdCanalMetadata = vIdHost;
+            vSinValor.IdCanal = vCanal.IdCanal;
+            Actualizar(new Canal { CanalMetadata = { vSinValor } }, "ModificarCanalMetadata");
+            Assert.Equal("", Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdHost));
+            Assert.Equal("127.0.0.1,smtp.psig.test", Escalar("SELECT group_concat(Valor) FROM (SELECT Valor FROM CanalMetadataHistorial WHERE IdCanalMetadata = " + vIdHost + " ORDER BY Fecha)"));
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "******", true) } }, "ModificarCanalMetadata");
             Assert.Equal(new CEncriptador().Encrypt("secreta"), Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdClave));
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra", true) } }, "ModificarCanalMetadata");

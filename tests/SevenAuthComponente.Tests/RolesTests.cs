@@ -377,6 +377,25 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
         }
 
         [Fact]
+        public void AgregarEntidadesAlRolBaseDeUnMiembroExplotaComoLaExplosionCompleta()
+        {
+            long vBase = CrearRol(1, "Cajero");
+            long vRol = CrearRol(1, "Vendedor");
+            Miembros(vBase, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            Miembros(vBase, "EditarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2, IdRolEmpresa = vBase, EsBase = true });
+            Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
+            using (var vPermisos = Permisos())
+            {
+                Assert.Null(vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, false, new List<Tuple<string, Exception>>()));
+                Assert.Null(vPermisos.AgregarEntidades(vBase, new List<long> { 1 }, true, new List<Tuple<string, Exception>>()));
+            }
+            string[] vIncremental = PermisosDato(2);
+            Assert.Null(new SevenAuthComponente.PermisosExplotados.PermisosUsuariosExplotados().ExplotarPermisoDatos(1, ConnectionString));
+            Assert.Contains("CLIENTE:Modificar:$TODOS:1", vIncremental);
+            Assert.Equal(PermisosDato(2), vIncremental);
+        }
+
+        [Fact]
         public void GuardarCambiosDeCriterioGeneralYPorValor()
         {
             long vRol = CrearRol(1, "Cajero");

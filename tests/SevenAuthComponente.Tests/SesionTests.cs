@@ -74,6 +74,10 @@ namespace SevenAuthComponente.Tests
             {
                 Assert.False(vUsuarios.UsuarioRealizaAccion(3, vViva));
                 Assert.True(vUsuarios.UsuarioRealizaAccion(3, vVieja));
+                // un usuario sin empresa ($ACTU): la sesión se lleva desde la genérica de la instalación
+                long vSinEmpresa = NuevaSesion(2, "Psig", "PC2", DateTime.Now.AddMinutes(-10));
+                Assert.False(vUsuarios.UsuarioRealizaAccion(2, vSinEmpresa));
+                Assert.True(UltimaAccion(vSinEmpresa) > DateTime.Now.AddMinutes(-1));
             }
             string vExpirada = ConstantesUsuario.GetDescripcion((int)SevenResources.MensajesSistemaXML.MENSAJES_USUARIOS.Sesion_Expirada);
             using (var vSesiones = Sesiones())

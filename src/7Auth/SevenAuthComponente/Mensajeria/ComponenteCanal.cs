@@ -521,7 +521,7 @@ namespace SevenAuthComponente.Mensajeria
 						{
 							//Update archivo en Metadata
 							//Si es archivo pongo el valor en el cmv asociado al nuevo ArchivoMsg.
-							if (canalMetadata.CanalMetadataValor.First().ArchivoMsg != null)
+							if (canalMetadata.CanalMetadataValor.Count > 0 && canalMetadata.CanalMetadataValor.First().ArchivoMsg != null)
 							{
 								if (cmAux.CanalMetadataValor.Count == 0)
 								{

@@ -522,7 +522,15 @@ namespace SevenAuthComponente
                     }
                  
                 }
-                ComponenteSesion csSesion = CreateComponenteSesion(principal.Instalacion.IdEmpresaGenerica);
+                ComponenteSesion csSesion;
+                if (principal == null)
+                {
+                    ComponenteInstalacion cs = new ComponenteInstalacion(mConnectionString);
+
+                    csSesion = CreateComponenteSesion(cs.InstalacionGetAll().FirstOrDefault().IdEmpresaGenerica);
+                }
+                else
+                    csSesion = CreateComponenteSesion(principal.Instalacion.IdEmpresaGenerica);
                 csSesion.Notificacion = this.Notificacion;
 
                 Sesion s = new Sesion();
