@@ -376,8 +376,10 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
             Assert.Equal(2L, Escalar("SELECT COUNT(*) FROM AccionEntidadRolEmpresa"));
         }
 
-        [Fact]
-        public void AgregarEntidadesAlRolBaseDeUnMiembroExplotaComoLaExplosionCompleta()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AgregarEntidadesAlRolBaseDeUnMiembroExplotaComoLaExplosionCompleta(bool pBasePrimero)
         {
             long vBase = CrearRol(1, "Cajero");
             long vRol = CrearRol(1, "Vendedor");
@@ -386,8 +388,11 @@ INSERT INTO AccionEntidad (IdAccionEntidad, IdEntidad, Accion, IndiceAccion) VAL
             Miembros(vRol, "AgregarRolEmpresaUsuario", new RolEmpresaUsuario { IdUsuario = 2 });
             using (var vPermisos = Permisos())
             {
+                if (pBasePrimero)
+                    Assert.Null(vPermisos.AgregarEntidades(vBase, new List<long> { 1 }, true, new List<Tuple<string, Exception>>()));
                 Assert.Null(vPermisos.AgregarEntidades(vRol, new List<long> { 1 }, false, new List<Tuple<string, Exception>>()));
-                Assert.Null(vPermisos.AgregarEntidades(vBase, new List<long> { 1 }, true, new List<Tuple<string, Exception>>()));
+                if (!pBasePrimero)
+                    Assert.Null(vPermisos.AgregarEntidades(vBase, new List<long> { 1 }, true, new List<Tuple<string, Exception>>()));
             }
             string[] vIncremental = PermisosDato(2);
             Assert.Null(new SevenAuthComponente.PermisosExplotados.PermisosUsuariosExplotados().ExplotarPermisoDatos(1, ConnectionString));

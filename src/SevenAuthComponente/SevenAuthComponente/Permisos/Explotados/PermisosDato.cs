@@ -590,7 +590,8 @@ namespace SevenAuthComponente.PermisosExplotados
                         AccionEntidad unaAccionEntidad = pCtx.AccionEntidad.Where(ae => ae.IdAccionEntidad == unaAccionentidadRolEmpresa.IdAccionEntidad).First();
                         BorropermisodatoexplotadoDeUnusuario(pCtx, unUsuario.IdUsuario, pRolEmpresa.IdEmpresa, unaAccionEntidad.Entidad.Codigo, unaAccionEntidad.Accion, true, pRolEmpresa.Empresa.TrabajaEnSeven);
                         ((IGestorMotor)mAssemblyLock).SaveChanges(pCtx);
-                        InsertarPesosTodosAccionEntidad(pCtx, unUsuario.IdUsuario, pRolEmpresa.IdEmpresa, unaAccionEntidad.Entidad.Codigo, unaAccionEntidad.Accion, System.Convert.ToBoolean(unaAccionentidadRolEmpresa.CriterioAuthPositivo), unaAccionEntidad.IndiceAccion, pRolEmpresa.Empresa.TrabajaEnSeven);
+                        AccionEntidadRolEmpresa aereBase = rolEmpresaUsuarioBase.RolEmpresa.AccionEntidadRolEmpresa.Where(ae => ae.IdAccionEntidad == unaAccionentidadRolEmpresa.IdAccionEntidad).FirstOrDefault();
+                        InsertarPermisoDatoAccionEntidadRolEmpresaDeRolBase(pCtx, aereBase, unUsuario.IdUsuario, pRolEmpresa.IdEmpresa, true);
                         ((IGestorMotor)mAssemblyLock).SaveChanges(pCtx);
                     }
                 }
