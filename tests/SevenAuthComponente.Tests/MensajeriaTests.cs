@@ -153,6 +153,12 @@ namespace SevenAuthComponente.Tests
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra", true) } }, "ModificarCanalMetadata");
             Assert.Equal(new CEncriptador().Encrypt("otra"), Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdClave));
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra") } }, "ModificarCanalMetadata", 1);
+            // un texto que pasa a archivo deja sus valores.
+            long vIdUsuario = IdMetadato(vCanal, "User");
+            var vAArchivo = Modificado(vCanal, vIdUsuario, "User", "envios");
+            vAArchivo.MetadataType = 1;
+            Actualizar(new Canal { CanalMetadata = { vAArchivo } }, "ModificarCanalMetadata");
+            Assert.Equal(0L, Escalar("SELECT COUNT(*) FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdUsuario));
 
             var vVarios = Metadato("Firma", 0, "a", "b", "c", "d");
             vVarios.IdCanal = vCanal.IdCanal;

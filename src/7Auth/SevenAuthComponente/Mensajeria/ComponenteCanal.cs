@@ -458,7 +458,7 @@ namespace SevenAuthComponente.Mensajeria
 						//Si cambio el tipo a archivo binario.
 						else if (canalMetadata.MetadataType == 1 && canalMetadataViejo.MetadataType == 0)
 						{
-							if (mContexto.MensajeGenerado.Where(c => c.IdCanal == canalMetadataViejo.IdCanal).FirstOrDefault() == null)
+							if (canalMetadataViejo.CanalMetadataValor.Count > 0 && mContexto.MensajeGenerado.Where(c => c.IdCanal == canalMetadataViejo.IdCanal).FirstOrDefault() == null)
 							{
 								CanalMetadataHistorial chm = new CanalMetadataHistorial
 								{
@@ -468,7 +468,7 @@ namespace SevenAuthComponente.Mensajeria
 								chm.ArchivoMsg = canalMetadataViejo.CanalMetadataValor.First().ArchivoMsg;
 
 								mContexto.CanalMetadataHistorial.Add(chm);
-								mContexto.ArchivoMsg.Remove(canalMetadataViejo.CanalMetadataValor.First().ArchivoMsg);
+								if (canalMetadataViejo.CanalMetadataValor.First().ArchivoMsg != null) mContexto.ArchivoMsg.Remove(canalMetadataViejo.CanalMetadataValor.First().ArchivoMsg);
 								mContexto.CanalMetadataValor.Remove(canalMetadataViejo.CanalMetadataValor.First());
 
 								mAssemblyLock.SaveChanges(mContexto);
@@ -478,6 +478,7 @@ namespace SevenAuthComponente.Mensajeria
                         {
                             if (
                                 (
+                                    canalMetadata.CanalMetadataValor.Count > 0 &&
                                     canalMetadata.CanalMetadataValor.First().ArchivoMsg != null &&
                                     canalMetadataViejo.CanalMetadataValor.First().ArchivoMsg !=
                                     canalMetadata.CanalMetadataValor.First().ArchivoMsg
