@@ -431,10 +431,14 @@ namespace SevenAuthComponente
 
         private Instalacion InstalacionAgregar(Instalacion pInstalacion, List<Tuple<string, Exception>> pValidaciones)
         {
+            DbTransaction lTran = null;
+            UtilesConexion.OpenConnection(this.mContexto);
+            UtilesConexion.BeginTransaction(this.mContexto, ref lTran);
             try
             {
                 this.LoadAssemblyLock();
                 this.LoadFullClassNameMotorBD();
+                this.mContexto.Database.UseTransaction(lTran);
                 if (!InstalacionExiste(pInstalacion.Descripcion))
                 {
                     Empresa lEmpresa = new Empresa();
@@ -473,6 +477,7 @@ namespace SevenAuthComponente
                         }
                         this.AltaParametroGlobalEmpresaUsuario(lInstalacionSave.IdEmpresaGenerica, lInstalacionSave.EncriptadoPM);
                         this.mAssemblyLock.SaveChanges(this.mContexto);
+                        lTran.Commit();
                     }
                     catch (PsigException ex)
                     {
@@ -487,10 +492,12 @@ namespace SevenAuthComponente
             }
             catch (PsigException ex)
             {
+                lTran.Rollback();
                 throw ex;
             }
             catch (Exception e)
             {
+                lTran.Rollback();
                 int aux = 200;
                 if (e is OptimisticConcurrencyException)
                 {
@@ -513,6 +520,10 @@ namespace SevenAuthComponente
                     aux = 201;
                 }
                 throw new PsigException(string.Format(Constantes.GetDescripcion(353), Constantes.GetDescripcion(438)), e, aux);
+            }
+            finally
+            {
+                this.mContexto.Database.Connection.Close();
             }
         }
 
@@ -682,7 +693,7 @@ INSERT into ParametroGlobalEmpresaUsuario (IdParametroGlobal, IdEmpresa, IdUsuar
             {
                 throw new NotImplementedException("Motor desconocido");
             }
-            ComponenteParametroGlobalEmpresaUsuario lComponenteParametroGlobalEmpresaUsuario = new ComponenteParametroGlobalEmpresaUsuario(this.mConnectionString, this.mFullClassNameMotorBD, this.mEsPsig6);
+            ComponenteParametroGlobalEmpresaUsuario lComponenteParametroGlobalEmpresaUsuario = new ComponenteParametroGlobalEmpresaUsuario(this.mContexto, this.mConnectionString, this.mFullClassNameMotorBD, this.mEsPsig6);
             lComponenteParametroGlobalEmpresaUsuario.Notificacion = this.Notificacion;
             lComponenteParametroGlobalEmpresaUsuario.InsertParametroGlobalPMEncriptado(pIdEmpresaGenericaInstalacion, "Agregar Parámemtro Global Empresa Usuario desde instalación", pXmlStringEncriptado);
         }

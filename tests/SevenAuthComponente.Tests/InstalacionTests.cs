@@ -61,6 +61,7 @@ INSERT INTO Empresa (IdEmpresa, Descripcion, CriterioAnteAusencia, CriterioAnteC
                 var vError = Assert.Throws<PsigException>(() => vComponente.Insert(new Instalacion { Descripcion = "Nueva" }, vValidaciones, "Prueba"));
                 Assert.Equal("Motor desconocido", Assert.IsType<NotImplementedException>(vError.InnerException).Message);
             }
+            Assert.Equal(0L, Escalar("SELECT (SELECT COUNT(*) FROM Instalacion WHERE Descripcion = 'Nueva') + (SELECT COUNT(*) FROM Empresa WHERE Descripcion = 'Empresa Genérica - Nueva')"));
             using (var vComponente = Componente())
                 vComponente.Insert(new Instalacion { Descripcion = " Central " }, vValidaciones, "Prueba");
             Assert.Single(vValidaciones);
