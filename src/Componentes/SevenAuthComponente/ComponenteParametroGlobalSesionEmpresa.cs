@@ -225,7 +225,7 @@ namespace SevenAuthComponente
                     if (UtilesGral.ExistenErroresDeValidacion(listaValidaciones))
                     {
                         transaction.Rollback();
-                        break;
+                        return;
                     }
                 }
                 transaction.Commit();
