@@ -342,12 +342,9 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(1L, vComponente.UsuarioObtenerId("SYSTEM"));
                 Assert.Equal("$ACTU", vComponente.UsuarioObtenerUsuarioPsig(2));
             }
-            // SYSTEM no se elimina: 51, que llega dentro del error del proceso (200) con el que se liberan los semáforos.
+            // SYSTEM no se elimina: 51, con el que se liberan los semáforos.
             using (var vComponente = Componente())
-            {
-                var vError = Assert.Throws<PsigException>(() => vComponente.Delete(vComponente.UsuarioGet(1), new List<Tuple<string, Exception>>(), "Prueba"));
-                Assert.Equal(51, ((PsigException)vError.InnerException).Codigo);
-            }
+                Assert.Equal(51, Assert.Throws<PsigException>(() => vComponente.Delete(vComponente.UsuarioGet(1), new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
             Assert.Equal(0, Contar("Semaforo", "1"));
             Assert.Equal(1, Contar("Usuario", "IdUsuario = 1"));
         }
@@ -526,6 +523,12 @@ namespace SevenAuthComponente.Tests
             using (var vComponente = Componente())
                 vComponente.ResetPassword(vHash, "Otra1", vValidaciones);
             Assert.Equal("El enlace para cambiar la contraseña venció o ya fue usado.", Assert.Single(vValidaciones).Item1);
+            // sin enlace: también vencido, aunque el Hash de ana quedó vacío.
+            vValidaciones.Clear();
+            using (var vComponente = Componente())
+                vComponente.ResetPassword(null, "Otra1", vValidaciones);
+            Assert.Equal("El enlace para cambiar la contraseña venció o ya fue usado.", Assert.Single(vValidaciones).Item1);
+            Assert.Equal(Encriptador.Encrypt("Nueva1"), Escalar("SELECT Password FROM Usuario WHERE IdUsuario = " + vId));
         }
 
         [Fact]
@@ -713,8 +716,8 @@ namespace SevenAuthComponente.Tests
                     vLeidos.Add(vFila.Item2);
                     vUltimo = vFila.Item2.Split(';')[0];
                 }
-                // pasado el último, el código termina en error (200) en lugar de devolver una lista vacía.
-                Assert.Equal(200, Assert.Throws<PsigException>(() => vComponente.LecturaSecuencialPnetUtil(vUltimo, false)).Codigo);
+                // pasado el último: una lista vacía.
+                Assert.Empty(vComponente.LecturaSecuencialPnetUtil(vUltimo, false));
                 Assert.Equal("Beto;NomBeto;ApeBeto;Clave2", vComponente.LecturaSecuencialPnetUtil("BETO", true).Single().Item2);
                 Assert.Equal(200, Assert.Throws<PsigException>(() => vComponente.LecturaSecuencialPnetUtil("nadie", true)).Codigo);
             }

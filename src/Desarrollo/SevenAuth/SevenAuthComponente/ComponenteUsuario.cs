@@ -235,6 +235,9 @@ namespace SevenAuthComponente
                         throw new Exception(ConstantesUsuario.GetDescripcion(3));
                 }
 
+                if (u == null)
+                    return usuario;
+
                 usuario.Add(new Tuple<long, string>(u.IdUsuario, u.UsuarioPsig + ";" + u.Nombre + ";" + u.Apellido + ";" + mEncriptar.Decrypt(u.Password)));
                 return usuario;
             }
