@@ -618,7 +618,7 @@ namespace SevenAuthComponente
         {
 
             EmpresaActualizador empActu = mContexto.EmpresaActualizador.Where(ea => ea.ActualizadorXEmpresa.IdEmpresa == pIdEmpresa && ea.ActualizadorXEmpresa.Actualizador.IdActualizador == pIdActualizador).FirstOrDefault();
-            return empActu.NotificacionCambioEstado;
+            return empActu != null && empActu.NotificacionCambioEstado;
         }
 
         #endregion
