@@ -224,7 +224,7 @@ namespace SevenAuthComponente
 
                     if (excepcion is PsigException)
                     {
-                        pex = new PsigException(Constantes.GetDescripcion((int)CodigosError.SIN_CLASIFICAR), excepcion, (int)CodigosError.SIN_CLASIFICAR);
+                        pex = (PsigException)excepcion;
                         throw excepcion;
                     }
 
