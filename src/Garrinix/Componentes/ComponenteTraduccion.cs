@@ -345,7 +345,8 @@ namespace SevenAuthComponente
         {
             try
             {
-                return mContexto.Database.ExecuteSqlCommand("TRUNCATE TABLE [Traduccion]") == 0;
+                mContexto.Database.ExecuteSqlCommand("TRUNCATE TABLE [Traduccion]");
+                return true;
             }
             catch (ArgumentNullException ex)
             {
