@@ -283,7 +283,7 @@ namespace SevenAuthComponente
         public void ResetPassword(string pHash, string pPassword, List<Tuple<string, Exception>> pValidaciones)
         {
             var usuario = mContexto.Usuario.Where(u => u.Hash == pHash).FirstOrDefault();
-            if (usuario != null)
+            if (usuario != null && !string.IsNullOrEmpty(pHash))
             {
                 if (SoyUsuarioSystem(usuario) || SoyUsuarioActu(usuario))
                 {
