@@ -127,6 +127,10 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(30000L, vComponente.CalculoOrdenMenu(4, "Menu"));
                 Assert.Equal(30000L, vComponente.CalculoOrdenMenu(2, "Menu"));
             }
+            // el mismo orden en un menú de otro tipo no lo ocupa.
+            Ejecutar("INSERT INTO PSIGMenuUsuario (IdMenu, TipoMenu, IdEmpresa, Orden) VALUES (9, 'Favorito', 2, 10500);");
+            using (var vComponente = Menus())
+                Assert.Equal(10500L, vComponente.CalculoOrdenMenu(1, "Menu"));
             // Sin lugar entre el menú y su primer hijo, los hijos se multiplican por 1000: se guardan con el alta que sigue.
             using (var vComponente = Menus())
             {

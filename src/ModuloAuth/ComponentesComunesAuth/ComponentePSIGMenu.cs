@@ -641,7 +641,7 @@ namespace SevenAuthComponente
                         var valor = (pSIGMenu.Orden + menuHermano.Orden) / 2;
                         if ((menuHermano.Orden - pSIGMenu.Orden) > 1)
                         {
-                            if (!ExistePSIGMenuOrden(valor))
+                            if (!ExistePSIGMenuOrden(valor, pSIGMenu.TipoMenu, pSIGMenu.IdMenu))
                             {
                                 return valor;
                             }
