@@ -454,7 +454,8 @@ namespace SevenAuthComponente
                 {
                     return mContexto.Empresa.Where(emp => emp.IdEmpresa > 0 && emp.Instalacion.IdEmpresaGenerica != emp.IdEmpresa).OrderBy(x => x.Descripcion).FirstOrDefault();
                 }
-                return this.UsuarioGetEmpresaUsuarioPrincipal(pIdUsuario).Empresa;
+                EmpresaUsuario empUsuPrincipal = this.UsuarioGetEmpresaUsuarioPrincipal(pIdUsuario);
+                return empUsuPrincipal == null ? null : empUsuPrincipal.Empresa;
             }
             catch (InvalidOperationException ex)
             {
