@@ -181,7 +181,18 @@ namespace SevenAuthComponente.PermisosExplotados
 
                         var unaEmpresa2 = ctx2.Empresa.Where(em => em.IdEmpresa == pIdEmpresa).FirstOrDefault();
                         var unaEmpresaUsuario2 = unaEmpresa2.EmpresaUsuario.Where(EU => EU.IdUsuario == unaEmpresaUsuario.IdUsuario).FirstOrDefault();
-                        var myThreadDelegate = new ThreadStart(() => { permisoSobreDatos.ExplotarUsuarioDatos(unaEmpresaUsuario2.Usuario, unaEmpresa2, ctx2); });
+                        var myThreadDelegate = new ThreadStart(() =>
+                        {
+                            try
+                            {
+                                permisoSobreDatos.ExplotarUsuarioDatos(unaEmpresaUsuario2.Usuario, unaEmpresa2, ctx2);
+                            }
+                            finally
+                            {
+                                ctx2.Database.Connection.Close();
+                                ctx2.Dispose();
+                            }
+                        });
                         workers2[j] = new Thread(myThreadDelegate);
 
                         workers2[j].Start();
