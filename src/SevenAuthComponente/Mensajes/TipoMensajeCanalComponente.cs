@@ -307,6 +307,7 @@ namespace SevenAuthComponente.Mensajes
                 }
                 else
                 {
+                    pValidaciones.Add(new Tuple<string, Exception>(Constantes.GetDescripcion(error.Codigo), error.ExcepcionPsig));
                     return proveedorBaseDatos;
                 }
 
