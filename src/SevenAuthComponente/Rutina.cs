@@ -180,7 +180,7 @@ namespace SevenAuthComponente.Peltezo
                                 const string filterRubroCodigo = "it.codigo = @DatoAbuscar";
                                 DbDataRecord codigo = oq_RubroCodigo.Where(filterRubroCodigo, new ObjectParameter("DatoAbuscar", pDatoObtener)).FirstOrDefault();
 
-                                retorno = ConvertToCodigoDescripcion(rubro, codigo);
+                                retorno = codigo != null ? ConvertToCodigoDescripcion(rubro, codigo) : ConvertToCodigoDescripcion(rubro);
                             }
                             else if (rubro != null && string.IsNullOrWhiteSpace(pDatoObtener))
                             {
@@ -786,6 +786,11 @@ namespace SevenAuthComponente.Peltezo
                             case (int) AccionLog.Delete:
                             {
                                 var higherUp =
+                                    gContexto.permisoaccionsistemaexplotado.Local.FirstOrDefault(
+                                        pas =>
+                                        pas.idusuario == unPermisoAccionSistemaLog.IdUsuario &&
+                                        pas.controladorpsig == unPermisoAccionSistemaLog.ControladorPsig &&
+                                        pas.accionpsig == unPermisoAccionSistemaLog.AccionPsig) ??
                                     gContexto.permisoaccionsistemaexplotado.Where(
                                         pas =>
                                         pas.idusuario == unPermisoAccionSistemaLog.IdUsuario &&
@@ -833,6 +838,12 @@ namespace SevenAuthComponente.Peltezo
                             case (int) AccionLog.Delete:
                             {
                                 var higherUp =
+                                    gContexto.permisodatoexplotado.Local.FirstOrDefault(
+                                        pde =>
+                                        pde.idusuario == unPermisoDatoLog.IdUsuario &&
+                                        pde.entidadcodigo == unPermisoDatoLog.EntidadCodigo &&
+                                        pde.indiceaccion == unPermisoDatoLog.IndiceAccion &&
+                                        pde.valor == unPermisoDatoLog.Valor) ??
                                     gContexto.permisodatoexplotado.Where(
                                         pde =>
                                         pde.idusuario == unPermisoDatoLog.IdUsuario &&

@@ -487,6 +487,17 @@ namespace SevenAuthComponente.Tests
             Assert.Equal("Ventas/Borrar,Ventas/Ver", EscalarEmpresa("SELECT group_concat(controladorpsig || '/' || accionpsig) FROM (SELECT * FROM permisoaccionsistemaexplotado ORDER BY accionpsig)"));
             Assert.Equal("CLI/Ver/$TODOS", EscalarEmpresa("SELECT group_concat(entidadcodigo || '/' || accion || '/' || valor) FROM permisodatoexplotado"));
             Assert.Equal(1L, Escalar("SELECT COUNT(*) FROM PermisoDatoLog WHERE IdEmpresa = 1"));
+
+            // un alta y la baja del mismo permiso en un mismo envío: no queda.
+            Ejecutar("INSERT INTO PermisoAccionSistemaLog (IdEmpresa, IdUsuario, IdAccionSistema, ControladorPsig, AccionPsig, CriterioAuthAccionSistema, AccionLog) VALUES " +
+                     "(" + vId + ", 5, 4, 'Ventas', 'Anular', 1, 1), (" + vId + ", 5, 4, 'Ventas', 'Anular', 1, 2);" +
+                     "INSERT INTO PermisoDatoLog (IdEmpresa, IdUsuario, EntidadCodigo, Accion, Valor, IndiceAccion, CriterioAuthPositivo, AccionLog) VALUES " +
+                     "(" + vId + ", 5, 'CLI', 'Ver', 'C01', 1, 1, 1), (" + vId + ", 5, 'CLI', 'Ver', 'C01', 1, 1, 2);");
+            using (var vComponente = Componente())
+                vComponente.ExportarPermisosAEmpresa(vComponente.EmpresaGet(vId), true, true, vValidaciones);
+            Assert.Empty(vValidaciones);
+            Assert.Equal(2L, EscalarEmpresa("SELECT COUNT(*) FROM permisoaccionsistemaexplotado"));
+            Assert.Equal(1L, EscalarEmpresa("SELECT COUNT(*) FROM permisodatoexplotado"));
         }
 
         [Fact]
