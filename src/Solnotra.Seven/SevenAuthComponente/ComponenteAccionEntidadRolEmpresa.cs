@@ -776,7 +776,8 @@ namespace SevenAuthComponente
                             }
                         }
 
-                        vDatosEnAere.Add(vDatoEnAere);
+                        if (vDatoEnAere != null)
+                            vDatosEnAere.Add(vDatoEnAere);
                     }
                     pListaAccionesSobreDatos.Remove(unaAccionSobreDatos);
                     break;
