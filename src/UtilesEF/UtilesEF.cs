@@ -27,16 +27,17 @@ namespace UtilesEF
             {
                 vModificacion.Clave = GetEntityKeys(vEntrada);
                 bool vConOriginales = pMetodo == Metodos.Update && vEntrada.State == EntityState.Modified;
+                var vValores = vEntrada.State == EntityState.Deleted ? vEntrada.OriginalValues : vEntrada.CurrentValues;
                 IEnumerable<string> vCampos = vConOriginales && pSoloModificados
                     ? vEntrada.GetModifiedProperties()
-                    : Enumerable.Range(0, vEntrada.CurrentValues.FieldCount).Select(i => vEntrada.CurrentValues.GetName(i));
+                    : Enumerable.Range(0, vValores.FieldCount).Select(i => vValores.GetName(i));
                 foreach (string vCampo in vCampos)
                 {
                     vModificacion.Campos.Add(new CampoModificado
                     {
                         Nombre = vCampo,
                         ValorAnterior = vConOriginales ? vEntrada.OriginalValues[vCampo] : null,
-                        ValorNuevo = vEntrada.CurrentValues[vCampo]
+                        ValorNuevo = vValores[vCampo]
                     });
                 }
             }
