@@ -176,6 +176,7 @@ namespace SevenAuthComponente
                             {
                                 String encodeado = Recursos.Mensajes.Error_Importar;
                                 pValidaciones.Add(new Tuple<string, Exception>(encodeado, ex));
+                                cont = cont + 1;
                             }
                         }
                     }
@@ -193,7 +194,7 @@ namespace SevenAuthComponente
                 mTransaction.Rollback();
                 if (ex is PsigException)
                 {
-                    excepcionFinally = new PsigException(Constantes.GetDescripcion((int)ConstantesGenerales.eCodigoRetorno.ErrorDesconocido), ex, (int)ConstantesGenerales.eCodigoRetorno.ErrorDesconocido);
+                    excepcionFinally = (PsigException)ex;
                     throw ex;
                 }
                 else
