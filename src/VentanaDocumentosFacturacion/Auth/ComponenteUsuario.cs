@@ -466,6 +466,7 @@ namespace SevenAuthComponente
                 {
                     String mensajeErr = Recursos.Mensajes.Error_Importar;
                     pValidaciones.Add(new Tuple<string, Exception>(mensajeErr, ex));
+                    contador++;
                 }
             }
         }
