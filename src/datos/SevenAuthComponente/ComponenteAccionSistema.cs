@@ -491,7 +491,7 @@ namespace SevenAuthComponente
 									&& d.d.AccionMarca > 0
 									&& d.a.AccionMarca == true)
 								.OrderBy(c => c.d.AccionMarca)
-								.Select(tabla => tabla);
+								.Select(tabla => tabla).ToList();
 
 
 			List<AccionSistema> ListaAccionSistema = mix.Select(tabla => tabla.a).ToList();
@@ -527,7 +527,7 @@ namespace SevenAuthComponente
 									&& d.d.AccionLinea > 0
 									&& d.a.AccionLinea == true)
 								.OrderBy(c => c.d.AccionLinea)
-								.Select(tabla => tabla);
+								.Select(tabla => tabla).ToList();
 
 
 			List<AccionSistema> ListaAccionSistema = mix.Select(tabla => tabla.a).ToList();
@@ -558,7 +558,7 @@ namespace SevenAuthComponente
 									&& d.d.AccionGeneral > 0
 									&& d.a.AccionGeneral == true)
 								.OrderBy(c => c.d.AccionGeneral)
-								.Select(tabla => tabla);
+								.Select(tabla => tabla).ToList();
 
 
 			List<AccionSistema> ListaAccionSistema = mix.Select(tabla => tabla.a).ToList();
@@ -582,7 +582,7 @@ namespace SevenAuthComponente
 									&& d.d.AccionToolBar > 0
 									&& d.a.AccionToolBar == true)
 								.OrderBy(c => c.d.AccionToolBar)
-								.Select(tabla => tabla);
+								.Select(tabla => tabla).ToList();
 
 
 			List<AccionSistema> ListaAccionSistema = mix.Select(tabla => tabla.a).ToList();
