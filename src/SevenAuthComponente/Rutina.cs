@@ -774,18 +774,18 @@ namespace SevenAuthComponente.Peltezo
                         {
                             case (int) AccionLog.Insert:
                             {
-                                var higherUp = new permisoaccionsistemaexplotado();
-                                higherUp.idusuario = unPermisoAccionSistemaLog.IdUsuario;
-                                higherUp.idaccionsistema = unPermisoAccionSistemaLog.IdAccionSistema;
-                                higherUp.controladorpsig = unPermisoAccionSistemaLog.ControladorPsig;
-                                higherUp.accionpsig = unPermisoAccionSistemaLog.AccionPsig;
-                                higherUp.criterioauthaccion = unPermisoAccionSistemaLog.CriterioAuthAccionSistema;
-                                gContexto.permisoaccionsistemaexplotado.Add(higherUp);
+                                var unPermisoAccionSistemaExplotado = new permisoaccionsistemaexplotado();
+                                unPermisoAccionSistemaExplotado.idusuario = unPermisoAccionSistemaLog.IdUsuario;
+                                unPermisoAccionSistemaExplotado.idaccionsistema = unPermisoAccionSistemaLog.IdAccionSistema;
+                                unPermisoAccionSistemaExplotado.controladorpsig = unPermisoAccionSistemaLog.ControladorPsig;
+                                unPermisoAccionSistemaExplotado.accionpsig = unPermisoAccionSistemaLog.AccionPsig;
+                                unPermisoAccionSistemaExplotado.criterioauthaccion = unPermisoAccionSistemaLog.CriterioAuthAccionSistema;
+                                gContexto.permisoaccionsistemaexplotado.Add(unPermisoAccionSistemaExplotado);
                                 break;
                             }
                             case (int) AccionLog.Delete:
                             {
-                                var higherUp =
+                                var unPermisoAccionSistemaExplotado =
                                     gContexto.permisoaccionsistemaexplotado.Local.FirstOrDefault(
                                         pas =>
                                         pas.idusuario == unPermisoAccionSistemaLog.IdUsuario &&
@@ -796,9 +796,9 @@ namespace SevenAuthComponente.Peltezo
                                         pas.idusuario == unPermisoAccionSistemaLog.IdUsuario &&
                                         pas.controladorpsig == unPermisoAccionSistemaLog.ControladorPsig &&
                                         pas.accionpsig == unPermisoAccionSistemaLog.AccionPsig).FirstOrDefault();
-                                if (higherUp != null)
+                                if (unPermisoAccionSistemaExplotado != null)
                                 {
-                                    gContexto.permisoaccionsistemaexplotado.Remove(higherUp);
+                                    gContexto.permisoaccionsistemaexplotado.Remove(unPermisoAccionSistemaExplotado);
                                 }
                                 break;
                             }
@@ -825,19 +825,19 @@ namespace SevenAuthComponente.Peltezo
                         {
                             case (int) AccionLog.Insert:
                             {
-                                var higherUp = new permisodatoexplotado();
-                                higherUp.idusuario = unPermisoDatoLog.IdUsuario;
-                                higherUp.entidadcodigo = unPermisoDatoLog.EntidadCodigo;
-                                higherUp.accion = unPermisoDatoLog.Accion;
-                                higherUp.valor = unPermisoDatoLog.Valor;
-                                higherUp.indiceaccion = unPermisoDatoLog.IndiceAccion;
-                                higherUp.criterioauthpositivo = unPermisoDatoLog.CriterioAuthPositivo;
-                                gContexto.permisodatoexplotado.Add(higherUp);
+                                var unPermisoDatoExplotado = new permisodatoexplotado();
+                                unPermisoDatoExplotado.idusuario = unPermisoDatoLog.IdUsuario;
+                                unPermisoDatoExplotado.entidadcodigo = unPermisoDatoLog.EntidadCodigo;
+                                unPermisoDatoExplotado.accion = unPermisoDatoLog.Accion;
+                                unPermisoDatoExplotado.valor = unPermisoDatoLog.Valor;
+                                unPermisoDatoExplotado.indiceaccion = unPermisoDatoLog.IndiceAccion;
+                                unPermisoDatoExplotado.criterioauthpositivo = unPermisoDatoLog.CriterioAuthPositivo;
+                                gContexto.permisodatoexplotado.Add(unPermisoDatoExplotado);
                                 break;
                             }
                             case (int) AccionLog.Delete:
                             {
-                                var higherUp =
+                                var unPermisoDatoExplotado =
                                     gContexto.permisodatoexplotado.Local.FirstOrDefault(
                                         pde =>
                                         pde.idusuario == unPermisoDatoLog.IdUsuario &&
@@ -850,9 +850,9 @@ namespace SevenAuthComponente.Peltezo
                                         pde.entidadcodigo == unPermisoDatoLog.EntidadCodigo &&
                                         pde.indiceaccion == unPermisoDatoLog.IndiceAccion &&
                                         pde.valor == unPermisoDatoLog.Valor).FirstOrDefault();
-                                if (higherUp != null)
+                                if (unPermisoDatoExplotado != null)
                                 {
-                                    gContexto.permisodatoexplotado.Remove(higherUp);
+                                    gContexto.permisodatoexplotado.Remove(unPermisoDatoExplotado);
                                 }
                                 break;
                             }

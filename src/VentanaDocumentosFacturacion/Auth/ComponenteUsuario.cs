@@ -441,8 +441,8 @@ namespace SevenAuthComponente
                     if (empresa.TrabajaEnSeven)
                     {
                         pBorroSemaforo[contador] = false;
-                        Rutina rCerrarCajero = new Rutina(empresa, mConnectionString);
-                        Tuple<string, Exception> resultado = rCerrarCajero.ExportarPermisosAEmpresa(this.mContexto, empresa.IdEmpresa, true, true);
+                        Rutina rutina = new Rutina(empresa, mConnectionString);
+                        Tuple<string, Exception> resultado = rutina.ExportarPermisosAEmpresa(this.mContexto, empresa.IdEmpresa, true, true);
                         if (resultado == null)
                         {
                             resultado = this.BorrarPermisosExplotados(empresa.IdEmpresa);

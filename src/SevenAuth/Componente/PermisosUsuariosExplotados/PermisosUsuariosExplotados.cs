@@ -156,13 +156,13 @@ namespace SevenAuthComponente.PermisosExplotados
                 {
                     PermisosDato permisoSobreDatos = new PermisosDato();
 
-                    var turnos = ctx.EmpresaUsuario.Where(eu => eu.IdEmpresa == unaEmpresa.IdEmpresa).ToList();
+                    var listaEmpresaUsuario = ctx.EmpresaUsuario.Where(eu => eu.IdEmpresa == unaEmpresa.IdEmpresa).ToList();
 
                     Stopwatch sw = Stopwatch.StartNew();
 
-                    Thread[] workers2 = new Thread[turnos.Count()];
+                    Thread[] workers2 = new Thread[listaEmpresaUsuario.Count()];
                     int j = 0;
-                    foreach (var unaEmpresaUsuario in turnos)
+                    foreach (var unaEmpresaUsuario in listaEmpresaUsuario)
                     {
                         // hacer ctx local para cada thread
                         SevenAuthEntities ctx2;
