@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SevenDatos;
 using PsigInterfaces;
+using SevenAuthComponente.ComponenteConstantes;
 
 namespace SevenAuthComponente.PermisosExplotados
 {
@@ -43,7 +44,7 @@ namespace SevenAuthComponente.PermisosExplotados
                     permisos.ControladorPsig = unaAccionSistema.ControladorPsig;
                     permisos.AccionPsig = unaAccionSistema.AccionPsig;
                     permisos.CriterioAuthAccionSistema = Convert.ToBoolean(criterioContradiccion);
-                    permisos.AccionLog = 1;
+                    permisos.AccionLog = CtePermisoAccionLog.AltaRegistro;
 
                     pCtx.PermisoAccionSistemaLog.Add(permisos);
                 }
@@ -305,7 +306,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 //Si ya existia el flag de ausencia para este usuario/empresa, registrar como mod en Log
                 if (permisos != null)
                 {
-                    permisos.AccionLog = 2;
+                    permisos.AccionLog = CtePermisoAccionLog.BajaRegistro;
                 }
                 //Si no existe registar como delete en Log
                 else
@@ -316,7 +317,7 @@ namespace SevenAuthComponente.PermisosExplotados
                     permisos.ControladorPsig = "$AUSENCIA";
                     permisos.AccionPsig = "$AUSENCIA";
                     permisos.CriterioAuthAccionSistema = false;
-                    permisos.AccionLog = 2;
+                    permisos.AccionLog = CtePermisoAccionLog.BajaRegistro;
 
                     pCtx.PermisoAccionSistemaLog.Add(permisos);
                 }
@@ -355,7 +356,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 permisos.ControladorPsig = "$AUSENCIA";
                 permisos.AccionPsig = "$AUSENCIA";
                 permisos.CriterioAuthAccionSistema = pesoAusencia;
-                permisos.AccionLog = 1;  //Alta
+                permisos.AccionLog = CtePermisoAccionLog.AltaRegistro;  //Alta
 
                 pCtx.PermisoAccionSistemaLog.Add(permisos);
             }
@@ -454,7 +455,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 permisos.ControladorPsig = "BORRAR";
                 permisos.AccionPsig = "BORRAR";
                 permisos.CriterioAuthAccionSistema = false;
-                permisos.AccionLog = 3;
+                permisos.AccionLog = CtePermisoAccionLog.BajaUsuario;
 
                 pCtx.PermisoAccionSistemaLog.Add(permisos);
             }

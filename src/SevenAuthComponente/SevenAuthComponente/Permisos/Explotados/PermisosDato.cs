@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using SevenDatos;
 using PsigInterfaces;
+using SevenAuthComponente.ComponenteConstantes;
 using System.Data.Entity;
 using Utilidades;
 using SevenUtilidades;
@@ -104,7 +105,7 @@ namespace SevenAuthComponente.PermisosExplotados
                     datoAusenciaIngresar.IndiceAccion = 0;
                     datoAusenciaIngresar.Valor = "$AUSENCIA";
                     datoAusenciaIngresar.CriterioAuthPositivo = pCriterioAusencia;
-                    datoAusenciaIngresar.AccionLog = 1;
+                    datoAusenciaIngresar.AccionLog = CtePermisoAccionLog.AltaRegistro;
 
                     pCtx.PermisoDatoLog.Add(datoAusenciaIngresar);
                 }
@@ -153,7 +154,7 @@ namespace SevenAuthComponente.PermisosExplotados
                     datoTodosIngresar.Valor = "$TODOS";
                     datoTodosIngresar.IndiceAccion = pIndiceAccion;
                     datoTodosIngresar.CriterioAuthPositivo = pCriterioAuthPositivo;
-                    datoTodosIngresar.AccionLog = 1;
+                    datoTodosIngresar.AccionLog = CtePermisoAccionLog.AltaRegistro;
 
                     pCtx.PermisoDatoLog.Add(datoTodosIngresar);
                 }
@@ -336,7 +337,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 unPermisoLog.Valor = pAccionEntidadRolEmpresaDato.Valor;
                 unPermisoLog.IndiceAccion = pAccionEntidadRolEmpresaDato.AccionEntidadRolEmpresa.AccionEntidad.IndiceAccion;
                 unPermisoLog.CriterioAuthPositivo = pCriterioInsertar;
-                unPermisoLog.AccionLog = 1;
+                unPermisoLog.AccionLog = CtePermisoAccionLog.AltaRegistro;
 
                 pListaDatoLog.Add(unPermisoLog);
             }
@@ -367,7 +368,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 unPermisoLog.Valor = pAccionEntidadRolEmpresaDato.Valor;
                 unPermisoLog.IndiceAccion = pAccionEntidadRolEmpresaDato.AccionEntidadRolEmpresa.AccionEntidad.IndiceAccion;
                 unPermisoLog.CriterioAuthPositivo = pCriterioInsertar;
-                unPermisoLog.AccionLog = 1;
+                unPermisoLog.AccionLog = CtePermisoAccionLog.AltaRegistro;
 
                 pCtx.PermisoDatoLog.Add(unPermisoLog);
             }
@@ -615,7 +616,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 PermisoDatoLog datoAusenciaEncontrado = pCtx.PermisoDatoLog.Where(pdl => pdl.IdEmpresa == pEmpresa.IdEmpresa && pdl.IdUsuario == pIdUsuario && pdl.EntidadCodigo == "$AUSENCIA" && pdl.Accion == "$AUSENCIA").FirstOrDefault();
                 if (datoAusenciaEncontrado != null)
                 {
-                    datoAusenciaEncontrado.AccionLog = 2;
+                    datoAusenciaEncontrado.AccionLog = CtePermisoAccionLog.BajaRegistro;
                 }
                 else
                 {
@@ -627,7 +628,7 @@ namespace SevenAuthComponente.PermisosExplotados
                     datoAusenciaEncontrado.IndiceAccion = 0;
                     datoAusenciaEncontrado.Valor = "$AUSENCIA";
                     datoAusenciaEncontrado.CriterioAuthPositivo = false;
-                    datoAusenciaEncontrado.AccionLog = 2;
+                    datoAusenciaEncontrado.AccionLog = CtePermisoAccionLog.BajaRegistro;
 
                     pCtx.PermisoDatoLog.Add(datoAusenciaEncontrado);
                 }
@@ -819,7 +820,7 @@ namespace SevenAuthComponente.PermisosExplotados
                     datoTodosIngresar.Valor = "$TODOS";
                     datoTodosIngresar.IndiceAccion = pUnaAccionEntidadRolEmpresa.AccionEntidad.IndiceAccion;
                     datoTodosIngresar.CriterioAuthPositivo = System.Convert.ToBoolean(pUnaAccionEntidadRolEmpresa.CriterioAuthPositivo);
-                    datoTodosIngresar.AccionLog = 1;
+                    datoTodosIngresar.AccionLog = CtePermisoAccionLog.AltaRegistro;
 
                     pCtx.PermisoDatoLog.Add(datoTodosIngresar);
                 }
@@ -866,9 +867,9 @@ namespace SevenAuthComponente.PermisosExplotados
                 unPermisoLog.Valor = "BORRAR";
                 unPermisoLog.CriterioAuthPositivo = false;
                 if (pBorroPesosTodos)
-                    unPermisoLog.AccionLog = 4;
+                    unPermisoLog.AccionLog = CtePermisoAccionLog.BajaAccionEntidadConPesosTodos;
                 else
-                    unPermisoLog.AccionLog = 5;
+                    unPermisoLog.AccionLog = CtePermisoAccionLog.BajaAccionEntidadSinPesosTodos;
 
                 pCtx.PermisoDatoLog.Add(unPermisoLog);
             }
@@ -900,7 +901,7 @@ namespace SevenAuthComponente.PermisosExplotados
                 unPermisoLog.IndiceAccion = 0;
                 unPermisoLog.Valor = "BORRAR";
                 unPermisoLog.CriterioAuthPositivo = false;
-                unPermisoLog.AccionLog = 3;
+                unPermisoLog.AccionLog = CtePermisoAccionLog.BajaUsuario;
 
                 pCtx.PermisoDatoLog.Add(unPermisoLog);
             }
