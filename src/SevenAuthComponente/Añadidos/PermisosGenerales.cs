@@ -12,15 +12,13 @@ namespace SevenAuthComponente.PermisosExplotados
         public bool DameCriterioAusenciaDelUsuario(SevenAuthEntities pCtx, long pIdUsuario, Empresa pEmpresa)
         {
             EmpresaUsuario vEmpresaUsuario = GetEmpresaUsuario(pCtx, pIdUsuario, pEmpresa);
-            bool? vCriterio = vEmpresaUsuario == null ? null : (bool?)vEmpresaUsuario.CriterioAnteAusencia;
-            return vCriterio ?? pEmpresa.CriterioAnteAusencia;
+            return vEmpresaUsuario?.CriterioAnteAusencia ?? pEmpresa.CriterioAnteAusencia;
         }
 
         public bool DameCriterioContradiccionDelUsuario(SevenAuthEntities pCtx, long pIdUsuario, Empresa pEmpresa)
         {
             EmpresaUsuario vEmpresaUsuario = GetEmpresaUsuario(pCtx, pIdUsuario, pEmpresa);
-            bool? vCriterio = vEmpresaUsuario == null ? null : (bool?)vEmpresaUsuario.CriterioAnteContradiccion;
-            return vCriterio ?? pEmpresa.CriterioAnteContradiccion;
+            return vEmpresaUsuario?.CriterioAnteContradiccion ?? pEmpresa.CriterioAnteContradiccion;
         }
 
         private EmpresaUsuario GetEmpresaUsuario(SevenAuthEntities pCtx, long pIdUsuario, Empresa pEmpresa)
