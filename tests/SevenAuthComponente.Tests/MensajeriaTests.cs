@@ -153,7 +153,7 @@ namespace SevenAuthComponente.Tests
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra", true) } }, "ModificarCanalMetadata");
             Assert.Equal(new CEncriptador().Encrypt("otra"), Escalar("SELECT Valor FROM CanalMetadataValor WHERE IdCanalMetadata = " + vIdClave));
             Actualizar(new Canal { CanalMetadata = { Modificado(vCanal, vIdClave, "Password", "otra") } }, "ModificarCanalMetadata", 1);
-            // un texto que pasa a archivo deja sus valores.
+            // un texto que pasa a archivo pierde sus valores.
             long vIdUsuario = IdMetadato(vCanal, "User");
             var vAArchivo = Modificado(vCanal, vIdUsuario, "User", "envios");
             vAArchivo.MetadataType = 1;
