@@ -190,7 +190,7 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(3, vLog.GetAccionesLog().Count());
                 Assert.Equal(new[] { "Mensaje Error", "Mensaje Baja" }, vLog.GetAccionesLog("P2").Select(a => a.MensajeIdiomaUsuario));
                 Assert.Equal(new[] { "Mensaje Alta" }, vLog.GetaccioneslogSobreUnUsuario(3, 2).Select(a => a.MensajeIdiomaUsuario));
-                Assert.Equal(new[] { "Mensaje Baja", "Mensaje Alta" }, vLog.GetaccioneslogComienzoAccionFinAccion(3, 2).Select(a => a.MensajeIdiomaUsuario));
+                Assert.Equal(new[] { "Mensaje Alta" }, vLog.GetaccioneslogComienzoAccionFinAccion(3, 2).Select(a => a.MensajeIdiomaUsuario));
                 Assert.Equal(new[] { "Mensaje Error", "Mensaje Baja", "Mensaje Alta" }, vLog.Getaccioneslog(vContexto.AccionesLogUsuario.Where(a => a.IdSesion == 11), 3, 2).Select(a => a.MensajeIdiomaUsuario));
                 Assert.Equal(new[] { "Mensaje Error", "Mensaje Baja" }, vLog.GetaccioneslogCondicion("P2", new List<string>(), new List<string>()).Select(a => a.MensajeIdiomaUsuario));
                 Assert.Equal(new[] { "Mensaje Error" }, vLog.GetaccioneslogCondicion("P2", new List<string> { "Error" }, new List<string>()).Select(a => a.MensajeIdiomaUsuario));

@@ -126,7 +126,7 @@ namespace SevenAuthComponente
         {
             try
             {
-                return mContexto.AccionesLog.Where(alu => alu.TipoMensaje.Equals("Comienzo Acción en Controlador") || alu.TipoMensaje.Equals("Fin Acción en Controlador")).OrderByDescending(x => x.Fecha);
+                return GetaccioneslogSobreUnUsuario(pIdUsuario, pIdEmpresa).Where(alu => alu.TipoMensaje.Equals("Comienzo Acción en Controlador") || alu.TipoMensaje.Equals("Fin Acción en Controlador")).OrderByDescending(x => x.Fecha);
             }
             catch (ArgumentNullException ane)
             {
