@@ -35,12 +35,13 @@ namespace SevenAuthComponente.Tests
         public void CopiaLosParametrosDelUsuarioALaSesion()
         {
             Sembrar();
+            Valor("P9", 1, 0, 0, "P9");
             using (var vComponente = Componente())
                 vComponente.InsertarVariablesAlIniciarSesion("Prueba", 1, 7, 2, "Caja");
-            Assert.Equal(7, Notificacion.Recibidas.Count(m => m.Entidad == "ParametroGlobalSesionEmpresa" && m.Metodo == "Insert"));
+            Assert.Equal(8, Notificacion.Recibidas.Count(m => m.Entidad == "ParametroGlobalSesionEmpresa" && m.Metodo == "Insert"));
             using (var vComponente = Componente())
             {
-                Assert.Equal(new[] { "P1=P1", "P2=P2", "P3=P3", "P4=P4", "P5=P5", "P6=P6", "P7=P7" },
+                Assert.Equal(new[] { "P1=P1", "P2=P2", "P3=P3", "P4=P4", "P5=P5", "P6=P6", "P7=P7", "P9=P9" },
                     vComponente.GetParametrosGlobalesDelUsuario(1, 2).Select(t => t.Item1 + "=" + t.Item2).OrderBy(s => s).ToArray());
                 Assert.Empty(vComponente.GetParametrosGlobalesDeSesion(1, 1));
                 var vP1 = vComponente.GetParametrosGlobalesDeSesion(1, 2).ToList().First(p => p.Valor == "P1");

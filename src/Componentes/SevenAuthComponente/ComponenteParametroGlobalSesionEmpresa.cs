@@ -96,6 +96,7 @@ namespace SevenAuthComponente
             var queryPEUsrTodosTerminales = mContexto.ParametroGlobalEmpresaUsuario.Where(pg => (pg.ParametroGlobal.Clasificacion == "LogicaPsig") && (pg.IdTerminal == 0) && (pg.IdUsuario == pIdUsuario) && (pg.IdEmpresa == pIdEmpresa)).ToList();
             var queryPEUsrEmpGenTodosTerminales = mContexto.ParametroGlobalEmpresaUsuario.Where(pg => (pg.ParametroGlobal.Clasificacion == "LogicaPsig") && (pg.IdTerminal == 0) && (pg.IdUsuario == pIdUsuario) && (pg.IdEmpresa == IdEmpresaInstalacion)).ToList();
             var queryPEUsrGenTodosTerminales = mContexto.ParametroGlobalEmpresaUsuario.Where(pg => (pg.ParametroGlobal.Clasificacion == "LogicaPsig") && (pg.IdTerminal == 0) && (pg.IdUsuario == 0) && (pg.IdEmpresa == pIdEmpresa)).ToList();
+            var queryPEUsrEmpGenGenTodosTerminales = mContexto.ParametroGlobalEmpresaUsuario.Where(pg => (pg.ParametroGlobal.Clasificacion == "LogicaPsig") && (pg.IdTerminal == 0) && (pg.IdUsuario == 0) && (pg.IdEmpresa == IdEmpresaInstalacion)).ToList();
 
 
 
@@ -183,6 +184,19 @@ namespace SevenAuthComponente
             }
 
             foreach (var unParam in queryPEUsrGenTodosTerminales)
+            {
+                if (!listaret.Exists(sv => sv.IdParametro == unParam.IdParametroGlobal))
+                {
+                    listaret.Add(new SesionParametro
+                    {
+                        IdParametro = unParam.IdParametroGlobal,
+                        NombreParam = mContexto.ParametroGlobal.Where(pg => (pg.IdParametroGlobal == unParam.IdParametroGlobal)).First().Nombre,
+                        Valor = unParam.Valor
+                    });
+                }
+            }
+
+            foreach (var unParam in queryPEUsrEmpGenGenTodosTerminales)
             {
                 if (!listaret.Exists(sv => sv.IdParametro == unParam.IdParametroGlobal))
                 {
