@@ -47,6 +47,8 @@ namespace SevenAuthComponente
                             
                             pValidaciones.Add(new Tuple<string, Exception>(validacion, null));
                             
+                            foreach (Empresa tomada in listaEmpresaAExplotar.TakeWhile(e => e != item))
+                                ManejoSemaforo.BorrarSemaforoExplotacion(tomada, mContexto, mAssemblyLock, pValidaciones, true, null, tomada.TrabajaEnSeven, mConnectionString);
                             return UsuarioGet(pObjeto.IdUsuario);
                         }
                         
@@ -54,6 +56,8 @@ namespace SevenAuthComponente
                     }
                     catch (Exception ex)
                     {
+                        foreach (Empresa tomada in listaEmpresaAExplotar.TakeWhile(e => e != item))
+                            ManejoSemaforo.BorrarSemaforoExplotacion(tomada, mContexto, mAssemblyLock, pValidaciones, true, null, tomada.TrabajaEnSeven, mConnectionString);
                         throw new PsigException(ConstantesUsuario.GetDescripcion(105), ex, (int)ConstantesUsuario.Errores.UsuarioModificarEnEmpresa);
                     }
 

@@ -118,6 +118,13 @@ namespace SevenAuthComponente.Tests
             return (long)Escalar("SELECT COUNT(*) FROM " + pTabla + " WHERE " + pCondicion);
         }
 
+        /// <summary>La empresa Tala (4, trabaja en Seven), cuyos permisos explota $ACTU: su semáforo está tomado.</summary>
+        private void TalaEnExplotacion()
+        {
+            Ejecutar("INSERT INTO Empresa (IdEmpresa, Descripcion, CriterioAnteAusencia, CriterioAnteContradiccion, TrabajaBD, TrabajaEnSeven, IdInstalacion) VALUES (4, 'Tala', 0, 0, 0, 1, 1);" +
+                     "INSERT INTO Semaforo (IdEmpresa, Codigo, IdUsuario, Fecha) VALUES (4, 'Explotacion4', 2, '2020-01-01 00:00:00');");
+        }
+
         private long ContarSur(string pTabla, string pCondicion)
         {
             using (var vConexion = new System.Data.SQLite.SQLiteConnection(mConexionSur))
@@ -179,6 +186,13 @@ namespace SevenAuthComponente.Tests
             }
             Assert.Equal(1, Contar("Usuario", "UsuarioPsig IN ('ana', 'beto')"));
             Assert.Empty(Notificacion.Recibidas);
+            // Tala en explotación por otro: el alta se rechaza y el semáforo ya tomado de Sur se libera.
+            TalaEnExplotacion();
+            vValidaciones.Clear();
+            using (var vComponente = Componente())
+                vComponente.Insert(NuevoUsuario("carla", 3, 4), vValidaciones, "Prueba");
+            Assert.Single(vValidaciones);
+            Assert.Equal("Explotacion4", Escalar("SELECT group_concat(Codigo) FROM Semaforo"));
         }
 
         [Fact]
@@ -264,6 +278,15 @@ namespace SevenAuthComponente.Tests
             Assert.Equal(1, ContarSur("permisoaccionsistemaexplotado", "idusuario = " + vId + " AND controladorpsig = '$AUSENCIA'"));
             Assert.Equal(0, Contar("Semaforo", "1"));
             Assert.Contains(Notificacion.Recibidas, m => m.Entidad == "EmpresaUsuario" && m.Metodo == "Insert");
+            // Tala en explotación por otro: se rechaza y el semáforo ya tomado de Sur se libera.
+            TalaEnExplotacion();
+            vUsuario = new Usuario { IdUsuario = vId, UsuarioPsig = "ana" };
+            vUsuario.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = 3 });
+            vUsuario.EmpresaUsuario.Add(new EmpresaUsuario { IdEmpresa = 4 });
+            using (var vComponente = Componente())
+                vComponente.Update(vUsuario, vValidaciones, "AgregarEmpresa");
+            Assert.Single(vValidaciones);
+            Assert.Equal("Explotacion4", Escalar("SELECT group_concat(Codigo) FROM Semaforo"));
         }
 
         [Fact]
@@ -347,6 +370,17 @@ namespace SevenAuthComponente.Tests
                 Assert.Equal(51, Assert.Throws<PsigException>(() => vComponente.Delete(vComponente.UsuarioGet(1), new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
             Assert.Equal(0, Contar("Semaforo", "1"));
             Assert.Equal(1, Contar("Usuario", "IdUsuario = 1"));
+            // Tala en explotación por otro, o su semáforo en falla: se rechaza y el semáforo ya tomado de Sur se libera.
+            TalaEnExplotacion();
+            long vBeto = Fila("beto", pEmpresas: new long[] { 3, 4 });
+            using (var vComponente = Componente())
+                vComponente.Delete(vComponente.UsuarioGet(vBeto), vValidaciones, "Prueba");
+            Assert.Single(vValidaciones);
+            Assert.Equal("Explotacion4", Escalar("SELECT group_concat(Codigo) FROM Semaforo"));
+            Ejecutar("DELETE FROM Semaforo; CREATE TRIGGER SemaforoFueraDeServicio BEFORE INSERT ON Semaforo WHEN NEW.IdEmpresa = 4 BEGIN SELECT RAISE(ABORT, 'fuera de servicio'); END;");
+            using (var vComponente = Componente())
+                Assert.Equal(57, Assert.Throws<PsigException>(() => vComponente.Delete(vComponente.UsuarioGet(vBeto), new List<Tuple<string, Exception>>(), "Prueba")).Codigo);
+            Assert.Equal(0, Contar("Semaforo", "1"));
         }
 
         [Fact]

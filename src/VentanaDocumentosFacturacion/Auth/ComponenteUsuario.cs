@@ -280,12 +280,16 @@ namespace SevenAuthComponente
                         if (!String.IsNullOrWhiteSpace(mensajeBloqueo))
                         {
                             pValidaciones.Add(new Tuple<string, Exception>(mensajeBloqueo, null));
+                            foreach (Empresa tomada in pObjeto.EmpresaUsuario.TakeWhile(eu => eu != empresaUsuario).Select(eu => mContexto.Empresa.Find(eu.IdEmpresa)))
+                                ManejoSemaforo.BorrarSemaforoExplotacion(tomada, mContexto, mAssemblyLock, pValidaciones, true, null, tomada.TrabajaEnSeven, mConnectionString);
                             return pObjeto;
                         }
                         mContexto.Entry(empresa).State = System.Data.Entity.EntityState.Detached;
                     }
                     catch (Exception ex)
                     {
+                        foreach (Empresa tomada in pObjeto.EmpresaUsuario.TakeWhile(eu => eu != empresaUsuario).Select(eu => mContexto.Empresa.Find(eu.IdEmpresa)))
+                            ManejoSemaforo.BorrarSemaforoExplotacion(tomada, mContexto, mAssemblyLock, pValidaciones, true, null, tomada.TrabajaEnSeven, mConnectionString);
                         throw new PsigException(ConstantesUsuario.GetDescripcion(105), ex, 105);
                     }
                 }

@@ -44,6 +44,8 @@ namespace SevenAuthComponente
                                     if (!string.IsNullOrWhiteSpace(mEmpresaDescripcionConflicto))
                                     {
                                         pValidaciones.Add(new Tuple<string, Exception>(mEmpresaDescripcionConflicto, null));
+                                        foreach (Empresa tomada in mListEmpget)
+                                            ManejoSemaforo.BorrarSemaforoExplotacion(tomada, mContexto, mAssemblyLock, pValidaciones, true, null, tomada.TrabajaEnSeven, mConnectionString);
                                         return pUsuario;
                                     }
 
@@ -51,6 +53,8 @@ namespace SevenAuthComponente
                                 }
                                 catch (Exception ex)
                                 {
+                                    foreach (Empresa tomada in mListEmpget)
+                                        ManejoSemaforo.BorrarSemaforoExplotacion(tomada, mContexto, mAssemblyLock, pValidaciones, true, null, tomada.TrabajaEnSeven, mConnectionString);
                                     throw new PeltezoException(ConstantesUsuario.GetDescripcion(105), ex, 105);
                                 }
 
